@@ -573,8 +573,8 @@ namespace TorvoLia
         /// <summary>Tên công cụ bỏ prefix MCP cho gọn log.</summary>
         internal static string Short(string name)
         {
-            // 12 is the length of "mcp__dalmerix__". Names without that prefix come back unchanged.
-            return name.StartsWith("mcp__dalmerix__") ? name.Substring(12) : name;
+            // 15 is the length of "mcp__dalmerix__". Names without that prefix come back unchanged.
+            return name.StartsWith("mcp__dalmerix__") ? name.Substring(15) : name;
         }
     }
 }

@@ -15,8 +15,6 @@ namespace TorvoLia
 {
     internal static partial class AiDalmerix
     {
-        private const int ShowItems = 30;
-
         // Ket qua kiem tra gan nhat.
         internal static List<AuditGroup> LastAudit;
         /// <summary>

@@ -13,6 +13,7 @@ using Autodesk.AutoCAD.Runtime;
 //    cửa = KT_DOOR / KT_OPENING (+ KT_HOST = tường chủ), lan can = KT-LANCAN, cột = KT-COT.
 //  • Nội thất/thiết bị: KT-NOITHAT (+ VNM_NT).
 //  • Bản vẽ CHƯA dùng Dalmerix (vẽ nét thường) → schema báo hint.
+namespace TorvoLia {
 static partial class AiDalmerix
 {
     // ── SCHEMA: bóc trích có cấu trúc theo quy ước Dalmerix ──
@@ -414,4 +415,5 @@ static partial class AiDalmerix
         } catch {}
         libIdx = res; libSig = sig; return res;
     }
+}
 }

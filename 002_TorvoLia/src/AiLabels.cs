@@ -303,7 +303,7 @@ namespace TorvoLia
         }
 
         /// Bỏ dấu tiếng Việt (đ/Đ → d/D) cho kiểu chữ shx.
-        private static string Fold(string s)
+        internal static string Fold(string s)
         {
             // 'đ' and 'Đ' are replaced by hand because FormD does not split them into a base
             // letter plus a mark. The other accents become NonSpacingMark characters, which the

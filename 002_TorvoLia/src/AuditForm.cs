@@ -35,7 +35,7 @@ namespace TorvoLia
             StartPosition = FormStartPosition.CenterScreen;
             Width = Dpi.Px(900); Height = Dpi.Px(520); ShowInTaskbar = false;
 
-            lv = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = true, HideSelection = false };
+            lv = new ListView { Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details, FullRowSelect = true, GridLines = true, HideSelection = false };
             lv.Columns.Add("Mức", Dpi.Px(80));
             lv.Columns.Add("Nội dung", Dpi.Px(780));
             lv.DoubleClick += (s, e) => { Zoom(); };

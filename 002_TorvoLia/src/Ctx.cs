@@ -23,7 +23,7 @@ namespace TorvoLia {
   /// reverse order, as with using.
   /// </summary>
   sealed class ModeScope : System.IDisposable { readonly bool old; public ModeScope(bool on) { old = Beam; Beam = on; } public void Dispose() { Beam = old; } }
-  public static System.IDisposable Mode(bool beam) { return new ModeScope(beam); }
+  public static System.IDisposable Mode(bool beam = true) { return new ModeScope(beam); }
   // ngu canh dang giai BE DAM THAN (ket qua double + dong theo + khong coban khi khong co dam)
   sealed class BodyScope : System.IDisposable {
    readonly bool old; readonly System.IDisposable m;

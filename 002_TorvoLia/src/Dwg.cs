@@ -32,7 +32,7 @@ namespace TorvoLia
         BubGap = 0.6,
         BubTick = 2.0,
         BubTxt = 3.5;
-        public Dwg(double s)
+        public Dwg(double s = 1)
         {
             S = s;
         }
@@ -141,7 +141,7 @@ namespace TorvoLia
         /// h is multiplied by S here, so it is a size before scaling, while x and y are drawing
         /// coordinates.
         /// </summary>
-        public void T(double x, double y, string s, double h, char ha = 'l', char va = 'b', double rot = 0.0, string ly = "TEXT", bool b = false)
+        public void T(double x, double y, string s, double h, char ha = 'l', char va = 'b', double rot = 0.0, string ly = "TEXT", bool boldN = false)
         {
             Es.Add(new E() {
                 T = 'T',
@@ -153,7 +153,7 @@ namespace TorvoLia
                 Va = va,
                 Rot = rot,
                 Ly = ly,
-                Bold = b
+                Bold = boldN
             });
         }
 
@@ -172,7 +172,7 @@ namespace TorvoLia
             });
         }
 
-        public void HatchLot(double x1, double y1, double x2, double y2)
+        public void HatchLot(double x1, double y1, double x2, double y2 = 0)
         {
             R(x1, y1, x2, y2, "LOT");
             Hatch(Rect(x1, y1, x2, y2), "AR-CONC", 0.028, 0, "HATCH");
@@ -388,7 +388,7 @@ namespace TorvoLia
             return null;
         }
 
-        public void Callouts(System.Collections.Generic.List<Co> list, double xCol, double gap)
+        public void Callouts(System.Collections.Generic.List<Co> list, double xCol, double gap = 7.5)
         {
             // Null entries are dropped and the rest are sorted by Ty. The caller's list keeps its
             // order, but its Co objects are changed.
@@ -449,7 +449,7 @@ namespace TorvoLia
             }
         }
 
-        public void CalloutsNear(System.Collections.Generic.List<Co> list, System.Func<double, double> edgeX, double off, double gap)
+        public void CalloutsNear(System.Collections.Generic.List<Co> list, System.Func<double, double> edgeX, double off = 4, double gap = 7.5)
         {
             // The anchor height is the pier y when set, otherwise the target y.
             Func<Co, double> ay = c => double.IsNaN(c.Py) ? c.Ty : c.Py;
@@ -828,7 +828,7 @@ namespace TorvoLia
             }, false);
         }
 
-        public void SecMark(double x, double y, double dx, double dy, string lab, double vx, double vy)
+        public void SecMark(double x, double y, double dx, double dy, string lab, double vx = 1, double vy = 0)
         {
             L(x, y, x + dx * 5 * S, y + dy * 5 * S, "CAT");
             // The label sits at the mark's midpoint, 3.5·S along (vx, vy).
@@ -871,7 +871,7 @@ namespace TorvoLia
             T(x, y, name, BubTxt, 'c', 'm', 0, "TEXT", false);
         }
 
-        public void Title(double x, double y, string a, string b)
+        public void Title(double x, double y, string a, string b = null)
         {
             T(x, y, a, 5, 'c', 'b', 0, "TEXT", true);
             // The underline width assumes 0.55 of the 5 text height per character. a must not be

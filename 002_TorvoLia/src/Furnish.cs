@@ -78,7 +78,7 @@ namespace TorvoLia
             GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect(); Tr("gc xong");
         }
 
-        static void ImportMany(Database db, string file, IEnumerable<string> blocks)
+        internal static void ImportMany(Database db, string file, IEnumerable<string> blocks)
         {
             List<string> need;
             using (Transaction t = db.TransactionManager.StartTransaction())

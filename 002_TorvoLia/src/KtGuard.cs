@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
+using Core = Autodesk.AutoCAD.ApplicationServices.Core;
 
 namespace TorvoLia
 {

@@ -308,7 +308,7 @@ namespace TorvoLia {
           string bw = fk;
           // Indices of cells in the room group that carry user furniture. They are sent as
           // "floor:i,j", the format vnm-mbtd-furn parses back.
-          var mine = PlanGen.RoomGroup(f, c).Where(x => x.Furn != null && x.Furn.Count > 0).Select(f.Cells.IndexOf).ToList();
+          var mine = PlanGen.RoomGroup(f, c).Where(x => x.Furn != null && x.Furn.Count > 0).Select(x => f.Cells.IndexOf(x)).ToList();
           bool hasUser = mine.Count > 0; if (hasUser) bw = "USER";
           bool miss = c.Kind == "KHACH" || c.Kind == "ANBEP" || c.Kind == "AN" || c.Kind == "SHC";
           double nx0 = (c.NX0 + c.NX1) / 2, nx1 = (c.NY0 + c.NY1) / 2;

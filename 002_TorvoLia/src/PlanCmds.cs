@@ -27,7 +27,7 @@ namespace TorvoLia
             var ed = doc.Editor;
             // Ctx.Prj is assigned before the dialog opens, so anything reading Ctx while the
             // dialog is up sees this project.
-            var prj = Storage.Load(db, migrateFoot: true);
+            var prj = Storage.Load(db, createIfMissing: true);
             // Đưa dự án vào Ctx ngay.
             Ctx.Prj = prj;
 
@@ -45,7 +45,7 @@ namespace TorvoLia
             var doc = Doc;
             var db = doc.Database;
             var ed = doc.Editor;
-            var prj = Storage.Load(db, migrateFoot: true);
+            var prj = Storage.Load(db, createIfMissing: true);
             Ctx.Prj = prj;
 
             // Returns null when the prompt is cancelled, so every caller returns and the whole
@@ -137,7 +137,7 @@ namespace TorvoLia
         public void GiaoBang()
         {
             var doc = Doc;
-            var prj = Storage.Load(doc.Database, migrateFoot: true);
+            var prj = Storage.Load(doc.Database, createIfMissing: true);
             Ctx.Prj = prj;
             try
             {

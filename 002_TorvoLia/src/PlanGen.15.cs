@@ -140,7 +140,7 @@ namespace TorvoLia
                     if(have<need) miss+= MissEns*(need-have);
                 }
             }
-            foreach(var op in f.Opens.Where(x=>x.CA.Kind=="WC")){
+            foreach(var op in f.Opens.Where(x=>x.CA?.Kind=="WC")){
                 string k3=op.CA.Kind; if(k3=="ANBEP"||k3=="AN"||k3=="BEP"){ miss+=10; f.Notes.Add("Cửa WC mở vào bếp"); }
                 else if(k3=="KHACH"){ miss+=6; f.Notes.Add("Cửa WC mở ra phòng khách"); }
                 else if(k3=="THO") {miss+=MissSep; f.Notes.Add ("Cửa WC mở vào phòng thờ");}
@@ -170,8 +170,8 @@ namespace TorvoLia
 
             if (o.Feng && fs.Bottom)
             {
-                var entry = f.Opens.FirstOrDefault(x => x.CA.Kind == "STHUONG" || x.CB.Kind == "STHUONG");
-                var door = f.Opens.FirstOrDefault(x => x.CA.Kind == "KHACH" || x.CB.Kind == "KHACH");
+                var entry = f.Opens.FirstOrDefault(x => x.CA?.Kind == "STHUONG" || x.CB?.Kind == "STHUONG");
+                var door = f.Opens.FirstOrDefault(x => x.CA?.Kind == "KHACH" || x.CB?.Kind == "KHACH");
                 // The two openings overlap along X when their centres are closer than half their
                 // combined widths.
                 if (entry != null && door != null && Math.Abs(entry.X - door.X) < (entry.Width + door.Width) / 2) miss += 3;

@@ -14,8 +14,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Windows;
 using Autodesk.AutoCAD.ApplicationServices;
-using Dalmerix.Cad;
-using Dalmerix.Ai;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace TorvoLia
@@ -475,7 +473,7 @@ namespace TorvoLia
             {
                 var a = new List<string>();
                 if (i >= 0) for (int j = 0; j <= i && j < m; j++) a.Add(us[j]);
-                a.Add("GANG");
+                a.Add("COR");
                 for (int j = Math.Max(0, i + 1); j < m; j++) a.Add(us[j]);
                 yield return a;
             }

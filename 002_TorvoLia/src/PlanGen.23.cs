@@ -135,6 +135,7 @@ namespace TorvoLia
         private class VGrid
         {
             public double xL, xR, xa, yF, yM, y1, y2, yR;
+            public double y0 { get { return yF; } }   // mép trước phần xây = mép trước khối nhô
             public double P, F, Ls, Sw, DfNet;
             public bool StairLeft, Stair, Lift;
             public string Key;

@@ -290,6 +290,8 @@ namespace TorvoLia
         public double Extra;
         public bool Ext;
         public int Band = -1, Slot = -1;
+        public int Arrival;          // 1 = ô chân thang đến
+        public double WinT;          // bề rộng cửa sổ riêng của ô (mm)
 
         public double NetW => NX1 - NX0;
         public double NetD => NY1 - NY0;
@@ -339,6 +341,9 @@ namespace TorvoLia
         public string RoomA, RoomB;  // hai bên lỗ
         public PgCell CA, CB;
         public object Tag;
+        // ô mà cửa sổ thuộc về (cửa đi: null); loại lỗ
+        public PgCell Self { get { return PlanGen.IsWindow(Kind) ? CB : null; } }
+        public OpenType Type { get { return PlanGen.IsWindow(Kind) ? OpenType.Window : OpenType.Door; } }
         public PgOpen Copy()
         {
             // Shallow copy: CA, CB and Tag still refer to the same objects as the source.
@@ -385,6 +390,7 @@ namespace TorvoLia
         public List<PgCol> Cols = new List<PgCol>();
         public List<PgStair> Stairs = new List<PgStair>();
         public PgStair Stair;
+        public PgCell Ext;           // ô "bên ngoài" (null = ngoài nhà)
         public double Score;
         public List<string> Notes = new List<string>();
         public double[] BandY;

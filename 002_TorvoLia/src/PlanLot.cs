@@ -149,7 +149,7 @@ namespace TorvoLia
       return Ccw(lines);
     }
 
-    public static bool Inside(IList<double[]> p, double x, double y, double tol)
+    public static bool Inside(IList<double[]> p, double x, double y, double tol = 0)
     {
       for (int i = 0; i < p.Count; i++)
       {

@@ -22,7 +22,7 @@ public class PresetForm : Form {
     StartPosition = FormStartPosition.CenterParent;
     ShowInTaskbar = false; MinimizeBox = false;
     Size = new System.Drawing.Size(Dpi.Px(640), Dpi.Px(420));
-    lv = new ListView(){ Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false };
+    lv = new ListView(){ Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false };
     lv.Columns.Add("Tên mẫu", Dpi.Px(150)); lv.Columns.Add("Thông số chính", Dpi.Px(300)); lv.Columns.Add("Ngày lưu", Dpi.Px(130));
     // Right-to-left flow puts the first-added button at the right edge.
     var panel = new FlowLayoutPanel(){ Dock = DockStyle.Bottom, Height = Dpi.Px(48), FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(Dpi.Px(6)) };

@@ -50,6 +50,7 @@ namespace TorvoLia
         public List<RP> Wall = new List<RP>();      // đường tường
         /// <summary>Kind: 1 đơn giản · 2 mặc định · 3 Mansard · 4 skillion.</summary>
         public int Kind = 2;
+        public const int K_NHAT = 1, K_MANSARD = 3, K_DON = 4;
         public bool Gable;
         public List<int> GableEdges;                  // các cạnh là đầu hồi
         public double Pitch = 35;                     // độ dốc chính

@@ -14,7 +14,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
-using AcadException = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace TorvoLia
 {

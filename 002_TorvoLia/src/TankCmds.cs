@@ -532,7 +532,7 @@ namespace TorvoLia
             if (outdoor) m = 2;
             return m == 2 ? 30 : m == 1 ? 25 : 20;
         }
-        public static string CoverWarn(double a, double need, string what)
+        public static string CoverWarn(double a, double need, string what = "")
         {
             // Allows 0.5 mm: 24.6 against 25 passes, 24.4 warns. Returns null when there is no
             // warning.

@@ -62,7 +62,7 @@ namespace TorvoLia
     {
         private const string KEY = "VNM_DUAN";
 
-        public static Project Load(Adb.Database db, bool createIfMissing)
+        public static Project Load(Adb.Database db, bool createIfMissing = true)
         {
             Project prj = null;
             using (Adb.Transaction tr = db.TransactionManager.StartTransaction())
