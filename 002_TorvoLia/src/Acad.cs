@@ -40,7 +40,7 @@ namespace TorvoLia
         {
             var b = new System.Text.StringBuilder();
             foreach (char c in (s ?? "").Trim()) b.Append("<>/\\\":;?*|,=`".IndexOf(c) >= 0 || c < ' ' ? '_' : c);
-            return b.Length == 0 ? "_" : b.ToString();
+            return b.ToString();
         }
         public static string BlockName(Mong it) { return Pre + SafeName(it.Name); }
         public static string StripBlockName(Mong it, double L) { return BlockName(it) + "_L" + L.ToString("0.#", CultureInfo.InvariantCulture); }

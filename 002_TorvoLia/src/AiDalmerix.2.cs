@@ -53,7 +53,7 @@ namespace TorvoLia
                     string hnd = e.Handle.ToString(), lay = e.Layer, laU = lay.ToUpperInvariant();
                     // Bounds are computed at most once per entity and may be null. Mid and the
                     // later checks accept null.
-                    double[] bounds = null; Func<double[]> bd = () => bounds != null ? bounds : (bounds = Bnd(e));
+                    double[] bounds = null; Func<double[]> bd = () => bounds != null ? bounds : (bounds = Box(e));
                     if (win != null && !In(bd(), win)) continue;
                     bool hasXd = HasXData(e);
                     if (want("LAYER0") && lay == "0" && !(e is Wipeout) && !hasXd) G["LAYER0"].Add(new AuditItem { H = { hnd }, At = Mid(bd()), Msg = Kind(e) });

@@ -467,13 +467,13 @@ namespace TorvoLia
         private static IEnumerable<List<string>> WithCor(List<string> us)
         {
             int m = us.Count;
-            // Inserts the corridor marker GANG at each position. Example: [A,B] gives [GANG,A,B],
-            // [A,GANG,B] and [A,B,GANG].
+            // Inserts the corridor marker COR at each position. Example: [A,B] gives [COR,A,B],
+            // [A,COR,B] and [A,B,COR].
             for (int i = -2; i < m; i++)
             {
                 var a = new List<string>();
                 if (i >= 0) for (int j = 0; j <= i && j < m; j++) a.Add(us[j]);
-                a.Add("COR");
+                if (i > -2) a.Add("COR");
                 for (int j = Math.Max(0, i + 1); j < m; j++) a.Add(us[j]);
                 yield return a;
             }

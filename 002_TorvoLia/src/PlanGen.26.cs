@@ -192,6 +192,7 @@ namespace TorvoLia
             Func<double, int> support = yc => spans.Count(l => l.Any(s => s != null && yc >= s[0] - 1 && yc <= s[1] + 1));
             var tries = cand.Select(y => new { Y = y, N = support(y), F = all.Count(s => Math.Abs(s[2] - y) <= 150) })
                 .Where(t => t.N == spans.Count).OrderByDescending(t => t.F).ThenBy(t => t.Y).Take(stair ? 6 : 2).Select(t => t.Y).ToList();
+            if (Debug != null && tries.Count == 0) Debug.Add(v.Key + ": không có vị trí lõi chung cho mọi tầng");
             PgPlan best = null; double bestSc = double.MaxValue;
             foreach (double yc in tries)
             {
@@ -203,18 +204,19 @@ namespace TorvoLia
                     // thử các cách xếp đặt được lõi tại yc, rẻ trước; tối đa 16 lần dựng mỗi tầng
                     var order = Enumerable.Range(0, alts[li].Count)
                         .Where(i => spans[li][i] != null && yc >= spans[li][i][0] - 1 && yc <= spans[li][i][1] + 1)
-                        .OrderBy(i => alts[li][i].DropCost + alts[li][i].Bias + Math.Abs(spans[li][i][2] - yc) / 100).Take(16);
+                        .OrderBy(i => alts[li][i].DropCost + alts[li][i].Bias + Math.Abs(spans[li][i][2] - yc) / 100).Take(64);
                     foreach (int i in order)
                     {
                         FloorSpec fs = alts[li][i];
                         double cl = CoreGross(fs, o), pen;
                         var notes = new List<string>();
                         PgFloor f = Build(fs, o, yc, cl, v.Mirror, en, out pen, notes);
-                        if (f == null) continue;
+                        if (f == null) { if (Debug != null) Debug.Add(v.Key + " lõi " + yc + " T" + (li + 1) + ": " + string.Join(" ", notes.ToArray())); continue; }
                         f.Notes.AddRange(notes);
                         Openings(f, o, fs, v);
                         if (stair) StairOf(f, o, v, fs);
-                        if (Invalid(f, o) != null) continue;
+                        string inv = Invalid(f, o);
+                        if (inv != null) { if (Debug != null) Debug.Add(v.Key + " lõi " + yc + " T" + (li + 1) + ": " + inv); continue; }
                         double s = ScoreFloor(f, o, fs, v) + pen + fs.Bias + fs.DropCost;
                         if (s < ps) { ps = s; pick = f; pfs = fs; }
                     }

@@ -47,7 +47,7 @@ namespace Autodesk.AutoCAD.Runtime
         static long next = 0x10000;
         long ptr; bool disposed;
         public IntPtr UnmanagedObject { get { if (ptr == 0) ptr = Interlocked.Add(ref next, 16); return new IntPtr(ptr); } }
-        public bool IsDisposed { get { return disposed; } }
+        internal bool IsDisposed { get { return disposed; } }
         public void Dispose() { if (disposed) return; disposed = true; DeleteUnmanagedObject(); GC.SuppressFinalize(this); }
         protected virtual void DeleteUnmanagedObject() { }
     }

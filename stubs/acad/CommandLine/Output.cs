@@ -16,8 +16,9 @@ namespace Autodesk.AutoCAD.CommandLine
 
         internal static void Init()
         {
-            w = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
-            Console.SetOut(w);
+            Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true });
+            Console.SetError(new StreamWriter(Console.OpenStandardError(), new UTF8Encoding(false)) { AutoFlush = true });
+            w = Console.Out;
         }
 
         internal static void Write(string s)

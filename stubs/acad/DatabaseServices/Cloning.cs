@@ -201,6 +201,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (f.FieldType == typeof(List<ObjectId>)) { var l = (List<ObjectId>)f.GetValue(c); if (l != null) l.RemoveAll(x => x.IsNull); }
                 var en = c as Entity;
                 if (en != null) en.Bind(dst);
+                // the applications of the copied XData come along too
+                if (cross && c.xdata != null)
+                {
+                    var ra = dst.RegAppTableId.Obj as RegAppTable;
+                    foreach (var tv in c.xdata)
+                        if (ra != null && tv.TypeCode == 1001 && !ra.Has((string)tv.Value)) { ra.AssertWriteEnabled(); ra.Add(new RegAppTableRecord { Name = (string)tv.Value }); }
+                }
             }
         }
     }

@@ -56,7 +56,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void UpgradeOpen() { AssertWriteEnabled(); writeOpen = true; }
-        public void DowngradeOpen() { writeOpen = false; }
 
         public void Erase()
         {

@@ -35,7 +35,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             tm = new TransactionManager(this);
             if (buildDefaultDrawing) BuildDefault();
-            if (!noDocument || HostApplicationServices.WorkingDatabase == null) HostApplicationServices.WorkingDatabase = this;
+            if (HostApplicationServices.WorkingDatabase == null) HostApplicationServices.WorkingDatabase = this;
         }
 
         public TransactionManager TransactionManager { get { return tm; } }
@@ -48,13 +48,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId TextStyleTableId { get { return H.textStyleTable; } }
         public ObjectId DimStyleTableId { get { return H.dimStyleTable; } }
         public ObjectId RegAppTableId { get { return H.regAppTable; } }
-        public ObjectId ViewTableId { get { return H.viewTable; } }
+        internal ObjectId ViewTableId { get { return H.viewTable; } }
         public ObjectId NamedObjectsDictionaryId { get { return H.nod; } }
         public ObjectId LayoutDictionaryId { get { return H.layoutDict; } }
 
         public ObjectId Clayer { get { return H.clayer; } set { H.clayer = value; } }
-        public ObjectId Celtype { get { return H.celtype; } set { H.celtype = value; } }
-        public double Celtscale { get { return H.celtscale; } set { H.celtscale = value; } }
+        internal ObjectId Celtype { get { return H.celtype; } set { H.celtype = value; } }
+        internal double Celtscale { get { return H.celtscale; } set { H.celtscale = value; } }
         public ObjectId Textstyle { get { return H.textstyle; } set { H.textstyle = value; } }
         public ObjectId Dimstyle { get { return H.dimstyle; } set { H.dimstyle = value; } }
         public double Dimscale { get { return H.dim.dimscale; } set { H.dim.dimscale = value; } }
@@ -289,9 +289,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         static ObjectId Rec(ObjectId table, string name) { var t = table.Obj as SymbolTable; return t == null ? ObjectId.Null : t.Lookup(name); }
         public static ObjectId GetBlockModelSpaceId(Database db) { return Rec(db.BlockTableId, BlockTableRecord.ModelSpace); }
-        public static ObjectId GetBlockPaperSpaceId(Database db) { return Rec(db.BlockTableId, BlockTableRecord.PaperSpace); }
+        internal static ObjectId GetBlockPaperSpaceId(Database db) { return Rec(db.BlockTableId, BlockTableRecord.PaperSpace); }
         public static ObjectId GetLinetypeByLayerId(Database db) { return Rec(db.LinetypeTableId, "ByLayer"); }
         public static ObjectId GetLinetypeByBlockId(Database db) { return Rec(db.LinetypeTableId, "ByBlock"); }
-        public static ObjectId GetLinetypeContinuousId(Database db) { return Rec(db.LinetypeTableId, "Continuous"); }
+        internal static ObjectId GetLinetypeContinuousId(Database db) { return Rec(db.LinetypeTableId, "Continuous"); }
     }
 }

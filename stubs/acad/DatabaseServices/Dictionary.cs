@@ -24,7 +24,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public int Count { get { return entries.Count(e => !e.Value.IsErased); } }
         public bool Contains(string key) { return Find(key) >= 0; }
-        public bool Contains(ObjectId id) { return entries.Any(e => e.Value == id && !id.IsErased); }
         public ObjectId GetAt(string key) { int i = Find(key); if (i < 0) throw new KeyNotFoundException("eKeyNotFound: " + key); return entries[i].Value; }
 
         /// <summary>Adds value under key (putting it into the drawing when it is not yet); an object already under

@@ -15,8 +15,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         LineWeight211 = 211
     }
 
-    /// <summary>Layer and linetype are kept as the record's id plus its name: a name set before the entity is in a
-    /// drawing (or naming a record that does not exist yet) is looked up again when the entity is appended.</summary>
+    /// <summary>Layer and linetype are kept as the record's id plus its name: a name set while no drawing is known is
+    /// looked up again when the entity is appended.</summary>
     public abstract class Entity : DBObject
     {
         internal ObjectId layerId; internal string layerName = "0";
@@ -34,6 +34,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var t = db == null ? null : table(db).Obj as SymbolTable;
             return t == null ? ObjectId.Null : t.Lookup(name);
         }
+        /// <summary>As AutoCAD: the record must exist in the entity's drawing (or, for an entity not in a drawing yet,
+        /// the drawing its current layer belongs to, else the working drawing).</summary>
+        ObjectId Need(Func<Database, ObjectId> table, string name, string what)
+        {
+            Database db = Db;
+            var id = Find(db, table, name);
+            if (id.IsNull && db != null && table(db).Obj != null) throw new ArgumentException("eKeyNotFound: " + what + " " + name);
+            return id;
+        }
         /// <summary>Called when the entity goes into drawing db: names not yet bound to a record of db are looked up.</summary>
         internal void Bind(Database db)
         {
@@ -44,7 +53,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Layer
         {
             get { return NameOf(layerId) ?? layerName; }
-            set { AssertWriteEnabled(); layerName = value; layerId = Find(Db, d => d.LayerTableId, value); }
+            set { var id = Need(d => d.LayerTableId, value, "layer"); AssertWriteEnabled(); layerName = value; layerId = id; }
         }
         public ObjectId LayerId
         {
@@ -54,7 +63,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Linetype
         {
             get { return NameOf(linetypeId) ?? linetypeName; }
-            set { AssertWriteEnabled(); linetypeName = value; linetypeId = Find(Db, d => d.LinetypeTableId, value); }
+            set { var id = Need(d => d.LinetypeTableId, value, "linetype"); AssertWriteEnabled(); linetypeName = value; linetypeId = id; }
         }
         public ObjectId LinetypeId
         {

@@ -19,8 +19,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         readonly double num, den;
         public CustomScale(double numerator, double denominator) { num = numerator; den = denominator; }
-        public double Numerator { get { return num; } }
-        public double Denominator { get { return den; } }
     }
 
     public class PlotSettings : DBObject

@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
 
     /// <summary>One slot of a drawing's handle table: the object stays reachable through it while it lives;
     /// Obj is null once the object was removed (created in a transaction that was rolled back).</summary>
@@ -25,7 +25,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull { get { return S == null; } }
         public bool IsValid { get { return S != null && S.Obj != null; } }
         public bool IsErased { get { return S != null && (S.Obj == null || S.Obj.erased); } }
-        public bool IsEffectivelyErased { get { return S != null && (S.Obj == null || S.Obj.IsEffectivelyErased); } }
+        internal bool IsEffectivelyErased { get { return S != null && (S.Obj == null || S.Obj.IsEffectivelyErased); } }
         public Database Database { get { return S == null ? null : S.Db; } }
         public Handle Handle { get { return new Handle(S == null ? 0 : S.Handle); } }
         public RXClass ObjectClass { get { return S == null || S.Type == null ? null : RXClass.Of(S.Type); } }

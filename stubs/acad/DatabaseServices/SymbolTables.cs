@@ -36,7 +36,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (value == null) throw new ArgumentNullException("value");
             if (value.stub != null) throw new InvalidOperationException("eAlreadyInDb");
             if (stub == null) throw new InvalidOperationException("eNoDatabase");
-            if (string.IsNullOrEmpty(value.name)) throw new ArgumentException("eInvalidSymbolTableName");
+            SymbolTableRecord.Validate(value.name, value is BlockTableRecord);
             if (Has(value.name)) throw new ArgumentException("eDuplicateRecordName: " + value.name);
             AssertWriteEnabled();
             OnAdd(value);
@@ -63,9 +63,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var t = ownerId.Obj as SymbolTable;
                 if (t != null && !string.Equals(value, name, StringComparison.OrdinalIgnoreCase) && t.Has(value))
                     throw new ArgumentException("eDuplicateRecordName: " + value);
+                if (t != null) Validate(value, this is BlockTableRecord);
                 AssertWriteEnabled();
                 name = value;
             }
+        }
+        /// <summary>AutoCAD's rule: not empty, none of &lt; &gt; / \ " : ; ? * | , = ` (a block name may start with *).</summary>
+        internal static void Validate(string n, bool block)
+        {
+            if (string.IsNullOrEmpty(n) || n.Substring(block && n[0] == '*' ? 1 : 0).IndexOfAny("<>/\\\":;?*|,=`".ToCharArray()) >= 0)
+                throw new ArgumentException("eInvalidSymbolTableName: " + n);
         }
         /// <summary>A record of an attached external reference ("xref|name").</summary>
         public bool IsDependent { get { return name.IndexOf('|') > 0; } }
@@ -85,7 +92,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class TextStyleTable : SymbolTable { }
     public sealed class DimStyleTable : SymbolTable { }
     public sealed class RegAppTable : SymbolTable { }
-    public sealed class ViewTable : SymbolTable { }
+    sealed class ViewTable : SymbolTable { }
 
     public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
     {
@@ -123,7 +130,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsAnonymous { get { return name.StartsWith("*") && !IsLayout; } }
         /// <summary>The stand-in makes no dynamic blocks (their parameters need AutoCAD's block editor).</summary>
         public bool IsDynamicBlock { get { return false; } }
-        public ObjectId LayoutId { get { return layoutId; } set { AssertWriteEnabled(); layoutId = value; } }
 
         /// <summary>The anonymous representations of this dynamic block: none, as the stand-in makes no dynamic blocks.</summary>
         public ObjectIdCollection GetAnonymousBlockIds() { return new ObjectIdCollection(); }
@@ -198,14 +204,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal string fileName = "";
         internal FontDescriptor font;
-        internal double xScale = 1, obliquingAngle, textSize;
+        internal double xScale = 1, obliquingAngle;
         internal bool isVertical;
 
         public string FileName { get { return fileName; } set { AssertWriteEnabled(); fileName = value ?? ""; } }
         public FontDescriptor Font { get { return font; } set { AssertWriteEnabled(); font = value; } }
         public double XScale { get { return xScale; } set { AssertWriteEnabled(); xScale = value; } }
         public double ObliquingAngle { get { return obliquingAngle; } set { AssertWriteEnabled(); obliquingAngle = value; } }
-        public double TextSize { get { return textSize; } set { AssertWriteEnabled(); textSize = value; } }
         /// <summary>A style of shape definitions (not a text font).</summary>
         public bool IsShapeFile { get { return false; } }
         public bool IsVertical { get { return isVertical; } }
