@@ -10,15 +10,22 @@ namespace TorvoLia.Tests
     public static class Repo
     {
         public static readonly string Root = FindRoot();
-        public static string Bin(string project, string file) { return Path.Combine(Root, "artifacts", "bin", project, "debug", file); }
+        /// <summary>The build output root: TORVOLIA_ARTIFACTS when set (a build with -p:ArtifactsPath), else artifacts/.</summary>
+        public static readonly string Artifacts = Environment.GetEnvironmentVariable("TORVOLIA_ARTIFACTS") ?? Path.Combine(Root, "artifacts");
+        public static string Bin(string project, string file) { return Path.Combine(Artifacts, "bin", project, "debug", file); }
         public static string AcadExe { get { return Bin("acad", "acad.exe"); } }
         public static string PluginDll { get { return Bin("Dalmerix", "Dalmerix.dll"); } }
         public static string AiExe { get { return Bin("dalmerix-ai", "dalmerix-ai.exe"); } }
 
         static string FindRoot()
         {
-            var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (d != null && !File.Exists(Path.Combine(d.FullName, "TorvoLia.slnx"))) d = d.Parent;
+            DirectoryInfo d = null;
+            foreach (var start in new[] { AppDomain.CurrentDomain.BaseDirectory, Environment.CurrentDirectory })
+            {
+                d = new DirectoryInfo(start);
+                while (d != null && !File.Exists(Path.Combine(d.FullName, "TorvoLia.slnx"))) d = d.Parent;
+                if (d != null) break;
+            }
             if (d == null) throw new InvalidOperationException("TorvoLia.slnx not found above the test assembly");
             return d.FullName;
         }

@@ -14,7 +14,7 @@ namespace TorvoLia
     /// </summary>
     public static class Acad
     {
-        public const string Pre = "DALMERIX_";
+        const string Pre = "DALMERIX_";
         const string TextStyle = "DALMERIX", BoldStyle = "DALMERIX_DAM";
 
         // Lớp kết cấu theo mã dùng trong Dwg: tên (sau tiền tố layPre), màu ACI, vai độ dày (0 mảnh, 1 vừa, 2 đậm).

@@ -36,12 +36,12 @@ namespace Autodesk.AutoCAD.EditorInput
         }
         public void SetCurrentView(ViewTableRecord value) { Host.View = new Host.ViewState(value.CenterPoint, value.Height, value.Width); }
 
-        // The stand-in has no modal dialog to hide while the user picks in the drawing.
+        // The dialog stays as it is: the picks are answered from the input lines.
         public EditorUserInteraction StartUserInteraction(Control modalForm) { return new EditorUserInteraction(); }
 
         // ---------- reading answers ----------
 
-        // Prints the prompt and reads one answer; false on *Cancel*, which also ends the input when it runs out.
+        // Prints the prompt and reads one answer; false on *Cancel*, or when the input has run out.
         static bool Ask(string message, out string s)
         {
             Output.Write(message ?? "");
