@@ -182,17 +182,20 @@ namespace TorvoLia
             int en = v.Tpl != null && v.Tpl != "A" && v.Tpl != "G" ? 2 : v.Entry;
             // khoảng đặt lõi khả thi của từng cách xếp: {lo, hi, đích}
             var spans = alts.Select(l => l.Select(fs => CoreSpan(fs, o)).ToList()).ToList();
-            // ứng viên vị trí lõi: đích và hai đầu khoảng của mỗi cách xếp (làm tròn 50 vào trong);
+            // ứng viên vị trí lõi: đích (đúng và làm tròn 50) và hai đầu khoảng (làm tròn 50 vào trong);
             // trọng số = số cách xếp có đích gần (±150); chỉ giữ vị trí mọi tầng đều đặt được
             var all = spans.SelectMany(l => l).Where(s => s != null).ToList();
             var cand = new HashSet<double>();
             foreach (var s in all)
-                if (!stair) cand.Add(s[2]);
-                else { cand.Add(Math.Round(s[2] / 50) * 50); cand.Add(Math.Ceiling(s[0] / 50) * 50); cand.Add(Math.Floor(s[1] / 50) * 50); }
+            {
+                cand.Add(s[2]);     // khoảng chỉ một điểm (lõi sát tường sau) cần đúng giá trị
+                if (stair) { cand.Add(Math.Round(s[2] / 50) * 50); cand.Add(Math.Ceiling(s[0] / 50) * 50); cand.Add(Math.Floor(s[1] / 50) * 50); }
+            }
             Func<double, int> support = yc => spans.Count(l => l.Any(s => s != null && yc >= s[0] - 1 && yc <= s[1] + 1));
             var tries = cand.Select(y => new { Y = y, N = support(y), F = all.Count(s => Math.Abs(s[2] - y) <= 150) })
                 .Where(t => t.N == spans.Count).OrderByDescending(t => t.F).ThenBy(t => t.Y).Take(stair ? 6 : 2).Select(t => t.Y).ToList();
-            if (Debug != null && tries.Count == 0) Debug.Add(v.Key + ": không có vị trí lõi chung cho mọi tầng");
+            if (Debug != null && tries.Count == 0) Debug.Add(v.Key + ": không có vị trí lõi chung cho mọi tầng ("
+                + string.Join(" | ", spans.Select(l => string.Join(" ", l.Where(q => q != null).Select(q => Math.Round(q[0]) + ".." + Math.Round(q[1])).Distinct().Take(6).ToArray()) + " /" + l.Count(q => q == null)).ToArray()) + ")");
             PgPlan best = null; double bestSc = double.MaxValue;
             foreach (double yc in tries)
             {

@@ -272,7 +272,7 @@ namespace TorvoLia
                 if (!o.Pdf.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) o.Pdf += ".pdf";
                 try
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(o.Pdf));
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(o.Pdf)));
                     if (File.Exists(o.Pdf)) File.Delete(o.Pdf);   // Acrobat giữ file -> lỗi rõ ràng
                 }
                 catch (Exception ex)

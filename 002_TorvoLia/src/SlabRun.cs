@@ -150,7 +150,7 @@ namespace TorvoLia
             lines.Add("GOIX " + string.Join(" ", us.Select(x => I(x - u0))));
             lines.Add("GOIY " + string.Join(" ", vs.Select(y => I(y - v0))));
             // Tuỳ chọn mở rộng: lỗ sàn, chiều dày từng ô, cao độ và ghi chú cấu tạo
-            bool opt = Ctx.G("") > 0;
+            bool opt = Ctx.G("kcGcSan") > 0;
             var holes = opt ? Holes(pans, us, vs) : new List<double[]>();
             double hh = pans.Min(p => p.H);
             var ext = holes.Select(o => new[] { o[0] - hh - u0, o[1] - hh - v0, o[2] + hh - u0, o[3] + hh - v0 }).ToList();

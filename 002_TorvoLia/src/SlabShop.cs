@@ -365,7 +365,7 @@ namespace TorvoLia
 
         static List<string> LapNote(Data dt, List<Grp> gs)
         {
-            if (Ctx.G("") > 0) return LapNoteGc(dt, gs);
+            if (Ctx.G("kcGcSan") > 0) return LapNoteGc(dt, gs);
             var a = new List<string>
             {
                 "Thép sàn dài hơn cây thép " + I(Ctx.G("Lmax")) + " nối chồng " + (dt.KNoi > 0 ? I(dt.KNoi) + "d" : "theo TCVN 5574:2018 (Ø10: " + I(LapLen(dt, 10)) + ")") + ", hai mẫu A / B đặt xen kẽ từng thanh,",
@@ -390,7 +390,7 @@ namespace TorvoLia
                 double lap = LapLen(dt, g.D);
                 double gap = dt.Khe * g.D;
                 g.N = Math.Max(1, (int)Math.Ceiling((g.P2 - g.P1 - 100) / g.A - 1e-9) + 1);
-                if (Ctx.G("") > 0) g.N = Math.Max(1, (int)Math.Ceiling((g.P2 - g.P1) / g.A - 1e-9) + 1);
+                if (Ctx.G("kcGcSan") > 0) g.N = Math.Max(1, (int)Math.Ceiling((g.P2 - g.P1) / g.A - 1e-9) + 1);
                 var along = g.AlongX ? dt.GX : dt.GY;
                 g.CA = Cuts(g, lmax, lap, along, new List<double>(), gap, dt.Nguoc);                     // matlab: N_cut_A, x0_Ac
                 g.CB = g.CA.Count > 0 ? Cuts(g, lmax, lap, along, g.CA, gap, dt.Nguoc) : new List<double>();           // matlab: N_cut_B, x0_Bc
@@ -1002,7 +1002,7 @@ namespace TorvoLia
             double off = 12 * S;                 // khoảng vươn của đường trục ra ngoài mặt bằng
             foreach (var mp in dt.Mep) d.L(mp[0], mp[1], mp[2], mp[3], "BT");
             foreach (var mp in dt.Osan) d.R(mp[0], mp[1], mp[2], mp[3], "BT", "DASHED");
-            bool wdt = Ctx.G("") > 0;
+            bool wdt = Ctx.G("kcGcSan") > 0;
             if (wdt) DrawHoles(d, dt, S, oc);
             {
                 // điểm gốc ẩn: tên sàn, lớp và tọa độ gốc trục

@@ -34,7 +34,7 @@ namespace TorvoLia
 
             List<BeamExtra> ex = BeamExtra.Of(p);
             bool folded = ex.Count > 0;
-            bool mk = G("") > 0;
+            bool mk = G("kcMcVt") > 0;
             Dictionary<string, double> exZ = new Dictionary<string, double>();
             double dpcN;
             int ndc = p.TryGetValue("dpcN", out dpcN) ? (int)dpcN : 0;
@@ -861,7 +861,7 @@ namespace TorvoLia
         // one section name.
         public static List<BeamCut> Cuts(BeamGeo g, Dictionary<string, double> p, List<BeamExtra> extras, Res r)
         {
-            bool mk = G("") > 0;
+            bool mk = G("kcMcVt") > 0;
             if (mk && r == null) r = Calc.Run("dam", new Dictionary<string, double>(p));
             List<double> kn = new List<double> { g.xs, g.xe };
             for (int i = 0; i <= g.N; i++) { kn.Add(g.Ax[i] - g.CL[i]); kn.Add(g.Ax[i] + g.CR[i]); }
@@ -1019,7 +1019,7 @@ namespace TorvoLia
             string zone = dense ? "VÙNG GỐI" : "GIỮA NHỊP";
             if (xAt < g.Ax[0] || xAt > g.Total) zone = "CÔNG XÔN";
             string title = name.Replace("-", " - ") + " (" + it.Name + ")";
-            if (G("") > 0)
+            if (G("kcMcVt") > 0)
             {
                 List<string> cls = Cuts(g, p, BeamExtra.Of(p), r).Where(delegate (BeamCut q) { return q.Name == name; })
                     .Select(delegate (BeamCut q) { return PosCls(g, q.X); }).Distinct().ToList();
@@ -1041,7 +1041,7 @@ namespace TorvoLia
             BeamGeo g = new BeamGeo(p, Calc.SpansOf(p));
             int span = g.SpanAt(xAt);
             double b = g.b, hSpan = g.Hi(span), h = hSpan - g.Dz(xAt), off = g.TopOff(xAt), hs = g.hs, c = g.c, dd = p["dd"];
-            bool mk = G("") > 0;
+            bool mk = G("kcMcVt") > 0;
             bool both = mk && !g.Edge && hs > 0;
             double fl = SecFrame(d, p, b, h, hs, c, g.CT, both);
             var runsOf = new Dictionary<Tuple<int, Bar, List<double[]>>, HashSet<BeamRun>>();
@@ -1115,7 +1115,7 @@ namespace TorvoLia
             }
             double yDim = SecDims(d, b, h, hs, fl, SecNotes(d, sideG, topG, botG, b, h, hs, both ? fl : 0));
             d.Title(0, yDim - 10 * S, title, sub);
-            if (G("") > 0) d.T(0, yDim - 10 * S - (string.IsNullOrEmpty(sub) ? 6.5 : 12) * S, "TL 1:" + I(S), 3.5, 'c', 'b');
+            if (G("kcTlMc") > 0) d.T(0, yDim - 10 * S - (string.IsNullOrEmpty(sub) ? 6.5 : 12) * S, "TL 1:" + I(S), 3.5, 'c', 'b');
             d.Enlarge(G("sDet") / d.S, G("sDet"));
             return d;
         }
@@ -1138,7 +1138,7 @@ namespace TorvoLia
             double xg = g.FaceL(span) + g.Ln(span) / 10, xn = span == 0 ? (g.FaceL(0) + g.FaceR(0)) / 2
                 : g.FaceL(span) + 0.40 * g.Ln(span),
             xAt = OneSec(p) ? xn : (goi ? xg : xn);
-            if (G("") > 0)
+            if (G("kcMcVt") > 0)
             {
                 List<string> subP = new List<string>();
                 if (!OneSec(p)) subP.Add(PosName(PosCls(g, xAt)));
@@ -1159,7 +1159,7 @@ namespace TorvoLia
         // the spans whose sections differ from every earlier span; identical spans are drawn once
         public static List<int> SecSpans(BeamGeo g)
         {
-            if (G("") > 0 && g.P != null)
+            if (G("kcMcVt") > 0 && g.P != null)
             {
                 Res rCut = Calc.Run("dam", new Dictionary<string, double>(g.P));
                 List<int> outS = new List<int>();

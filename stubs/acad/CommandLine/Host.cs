@@ -46,7 +46,7 @@ namespace Autodesk.AutoCAD.CommandLine
         static readonly AutoResetEvent arrived = new AutoResetEvent(false);
         static bool eof, pumping;
 
-        internal static int Run(string dll, string scriptFile)
+        internal static int Run(string dll, string scriptFile, string drawing = null)
         {
             Output.Init();
             System.Windows.Forms.Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
@@ -64,7 +64,9 @@ namespace Autodesk.AutoCAD.CommandLine
             }
             Main = new Window(main);
             Docs = new DocumentCollection();
-            var doc = new Document(new Database(true, false), "Drawing1.dwg");
+            var db0 = new Database(true, false);
+            if (drawing != null) db0.ReadDwgFile(drawing, FileOpenMode.OpenForReadAndAllShare, true, "");
+            var doc = new Document(db0, drawing != null ? Path.GetFullPath(drawing) : "Drawing1.dwg");
             Docs.Add(doc);
             HostApplicationServices.WorkingDatabase = doc.Database;
             Watch(doc.Database);

@@ -201,6 +201,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (f.FieldType == typeof(List<ObjectId>)) { var l = (List<ObjectId>)f.GetValue(c); if (l != null) l.RemoveAll(x => x.IsNull); }
                 var en = c as Entity;
                 if (en != null) en.Bind(dst);
+                // XData handles (1005) of copied objects point at the copies, as AutoCAD translates them
+                if (c.xdata != null)
+                    for (int k = 0; k < c.xdata.Count; k++)
+                    {
+                        ObjectId hid; IdPair hp; long hv;
+                        if (c.xdata[k].TypeCode == 1005 && long.TryParse(Convert.ToString(c.xdata[k].Value), System.Globalization.NumberStyles.HexNumber, null, out hv)
+                            && src.TryGetObjectId(new Handle(hv), out hid) && map.TryGet(hid, out hp) && hp.IsCloned)
+                            c.xdata[k] = new TypedValue(1005, hp.Value.Handle.ToString());
+                    }
                 // the applications of the copied XData come along too
                 if (cross && c.xdata != null)
                 {
