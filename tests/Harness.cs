@@ -17,10 +17,12 @@ namespace TorvoLia.Tests
         public static string PluginDll { get { return Bin("Dalmerix", "Dalmerix.dll"); } }
         public static string AiExe { get { return Bin("dalmerix-ai", "dalmerix-ai.exe"); } }
 
+        static string SourceFile([System.Runtime.CompilerServices.CallerFilePath] string path = "") { return path; }
+
         static string FindRoot()
         {
             DirectoryInfo d = null;
-            foreach (var start in new[] { AppDomain.CurrentDomain.BaseDirectory, Environment.CurrentDirectory })
+            foreach (var start in new[] { AppDomain.CurrentDomain.BaseDirectory, Environment.CurrentDirectory, Path.GetDirectoryName(SourceFile()) })
             {
                 d = new DirectoryInfo(start);
                 while (d != null && !File.Exists(Path.Combine(d.FullName, "TorvoLia.slnx"))) d = d.Parent;

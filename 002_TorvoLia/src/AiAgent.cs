@@ -48,7 +48,11 @@ namespace TorvoLia
             catch { return false; }
         }
 
-        internal static void Ensure()
+        // The panel calls Ensure from several threads at once: one at a time, so only one agent is started.
+        static readonly object ensureGate = new object();
+        internal static void Ensure() { lock (ensureGate) Ensure0(); }
+
+        static void Ensure0()
         {
             if (ReadInfo())
             {

@@ -39,7 +39,7 @@ namespace TorvoLia
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; MinimizeBox = false; ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(Dpi.Px(560), Dpi.Px(470));
+            ClientSize = new Size(Dpi.Px(560), Dpi.Px(520));
 
             b0 = AiJson.Str(status, "backend", "auto"); m0 = AiJson.Str(status, "model", ""); e0 = AiJson.Str(status, "effort", "medium");
             q0 = (AiJson.Str(status, "quick_autocad_raw", "") ?? "").Replace("\r", "");

@@ -308,7 +308,7 @@ namespace TorvoLia
                     var box = UvBox(db, r, br);
                     if (box == null || !In(r, new Point2d(box.Cu, box.Cv))) continue;
                     int side;
-                    if (clear > 0 && x.Length > 2 && int.TryParse(x[2], out side)) box = Grow(box, side, clear);
+                    if (clear > 0 && x.Length > 2 && int.TryParse(x[2], out side) && side >= 0) box = Grow(box, side, clear);
                     r.Obst.Add(box); n++;
                 }
                 t.Commit();

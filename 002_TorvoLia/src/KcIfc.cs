@@ -139,12 +139,15 @@ namespace TorvoLia
             var cache = new Dictionary<string, Tuple<Dictionary<string, double>, Res>>();
             var done = new HashSet<Mong>();
             var skipped = new SortedSet<string>();
+            // ô sàn đã gộp vào mặt bằng thép sàn (MBTS): bê tông và thép nằm ở cấu kiện mặt bằng bên dưới
+            var cover = SlabShop.Covered(prj);
 
             foreach (KcInst inst in insts)
             {
                 Mong it = inst.It;
                 if (it == null || Shop(it)) continue;
                 done.Add(it);
+                if (it.Type == "san" && cover.Any(c => Math.Abs(c.Item1 - inst.X) < 1 && Math.Abs(c.Item2 - inst.Y) < 1)) continue;
                 int ps = -1;
                 if (regions) { ps = sl.FindIndex(t => t.Contains(inst.X, inst.Y)); if (ps < 0) md.Outside++; }
                 double ox = ps >= 0 ? sts[ps].Ox : 0, oy = ps >= 0 ? sts[ps].Oy : 0;

@@ -247,7 +247,7 @@ namespace TorvoLia
             Action<int> one = ci =>
             {
                 var g = cfgs[ci];
-                var plan = new PgPlan();
+                var plan = new PgPlan { W = o.W, D = o.D };
                 for (int i = 0; i < nf; i++)
                 {
                     var pl = VFloor(o, g, i, porch);
@@ -467,8 +467,8 @@ namespace TorvoLia
         private static IEnumerable<List<string>> WithCor(List<string> us)
         {
             int m = us.Count;
-            // Inserts the corridor marker COR at each position. Example: [A,B] gives [COR,A,B],
-            // [A,COR,B] and [A,B,COR].
+            // The list without a corridor, then with the corridor marker COR at each position.
+            // Example: [A,B] gives [A,B], [COR,A,B], [A,COR,B] and [A,B,COR].
             for (int i = -2; i < m; i++)
             {
                 var a = new List<string>();

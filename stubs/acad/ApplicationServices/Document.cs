@@ -38,12 +38,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         // Queues the text as typed input: spaces and newlines end each entry, "(...)" is one LISP expression.
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) { Host.Type(command); }
 
-        // The stand-in draws nothing, so the preview is a blank (white) image of the asked size.
+        // The current view at the asked size: a plain drawing of the model-space entities (PreviewImage.cs).
         public Bitmap CapturePreviewImage(uint width, uint height)
         {
-            var b = new Bitmap((int)Math.Max(1, width), (int)Math.Max(1, height));
-            using (var g = Graphics.FromImage(b)) g.Clear(Color.White);
-            return b;
+            return PreviewImage.Draw(Database, (int)Math.Max(1, width), (int)Math.Max(1, height));
         }
 
         internal void OnCommand(int which, string name)

@@ -44,7 +44,7 @@ namespace Autodesk.AutoCAD.CommandLine
         static readonly List<string> deferred = new List<string>();            // typed by a running command: queued when it ends
         static readonly Queue<string> lines = new Queue<string>();
         static readonly AutoResetEvent arrived = new AutoResetEvent(false);
-        static bool eof, pumping;
+        static bool eof, pumping, quit;
 
         internal static int Run(string dll, string scriptFile, string drawing = null)
         {
@@ -140,6 +140,7 @@ namespace Autodesk.AutoCAD.CommandLine
                         if (h != null) foreach (EventHandler d in h.GetInvocationList()) Safe(() => d(null, EventArgs.Empty));
                         System.Windows.Forms.Application.DoEvents();
                     }
+                    if (quit && commandLevel) return null;
                     lock (gate)
                     {
                         if (typed.Count > 0) { string t = typed.First.Value; typed.RemoveFirst(); return t; }
@@ -214,9 +215,11 @@ namespace Autodesk.AutoCAD.CommandLine
             Output.Write("Command: " + s);
             if (s.StartsWith("("))
             {
+                Undo.Begin(s, Docs.MdiActiveDocument.Database);
                 try { string r = Lisp.Print(Lisp.Eval(Lisp.Read(s))); Output.NewLine(); Output.Write(r + "\n"); }
                 catch (Lisp.LispError e) { Output.NewLine(); Output.Write("; error: " + e.Message + "\n"); }
                 catch (System.Exception e) { Output.NewLine(); Output.Write("; error: " + e.Message + "\n"); Console.Error.WriteLine("acad: " + s + ": " + e); }
+                finally { Undo.End(false); }
                 return;
             }
             // A space ends the command name; what follows answers its prompts.
@@ -248,6 +251,7 @@ namespace Autodesk.AutoCAD.CommandLine
             UsePickSet = (c.Flags & CommandFlags.UsePickSet) != 0; ImpliedSet = false; Cancelled = false;
             if (!UsePickSet) doc.Editor.ClearImplied();
             doc.OnCommand(0, c.Name);
+            if (c.Name != "UNDO") Undo.Begin(c.Name, doc.Database);
             bool failed = false;
             try
             {
@@ -262,6 +266,7 @@ namespace Autodesk.AutoCAD.CommandLine
                 Console.Error.WriteLine("acad: command " + c.Name + ": " + e);
             }
             Command = null;
+            Undo.End();
             UsePickSet = false;
             doc.OnCommand(failed ? 3 : Cancelled ? 2 : 1, c.Name);
             if (!ImpliedSet) doc.Editor.ClearImplied();
@@ -272,7 +277,23 @@ namespace Autodesk.AutoCAD.CommandLine
         static readonly Dictionary<string, Cmd> BuiltIns = new Dictionary<string, Cmd>(StringComparer.OrdinalIgnoreCase)
         {
             { "LIST", new Cmd { Name = "LIST", BuiltIn = ListCommand.Run } },
+            { "UNDO", new Cmd { Name = "UNDO", BuiltIn = Undo.Run } },
+            { "QUIT", new Cmd { Name = "QUIT", BuiltIn = Quit } },
         };
+
+        // QUIT ends the session; a changed drawing first asks whether to save (the stand-in keeps no file: Yes and No
+        // both leave, Cancel stays).
+        static void Quit(Document doc)
+        {
+            if (Convert.ToInt32(SysVars.Get("DBMOD")) != 0)
+            {
+                Output.Write("\nSave changes to " + doc.Name + "? [Yes/No/Cancel] <Yes>: ");
+                string a = Read();
+                if (a != null) Output.Write(a);
+                if (a == null || IsCancel(a) || a.Trim().TrimStart('_').StartsWith("C", StringComparison.OrdinalIgnoreCase)) { Cancelled = true; return; }
+            }
+            quit = true;
+        }
 
         // ---------- helpers ----------
 

@@ -1,6 +1,6 @@
 // Part of the plain stand-in for AutoCAD: LISP calls at the command line. There is no LISP engine: an expression
 // "(name arg ...)" calls the plug-in's [LispFunction] of that name; its arguments are strings, numbers, nil, T,
-// quoted lists and nested calls, passed in a ResultBuffer with AutoCAD's LispDataType codes.
+// quoted lists, nested calls and the entity names of (entlast) / (handent "hex"), passed in a ResultBuffer with AutoCAD's LispDataType codes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -125,9 +125,28 @@ namespace Autodesk.AutoCAD.CommandLine
             var head = l.Items[0] as Sym;
             if (head == null) throw new LispError("bad function: " + Print(Literal(l.Items[0])));
             if (head.Name.Equals("quote", StringComparison.OrdinalIgnoreCase) && l.Items.Count == 2) return Literal(l.Items[1]);
+            // AutoLISP's entity names: (entlast) the last model-space entity, (handent "hex") the one with that handle.
+            if (head.Name.Equals("entlast", StringComparison.OrdinalIgnoreCase) && l.Items.Count == 1) return Ent(null);
+            if (head.Name.Equals("handent", StringComparison.OrdinalIgnoreCase) && l.Items.Count == 2) return Ent(Eval(l.Items[1]) as string ?? "");
+            // As AutoLISP, the function is looked up before its arguments are evaluated.
+            if (!Plugin.Functions.ContainsKey(head.Name)) throw new LispError("no function definition: " + head.Name.ToUpperInvariant());
             var args = new List<TypedValue>();
             for (int k = 1; k < l.Items.Count; k++) Put(Eval(l.Items[k]), args);
             return Call(head.Name, args);
+        }
+
+        // The ObjectId (an entity name) of the live model-space entity with this hex handle, or of the last one when
+        // handle is null; nil when there is none.
+        static object Ent(string handle)
+        {
+            long h = -1;
+            if (handle != null && !long.TryParse(handle, NumberStyles.HexNumber, IC, out h)) return null;
+            Database db = Host.Docs.MdiActiveDocument.Database;
+            ObjectId r = ObjectId.Null;
+            using (Transaction tr = db.TransactionManager.StartOpenCloseTransaction())
+                foreach (ObjectId id in (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead))
+                    if (!id.IsErased && (h < 0 || id.Handle.Value == h)) r = id;
+            return r.IsNull ? null : (object)r;
         }
 
         static object Literal(object x)

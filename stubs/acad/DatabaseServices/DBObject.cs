@@ -51,6 +51,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected internal void AssertWriteEnabled()
         {
             if (stub == null) return;
+            CommandLine.Undo.Before(this);
             Transaction t = Transaction.ActiveFor(this);
             if (t != null) t.Track(this, true);
         }

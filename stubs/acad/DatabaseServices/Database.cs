@@ -104,6 +104,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var s = new DbStub(this, handseed++) { Obj = o, Type = o.GetType() };
             stubs[s.Handle] = s;
             o.stub = s; o.ownerId = owner; o.erased = false;
+            CommandLine.Undo.Added(o);
             DBObject ownerObj = owner.Obj;
             Transaction t = ownerObj != null && ownerObj.stub != null ? Transaction.ActiveFor(ownerObj) : tm.Top;
             if (t != null) t.Created(o); else o.writeOpen = true;

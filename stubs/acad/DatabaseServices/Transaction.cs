@@ -61,7 +61,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void Track(DBObject o, bool write)
         {
             opened.Add(o);
-            if (write) o.writeOpen = true;
+            if (write) { o.writeOpen = true; CommandLine.Undo.Before(o); }
             if (createdSet.Contains(o) || snaps.ContainsKey(o)) return;
             snaps[o] = ObjState.Copy(o, false); snapOrder.Add(o);
         }
