@@ -133,7 +133,7 @@ namespace TorvoLia.Tests
             Assert.Contains("Lô 7.00 × 18.00 m — lô không vuông (4 cạnh)", r.Out);
             Assert.EndsWith("| 0,0 6000,0 7000,18000 0,18000\"", Res(r, "(vnm-mbtd-lot)", 1));
             // Every room of the ground floor lies inside the lot, and the house follows the slanted side.
-            var pts = Data(r, "(vnm-mbtd-data)")[0] is List<object> f0 ? L(f0[6]).SelectMany(Poly).ToList() : null;
+            var pts = L(L(Data(r, "(vnm-mbtd-data)")[0])[6]).SelectMany(Poly).ToList();
             Assert.All(pts, p => Assert.True(p[0] >= -1 && p[1] >= -1 && p[1] <= 18001 && p[0] <= 6000 + p[1] / 18 + 1, p[0] + "," + p[1]));
             Assert.Contains(pts, p => p[0] > 6300);
         }
@@ -220,6 +220,7 @@ namespace TorvoLia.Tests
             // The town house opens from its porch at floor level: no steps.
             Assert.Equal("nil", Res(r, "(vnm-mbtd-steps)"));
             // 450 below the floor: 3 treads of 300 across the whole porch, in front of it.
+            Assert.NotEqual("nil", Res(r, "(vnm-mbtd-steps)", 1));
             var s = L(L(Read((string)Read(Res(r, "(vnm-mbtd-steps)", 1))))[0]);
             Assert.Equal(3.0, s[0]);
             var a = L(s[1]); var c = L(s[3]);
@@ -410,6 +411,96 @@ namespace TorvoLia.Tests
             // On the elevation (drawn from y = -20000): eaves at z = 7000 - 600·tan 30° = 6653.6, ridge at 9309.4.
             Assert.Contains("LINE  Layer: \"KT-NHIN\"  from (10600,-13346.4102) to (-600,-13346.4102) len 11200", r.Out);
             Assert.Contains("from (4000,-10690.5989) to (6000,-10690.5989) len 2000", r.Out);
+        }
+
+        // ── the generator's rules, read back from vnm-mbtd-data ──
+
+        // Town-house lots of several sizes (3 storeys + tum, the palette's default programme); generated once.
+        static readonly string[] Lots = { "W=3500;D=15000", "W=4000;D=16000", "W=5000;D=20000", "W=7000;D=18000", "W=6000;D=12000", "W=10000;D=20000" };
+        static readonly Lazy<Ran> LotRun = new Lazy<Ran>(() => Run(string.Concat(Lots.Select(o => "(vnm-mbtd-set \"" + o + "\")\n(vnm-mbtd-data 0 0)\n"))));
+        static IEnumerable<KeyValuePair<string, List<object>>> LotPlans()
+        {
+            for (int i = 0; i < Lots.Length; i++) yield return new KeyValuePair<string, List<object>>(Lots[i], Data(LotRun.Value, "(vnm-mbtd-data 0 0)", i));
+        }
+        static double StairY(object floor) { return N(L(L(L(floor)[8])[1])[1]); }
+
+        [Fact]
+        public void Zoning_puts_living_before_the_stair_kitchen_behind_it_and_bedrooms_on_both_sides()
+        {
+            foreach (var lp in LotPlans())
+            {
+                var d = lp.Value; double y = StairY(d[0]);
+                // Ground floor: living room at the front, then the stair, then kitchen + dining.
+                Assert.True(Rooms(d[0], "KHACH").All(c => Cy(c) < y) && Rooms(d[0], "ANBEP").All(c => Cy(c) > y), lp.Key);
+                Assert.Single(Rooms(d[0], "KHACH")); Assert.Single(Rooms(d[0], "ANBEP"));
+                // Bedroom storeys: a bedroom in front of the stair core and one behind it.
+                foreach (var f in d.Where(f => Rooms(f, "PN").Any()))
+                    Assert.True(Rooms(f, "PN").Any(c => Cy(c) < y) && Rooms(f, "PN").Any(c => Cy(c) > y), lp.Key + " " + L(f)[0]);
+                // The tum keeps the worship room.
+                Assert.Equal("MẶT BẰNG TUM", (string)L(d.Last())[0]);
+                Assert.Single(Rooms(d.Last(), "THO"));
+            }
+        }
+
+        [Fact]
+        public void Stairs_fit_the_storey_height_and_the_house()
+        {
+            var r = Run(string.Concat(new[] { "W=5000;D=20000;H1=3300;Hn=3300", "W=5000;D=20000;H1=4500;Hn=3900", "W=4000;D=16000",
+                "W=7000;D=18000", "W=12000;D=20000;Hk=1;Sd=1500;Front=3000" }.Select(o => "(vnm-mbtd-set \"" + o + "\")\n(vnm-mbtd-data 0 0)\n")));
+            var heights = new List<double>();
+            for (int i = 0; i < 5; i++)
+            {
+                var d = Data(r, "(vnm-mbtd-data 0 0)", i);
+                double w = N(L(L(d[0])[1])[0]) * 2;   // the ground floor's title sits at W / 2
+                foreach (var f in d)
+                {
+                    var s = Spec(f);
+                    double h = double.Parse(s["H"], IC), n = double.Parse(s["N"], IC), b = double.Parse(s["B"], IC), fw = double.Parse(s["W"], IC);
+                    heights.Add(h);
+                    // Risers 150–185, treads 250–320 and 2 risers + 1 tread a comfortable 580–680; two flights (U stair).
+                    Assert.InRange(h / n, 150, 185); Assert.InRange(b, 250, 320); Assert.InRange(2 * h / n + b, 580, 680);
+                    Assert.Equal("3", s["Kind"]);
+                    // A flight at least 750 wide, two of them side by side inside the walls.
+                    Assert.InRange(fw, 750, (w - 440) / 2);
+                }
+            }
+            Assert.Contains(3300.0, heights); Assert.Contains(4500.0, heights); Assert.Contains(3900.0, heights);
+        }
+
+        [Fact]
+        public void Every_closed_room_has_a_door_and_the_house_an_entrance()
+        {
+            foreach (var lp in LotPlans())
+            {
+                double depth = double.Parse(Regex.Match(lp.Key, "D=([0-9]+)").Groups[1].Value, IC);
+                foreach (var f in lp.Value)
+                {
+                    var opens = L(L(f)[7]).Select(L).ToList();
+                    var doors = opens.Where(o => (string)o[1] == "door").ToList();
+                    foreach (var room in Rooms(f, "PN", "WC", "WCR", "THO", "GIAT", "KHO"))
+                        Assert.True(doors.Any(o => OnEdge(Poly(room), N(L(o[6])[0]), N(L(o[6])[1]), N(o[9]) / 2 + 2)),
+                            lp.Key + " " + L(f)[0] + ": " + L(room)[1] + " không có cửa");
+                    // WC doors are narrow (700–750), bedroom doors at least 700.
+                    Assert.All(doors.Where(o => (string)o[0] == "CUAWC"), o => Assert.InRange(N(o[3]), 600, 750));
+                }
+                // The ground floor is entered from the street side.
+                Assert.Contains(L(L(lp.Value[0])[7]).Select(L), o => new[] { "CUACHINH", "CUON", "CUABC" }.Contains((string)o[0]) && N(L(o[6])[1]) < depth / 3);
+            }
+        }
+
+        [Fact]
+        public void Villa_builds_inside_its_setbacks_and_lays_its_storeys_apart()
+        {
+            var r = Run("(vnm-mbtd-set \"W=8000;D=20000;Hk=1;Sd=1000;Front=3000\")\n(vnm-mbtd-set \"W=12000;D=20000;Hk=1;Sd=1500;Front=3000\")\n(vnm-mbtd-data 0 0)\n");
+            Assert.Equal("\"Biệt thự cần phần xây rộng ≥ 7 m (mặt tiền trừ lùi hai bên = 6.0 m) và sâu ≥ 9 m (sâu lô trừ lùi trước / sau = 17.0 m).\"",
+                Res(r, "(vnm-mbtd-set \"W=8000;D=20000;Hk=1;Sd=1000;Front=3000\")"));
+            var d = Data(r);
+            // Indoor rooms stay within the 1.5 m side and 3 m front setbacks.
+            Assert.All(Rooms(d[0], "KHACH", "HALL", "WC", "ANBEP", "PN", "THO").SelectMany(Poly),
+                p => Assert.True(p[0] >= 1500 && p[0] <= 10500 && p[1] >= 3000, p[0] + "," + p[1]));
+            // Storeys are drawn side by side, each one the lot's width plus a gap further on.
+            for (int i = 1; i < d.Count; i++)
+                Assert.True(N(L(L(d[i])[1])[0]) - N(L(L(d[i - 1])[1])[0]) > 12000 + 3000, "tầng " + (i + 1));
         }
     }
 }

@@ -44,6 +44,10 @@ namespace TorvoLia.Tests
         {
             Assert.True(re ? Regex.IsMatch(r.Out, s) : r.Out.Contains(s), "not found: " + s + "\n" + r);
         }
+        static void Times(Ran r, string s, int n)
+        {
+            Assert.True(Regex.Matches(r.Out, Regex.Escape(s)).Count == n, n + " × " + s + "\n" + r);
+        }
         // LIST rows (the last LIST of the run) matching a pattern.
         static List<string> Rows(Ran r, string pattern)
         {
@@ -80,7 +84,7 @@ namespace TorvoLia.Tests
         public void Luoi_and_Luoikt_draw_the_grid_on_their_layers_and_keep_it_for_the_next_command()
         {
             var r = Run(Grid, "LUOIKT\n\n\n\n", "LUOI\n.\n.\n", "LIST\n");
-            Assert.Equal(2, Regex.Matches(r.Out, "Đã vẽ lưới 3 × 2 trục \\(1 → 3, A → B\\)\\.").Count);
+            Times(r, "Đã vẽ lưới 3 × 2 trục (1 → 3, A → B).", 2);
             // LUOIKT offers the spacings and the 1-A point stored by LUOI.
             Has(r, "Khoảng cách trục số (phương X) <4000 3000>:");
             Has(r, "Chọn vị trí giao trục 1-A <điểm đã dùng lần trước>:");
@@ -187,7 +191,7 @@ namespace TorvoLia.Tests
         public void Tkm_draws_the_foundation_rebar_table_and_the_summary_when_asked()
         {
             var r = Run(ThreePads, "TKM\n\n0,-5000\n", "-TSC\nkcThepTH=1\n\n", "TKM\n\n20000,-5000\n", "LIST\n");
-            Assert.Equal(2, Regex.Matches(r.Out, "Đã vẽ bảng thống kê thép móng\\.").Count);
+            Times(r, "Đã vẽ bảng thống kê thép móng.", 2);
             Has(r, "Đã vẽ bảng tổng hợp cốt thép.");
             Assert.Equal(2, Rows(r, "TEXT .*\"BẢNG THỐNG KÊ CỐT THÉP MÓNG\"").Count);
             Assert.Single(Rows(r, "TEXT .*\"BẢNG TỔNG HỢP CỐT THÉP\""));
@@ -299,7 +303,7 @@ namespace TorvoLia.Tests
                 "CTC\nV1\n", "CTNT\nC1 V1\n0,-40000\n", "LIST\n");
             foreach (var s in new[] { "cột C1", "vách V1", "lanh tô LT1", "ô văng OV1", "thang bộ TB1", "bể ngầm BE1", "sàn S1" })
                 Assert.Contains("Đã vẽ chi tiết " + s + ".", r.Out);
-            Assert.Equal(2, Regex.Matches(r.Out, "Đã vẽ chi tiết cột C1\\.").Count);
+            Times(r, "Đã vẽ chi tiết cột C1.", 2);
             // CTC only offers columns.
             Has(r, "Không có cấu kiện tên V1 (có: C1).");
             Has(r, "Đã vẽ chi tiết 2 cấu kiện: C1, V1.");

@@ -15,6 +15,7 @@ namespace Autodesk.AutoCAD.CommandLine
             internal string Name; internal Database Db;
             internal readonly Dictionary<DBObject, DBObject> Pre = new Dictionary<DBObject, DBObject>();
             internal readonly List<DBObject> Order = new List<DBObject>(), Added = new List<DBObject>();
+            internal readonly HashSet<DBObject> AddedSet = new HashSet<DBObject>();
         }
         static readonly List<Group> groups = new List<Group>();
         static Group cur;
@@ -27,10 +28,10 @@ namespace Autodesk.AutoCAD.CommandLine
         internal static void Before(DBObject o)
         {
             Group g = cur;
-            if (g == null || o.Database != g.Db || g.Pre.ContainsKey(o) || g.Added.Contains(o)) return;
+            if (g == null || o.Database != g.Db || g.Pre.ContainsKey(o) || g.AddedSet.Contains(o)) return;
             g.Pre[o] = ObjState.Copy(o, false); g.Order.Add(o);
         }
-        internal static void Added(DBObject o) { Group g = cur; if (g != null && o.Database == g.Db) g.Added.Add(o); }
+        internal static void Added(DBObject o) { Group g = cur; if (g != null && o.Database == g.Db && g.AddedSet.Add(o)) g.Added.Add(o); }
 
         internal static void Run(Document doc)
         {
