@@ -105,7 +105,7 @@ namespace TorvoLia.Tests
                     if (!int.TryParse(Path.GetFileName(d), out pid)) continue;
                     try
                     {
-                        string cmd = File.ReadAllText(Path.Combine(d, "cmdline")), env = File.ReadAllText(Path.Combine(d, "environ"));
+                        string cmd = File.ReadAllText(Path.Combine(d, "cmdline")), env = "\0" + File.ReadAllText(Path.Combine(d, "environ"));
                         if (cmd.Contains("dalmerix-ai.exe\0serve") && env.Contains("\0DALMERIX_AI_DIR=" + Env["DALMERIX_AI_DIR"] + "\0")) l.Add(pid);
                     }
                     catch (Exception) { }
@@ -232,9 +232,15 @@ namespace TorvoLia.Tests
             var rx = new Regex(@"\[Trợ lý AI\] #(\d+):");
             int before = rx.Matches(s.Out).Count;
             var t = Task.Run(() => s.Ai("call", tool, json));
-            s.Wait(() => rx.Matches(s.Out).Count > before && s.Out.EndsWith("; error: no function definition: EVAL\n"), tool + " to reach acad.exe");
+            s.Wait(() => Reached(s, rx, before), tool + " to reach acad.exe");
             id = rx.Matches(s.Out).Cast<Match>().Last().Groups[1].Value;
             return t;
+        }
+        // The latest run's line has been rejected at the command line.
+        static bool Reached(Live s, Regex rx, int before)
+        {
+            string o = s.Out; var m = rx.Matches(o);
+            return m.Count > before && o.IndexOf("; error: no function definition: EVAL\n", m[m.Count - 1].Index, StringComparison.Ordinal) > 0;
         }
         static Dictionary<string, object> Answer(Ran r) { return J.Obj(J.Parse(r.Out.Trim().Split('\n').Last())); }
         static string Q(string x) { return "\"" + x.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
@@ -362,7 +368,7 @@ namespace TorvoLia.Tests
                 s.Sync();
                 var rx = new Regex(@"\[Trợ lý AI\] #(\d+):");
                 s.Send("(vnm-ai-chat-snap " + Q(Path.Combine(s.Home, "c.png")) + " " + Q("chạy acad_run_lisp {\"code\":\"(ve-mong)\"}") + ")");
-                s.Wait(() => rx.IsMatch(s.Out) && s.Out.EndsWith("; error: no function definition: EVAL\n"), "the chat's run");
+                s.Wait(() => Reached(s, rx, 0), "the chat's run");
                 string id = rx.Match(s.Out).Groups[1].Value;
                 // AutoLISP's part: the code places one more pad.
                 s.Send("DM\nM1\n0,5000\n\n(vnm-ai-ret \"" + id + "\" \"OK\" \"nil\")");
@@ -386,15 +392,15 @@ namespace TorvoLia.Tests
             {
                 s.Send(Pads + "AIVUNG\n3000,-1500\n8500,1500\n");
                 s.Sync();
-                string txt = null;
-                s.Wait(() => { var f = Directory.Exists(Path.Combine(s.Home, "ai", "uploads")) ? Directory.GetFiles(Path.Combine(s.Home, "ai", "uploads"), "vung_khoanh.txt", SearchOption.AllDirectories).FirstOrDefault() : null; return f != null && (txt = File.ReadAllText(f)) != null; }, "the region files");
+                // The panel attaches the picture and the list of the region, and starts the question.
+                s.Wait(() => { s.Send("(vnm-ai-chat-ui \"state\")"); Thread.Sleep(300); return s.Out.Contains("files=2 | input=Ở vùng anh vừa khoanh: "); }, "the attached files");
+                string dir = Path.GetDirectoryName(Directory.GetFiles(Path.Combine(s.Home, "ai", "uploads"), "vung_khoanh.txt", SearchOption.AllDirectories).Single());
+                string txt = File.ReadAllText(Path.Combine(dir, "vung_khoanh.txt"));
                 Assert.StartsWith("VÙNG NGƯỜI DÙNG KHOANH TRÊN BẢN VẼ (toạ độ WCS, mm): [3000, -1500, 8500, 1500] — rộng 5500 × cao 3000 mm.", txt);
                 // The pads at x = 4000 and 7000 lie in the region, the one at 0 does not.
                 var ents = J.Obj(J.Parse(txt.Substring(txt.IndexOf("(acad_entities, tối đa 150):\n") + 29)));
                 Assert.Equal(2, Num(J.Obj(ents["by_type"]), "INSERT"));
-                Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(Directory.GetFiles(Path.Combine(s.Home, "ai", "uploads"), "vung_khoanh.txt", SearchOption.AllDirectories)[0]), "vung_khoanh.png")));
-                string st = null;
-                s.Wait(() => { s.Send("(vnm-ai-chat-ui \"state\")"); Thread.Sleep(300); st = s.Out; return st.Contains("files=2 | input=Ở vùng anh vừa khoanh: "); }, "the attached files");
+                using (var b = new Bitmap(Path.Combine(dir, "vung_khoanh.png"))) Assert.Equal(1400, b.Width);
             }
         }
 
@@ -428,7 +434,7 @@ namespace TorvoLia.Tests
             {
                 s.Wait(() => Directory.GetFiles(dir, "bridge_autocad_*.json").Length == 1, "the bridge to start by itself");
                 Assert.Contains("  cổng ", s.Ai("apps").Out);
-                Assert.Equal("autocad", s.Call("acad_info").ContainsKey("doc") ? "autocad" : "");
+                Assert.Equal("Drawing1.dwg", s.Call("acad_info")["doc"]);
                 s.Send("AINOI\n\n"); s.Sync();
                 Assert.Contains("Cầu nối Trợ lý AI đang BẬT (cổng ", s.Out);
                 Assert.Contains("Đã tắt cầu nối Trợ lý AI.", s.Out);
