@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
+using static TorvoLia.Tests.TestKit;
 
 namespace TorvoLia.Tests
 {
@@ -30,44 +31,16 @@ namespace TorvoLia.Tests
         static int Num(Dictionary<string, object> d, string k) { return Convert.ToInt32(d[k]); }
         static List<Dictionary<string, object>> Items(object o) { return J.Arr(o).Select(J.Obj).ToList(); }
 
-        /// <summary>acad.exe fed through standard input, its output collected as it comes; dalmerix-ai run with
-        /// the same HOME and AI folder; on Dispose standard input is closed (acad.exe then quits) and the chat
-        /// agents this run started are ended.</summary>
-        sealed class Live : IDisposable
+        /// <summary>acad.exe fed through standard input (AcadLive); dalmerix-ai run with the same HOME and AI folder;
+        /// on Dispose acad.exe quits and the chat agents this run started are ended.</summary>
+        sealed class Live : AcadLive
         {
-            public readonly string Home;
-            public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
-            readonly Process p;
-            readonly StringBuilder o = new StringBuilder();
             int marks;
 
-            public Live(string home = null)
-            {
-                Home = home ?? Repo.NewDir("live");
-                Directory.CreateDirectory(Path.Combine(Home, "tmp"));
-                Env["DALMERIX_AI_DIR"] = Path.Combine(Home, "ai");
-                Env["DALMERIX_AI_DEMO"] = "1";
-                Env["TMPDIR"] = Path.Combine(Home, "tmp");
-                var psi = new ProcessStartInfo("mono", "\"" + Repo.AcadExe + "\" \"" + Repo.PluginDll + "\"")
-                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = Home };
-                psi.EnvironmentVariables["HOME"] = Home;
-                psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
-                psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-                foreach (var kv in Env) psi.EnvironmentVariables[kv.Key] = kv.Value;
-                p = Process.Start(psi);
-                p.StandardInput.AutoFlush = true;
-                new Thread(() => { var b = new char[4096]; int n; while ((n = p.StandardOutput.Read(b, 0, b.Length)) > 0) lock (o) o.Append(b, 0, n); }) { IsBackground = true }.Start();
-                p.ErrorDataReceived += (s, e) => { }; p.BeginErrorReadLine();
-            }
+            public Live(string home = null) : this(home ?? Repo.NewDir("live"), 0) { }
+            Live(string home, int _) : base(home, new Dictionary<string, string> { { "DALMERIX_AI_DIR", Path.Combine(home, "ai") }, { "DALMERIX_AI_DEMO", "1" },
+                { "TMPDIR", Directory.CreateDirectory(Path.Combine(home, "tmp")).FullName } }) { }
 
-            public string Out { get { lock (o) return o.ToString(); } }
-            public void Send(string text) { p.StandardInput.Write(text.EndsWith("\n") ? text : text + "\n"); }
-
-            public void Wait(Func<bool> ok, string what, int ms = 90000)
-            {
-                for (var t0 = DateTime.Now; !ok(); Thread.Sleep(100))
-                    if ((DateTime.Now - t0).TotalMilliseconds > ms || p.HasExited) throw new TimeoutException("waited for " + what + "\n" + Out);
-            }
             /// <summary>Waits until all that was sent has run: a (ktui-version) mark and its answer.</summary>
             public string Sync()
             {
@@ -113,10 +86,9 @@ namespace TorvoLia.Tests
                 return l;
             }
 
-            public void Dispose()
+            public override void Dispose()
             {
-                try { p.StandardInput.Close(); } catch (Exception) { }
-                if (!p.WaitForExit(30000)) try { p.Kill(); } catch (Exception) { }
+                base.Dispose();
                 foreach (int pid in Agents()) try { Process.GetProcessById(pid).Kill(); } catch (Exception) { }
             }
         }
@@ -243,7 +215,6 @@ namespace TorvoLia.Tests
             return m.Count > before && o.IndexOf("; error: no function definition: EVAL\n", m[m.Count - 1].Index, StringComparison.Ordinal) > 0;
         }
         static Dictionary<string, object> Answer(Ran r) { return J.Obj(J.Parse(r.Out.Trim().Split('\n').Last())); }
-        static string Q(string x) { return "\"" + x.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
 
         [Fact]
         public void Run_lisp_reaches_the_lisp_boundary_and_returns_through_vnm_ai_ret()
@@ -695,9 +666,7 @@ namespace TorvoLia.Tests
         [Fact]
         public void Locked_licence_stops_the_ai_commands_and_the_bridge()
         {
-            string dat = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TorvoLia", "vnm.dat");
-            byte[] keep = File.Exists(dat) ? File.ReadAllBytes(dat) : null;
-            try
+            using (new KeepMachineStore())
             {
                 string home = Repo.NewDir("lock"), tmp1 = Path.Combine(home, "t1"), tmp2 = Path.Combine(home, "t2");
                 Directory.CreateDirectory(tmp1); Directory.CreateDirectory(tmp2);
@@ -711,10 +680,6 @@ namespace TorvoLia.Tests
                 Assert.Contains("Command: (vnm-ai-start)\nnil", r.Out);
                 Assert.Contains("AiBridge: nghe 127.0.0.1:", File.ReadAllText(Path.Combine(tmp1, "TorvoLia.log")));
                 Assert.DoesNotContain("AiBridge: nghe", File.Exists(Path.Combine(tmp2, "TorvoLia.log")) ? File.ReadAllText(Path.Combine(tmp2, "TorvoLia.log")) : "");
-            }
-            finally
-            {
-                if (keep != null) File.WriteAllBytes(dat, keep); else if (File.Exists(dat)) File.Delete(dat);
             }
         }
     }

@@ -23,8 +23,6 @@ namespace TorvoLia.Tests
             Home = Repo.NewDir("ai");
             Dir = Path.Combine(Home, "ai");
             Env["DALMERIX_AI_DIR"] = Dir;
-            Env["HOME"] = Home;
-            Env["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
             Env["DALMERIX_AI_DEMO"] = "";
             // A claude installed on this machine must not decide the back-end: PATH without it.
             Env["PATH"] = string.Join(Path.PathSeparator.ToString(), (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
@@ -36,14 +34,6 @@ namespace TorvoLia.Tests
 
         /// <summary>PATH with the claude stand-in first, as a run that uses the cli back-end sets it.</summary>
         public void ClaudeStandIn() { Env["PATH"] = Path.Combine(Repo.Root, "stubs", "claude") + Path.PathSeparator + Env["PATH"]; }
-
-        public ProcessStartInfo Psi(string file, string args)
-        {
-            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = Repo.Root };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            foreach (var kv in Env) psi.EnvironmentVariables[kv.Key] = kv.Value;
-            return psi;
-        }
     }
 
     /// <summary>A stand-in under stubs/ run with python3; its first output line is "port N …".</summary>
@@ -53,7 +43,7 @@ namespace TorvoLia.Tests
 
         public StandIn(AiUser u, string script, params string[] args)
         {
-            P = Process.Start(u.Psi("python3", "\"" + Path.Combine(Repo.Root, "stubs", script) + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))));
+            P = Process.Start(Proc.Psi("python3", "\"" + Path.Combine(Repo.Root, "stubs", script) + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")), u.Home, u.Env));
             P.StandardInput.Close();
             var t = P.StandardOutput.ReadLineAsync();
             if (!t.Wait(20000) || t.Result == null) { Dispose(); throw new InvalidOperationException(script + " did not start: " + P.StandardError.ReadToEnd()); }
@@ -61,7 +51,7 @@ namespace TorvoLia.Tests
             Port = int.Parse(Line.Split(' ')[1]);
         }
 
-        public void Dispose() { try { if (!P.HasExited) { P.Kill(); P.WaitForExit(5000); } } catch { } }
+        public void Dispose() { Proc.End(P); }
     }
 
     /// <summary>dalmerix-ai serve started in the background; requests go to the port and token of agent.json.</summary>
@@ -73,7 +63,7 @@ namespace TorvoLia.Tests
 
         public Serve(AiUser u)
         {
-            P = Process.Start(u.Psi("mono", "\"" + Repo.AiExe + "\" serve"));
+            P = Process.Start(Proc.Psi("mono", "\"" + Repo.AiExe + "\" serve", u.Home, u.Env));
             P.StandardInput.Close();
             var err = new StringBuilder();
             P.OutputDataReceived += (s, e) => { }; P.BeginOutputReadLine();
@@ -150,7 +140,7 @@ namespace TorvoLia.Tests
 
         static string Read(WebResponse r) { using (var sr = new StreamReader(r.GetResponseStream(), Encoding.UTF8)) return sr.ReadToEnd(); }
 
-        public void Dispose() { try { if (!P.HasExited) { P.Kill(); P.WaitForExit(5000); } } catch { } }
+        public void Dispose() { Proc.End(P); }
     }
 
     /// <summary>JSON for the tests, independent of the product's AiJson.</summary>

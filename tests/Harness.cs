@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
+using Xunit;
 
 namespace TorvoLia.Tests
 {
@@ -52,48 +55,101 @@ namespace TorvoLia.Tests
     /// APPDATA and the registry) in a fresh folder unless one is given.</summary>
     public static class Proc
     {
-        public static Ran Mono(string exe, IEnumerable<string> args, string stdin = null, string home = null,
-            IDictionary<string, string> env = null, int timeoutMs = 180000, string cwd = null)
+        /// <summary>How a program is started here: HOME (and so XDG_CONFIG_HOME and the AI folder) in home, output as UTF-8.</summary>
+        public static ProcessStartInfo Psi(string file, string args, string home, IDictionary<string, string> env = null, string cwd = null)
         {
-            var psi = new ProcessStartInfo("mono") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8, WorkingDirectory = cwd ?? Repo.Root };
-            var sb = new StringBuilder(Quote(exe));
-            foreach (var a in args) sb.Append(' ').Append(Quote(a));
-            psi.Arguments = sb.ToString();
-            home = home ?? Repo.NewDir("home");
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8, WorkingDirectory = cwd ?? Repo.Root };
             psi.EnvironmentVariables["HOME"] = home;
             psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             if (!psi.EnvironmentVariables.ContainsKey("DALMERIX_AI_DIR")) psi.EnvironmentVariables["DALMERIX_AI_DIR"] = Path.Combine(home, "ai");
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
+            return psi;
+        }
+
+        public static Ran Mono(string exe, IEnumerable<string> args, string stdin = null, string home = null,
+            IDictionary<string, string> env = null, int timeoutMs = 180000, string cwd = null)
+        {
+            var psi = Psi("mono", Args(new[] { exe }.Concat(args)), home ?? Repo.NewDir("home"), env, cwd);
             var r = new Ran();
             using (var p = Process.Start(psi))
             {
                 var o = p.StandardOutput.ReadToEndAsync(); var e = p.StandardError.ReadToEndAsync();
                 if (stdin != null) p.StandardInput.Write(stdin);
                 p.StandardInput.Close();
-                if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } throw new TimeoutException("timed out: " + exe + " " + psi.Arguments + "\n" + o.Result); }
+                if (!p.WaitForExit(timeoutMs)) { End(p); throw new TimeoutException("timed out: " + exe + " " + psi.Arguments + "\n" + o.Result); }
                 p.WaitForExit();
                 r.Code = p.ExitCode; r.Out = o.Result; r.Err = e.Result;
             }
             return r;
         }
 
+        /// <summary>Ends a process started here (if it still runs).</summary>
+        public static void End(Process p) { try { if (!p.HasExited) { p.Kill(); p.WaitForExit(5000); } } catch { } }
+
+        public static string Args(IEnumerable<string> args) { return string.Join(" ", args.Select(Quote)); }
         static string Quote(string a) { return a.Length > 0 && a.IndexOfAny(new[] { ' ', '"', '\'', '\\' }) < 0 ? a : "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
     }
 
     /// <summary>Runs the plug-in in acad.exe (the AutoCAD stand-in) on a script: command names, LISP calls
-    /// and prompt answers, one a line, as DESIGN.md describes.</summary>
+    /// and prompt answers, one a line, as DESIGN.md describes; with dwg, acad.exe opens that drawing first.</summary>
     public static class Acad
     {
-        public static Ran Run(string script, string home = null, IDictionary<string, string> env = null, int timeoutMs = 180000)
+        public static Ran Run(string script, string home = null, IDictionary<string, string> env = null, int timeoutMs = 180000, string dwg = null)
         {
             home = home ?? Repo.NewDir("home");
             string file = Path.Combine(home, "script_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".scr");
             File.WriteAllText(file, script.Replace("\r\n", "\n"), new UTF8Encoding(false));
-            return Proc.Mono(Repo.AcadExe, new[] { Repo.PluginDll, file }, null, home, env, timeoutMs);
+            return Proc.Mono(Repo.AcadExe, dwg == null ? new[] { Repo.PluginDll, file } : new[] { Repo.PluginDll, file, dwg }, null, home, env, timeoutMs);
         }
 
-        /// <summary>Runs a script given as lines.</summary>
-        public static Ran Lines(params string[] lines) { return Run(string.Join("\n", lines) + "\n"); }
+        /// <summary>Runs a script whose last command opens a modal dialog; returns what was printed before it.</summary>
+        public static string WaitsInDialog(string script)
+        {
+            var e = Assert.Throws<TimeoutException>(() => Run(script, null, null, 10000));
+            Assert.DoesNotContain("Unhandled exception", e.Message);
+            return e.Message.Substring(e.Message.IndexOf('\n') + 1);
+        }
+    }
+
+    /// <summary>acad.exe typed at through standard input (no script file), in the background, with HOME and the
+    /// working folder in home: its output is collected as it comes (a prompt line is not ended while a dialog is
+    /// up) and the input stays open until Dispose closes it (acad.exe then quits; it is ended after 30 s).</summary>
+    public class AcadLive : IDisposable
+    {
+        public readonly string Home; public readonly IDictionary<string, string> Env; public readonly Process P;
+        readonly StringBuilder o = new StringBuilder(), err = new StringBuilder();
+        readonly Thread reader;
+
+        public AcadLive(string home, IDictionary<string, string> env = null)
+        {
+            Home = home; Env = env ?? new Dictionary<string, string>();
+            P = Process.Start(Proc.Psi("mono", Proc.Args(new[] { Repo.AcadExe, Repo.PluginDll }), home, Env, home));
+            P.StandardInput.AutoFlush = true;
+            reader = new Thread(() => { var b = new char[4096]; int n; while ((n = P.StandardOutput.Read(b, 0, b.Length)) > 0) lock (o) o.Append(b, 0, n); }) { IsBackground = true };
+            reader.Start();
+            P.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (err) err.Append(e.Data).Append('\n'); };
+            P.BeginErrorReadLine();
+        }
+
+        public string Out { get { lock (o) return o.ToString(); } }
+        public string Err { get { lock (err) return err.ToString(); } }
+        public void Send(string text) { P.StandardInput.Write(text.EndsWith("\n") ? text : text + "\n"); }
+
+        /// <summary>Waits until ok; fails when acad.exe ends or ms pass first.</summary>
+        public void Wait(Func<bool> ok, string what, int ms = 90000)
+        {
+            for (var t0 = DateTime.Now; !ok(); Thread.Sleep(100))
+                if ((DateTime.Now - t0).TotalMilliseconds > ms || P.HasExited) throw new TimeoutException("waited for " + what + "\n" + Out + Err);
+        }
+
+        /// <summary>Whether acad.exe ended by itself within ms (then all it printed is in Out).</summary>
+        public bool Exited(int ms) { if (!P.WaitForExit(ms)) return false; reader.Join(10000); return true; }
+
+        public virtual void Dispose()
+        {
+            try { P.StandardInput.Close(); } catch (Exception) { }
+            if (!P.WaitForExit(30000)) Proc.End(P);
+        }
     }
 }

@@ -12,20 +12,6 @@ namespace TorvoLia.Tests
     /// answer.</summary>
     public class LicenceTests
     {
-        // The machine-wide copy of the trial record (CommonApplicationData: /usr/share under Mono), shared by every
-        // run on the machine: a test that changes it puts it back exactly.
-        static readonly string MachineDat = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TorvoLia", "vnm.dat");
-
-        sealed class KeepMachineStore : IDisposable
-        {
-            readonly byte[] old = File.Exists(MachineDat) ? File.ReadAllBytes(MachineDat) : null;
-            public void Dispose()
-            {
-                if (old != null) File.WriteAllBytes(MachineDat, old);
-                else if (File.Exists(MachineDat)) File.Delete(MachineDat);
-            }
-        }
-
         // The per-user copies: two registry values (Mono keeps them as files under HOME) and a file.
         static string[] UserStores(string home)
         {
@@ -76,7 +62,7 @@ namespace TorvoLia.Tests
         [Fact]
         public void Bq_dialog_opens()
         {
-            Assert.EndsWith("Command: BQ", StoreyIdTests.WaitsInDialog("BQ\n").TrimEnd());
+            Assert.EndsWith("Command: BQ", Acad.WaitsInDialog("BQ\n").TrimEnd());
         }
 
         // Rule (Lic.Trial): the record is kept in four places; one damaged copy is rewritten from the others and the
@@ -101,7 +87,7 @@ namespace TorvoLia.Tests
                 Assert.Contains(">" + rec + "<", File.ReadAllText(user[0]));
 
                 foreach (string s in user) Tamper(s, rec);
-                File.WriteAllText(MachineDat, Edited);
+                File.WriteAllText(KeepMachineStore.MachineDat, Edited);
                 r = Run("GANID\n(vnm-storeys)\n(vnm-lic)\n-BQ\n\n", home);
                 const string bad = "Dữ liệu dùng thử trên máy bị sửa — bản dùng thử đã dừng.";
                 Assert.Contains("Dalmerix — bản quyền: " + bad, r.Out);
@@ -111,7 +97,7 @@ namespace TorvoLia.Tests
                 Assert.Matches(@"Command: \(vnm-lic\)\n(Dalmerix: [^\n]*\n)?nil", r.Out);
                 Assert.Contains("Bản quyền: " + bad, r.Out);
                 foreach (string s in user) Assert.Contains(Edited, File.ReadAllText(s));
-                Assert.Equal(Edited, File.ReadAllText(MachineDat));
+                Assert.Equal(Edited, File.ReadAllText(KeepMachineStore.MachineDat));
             }
         }
 

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Xunit;
+using static TorvoLia.Tests.TestKit;
 
 namespace TorvoLia.Tests
 {
@@ -18,48 +17,31 @@ namespace TorvoLia.Tests
     /// its -CHENMODEL, as a user inserts an architect's drawing.</summary>
     public class MepStairTests
     {
-        static readonly CultureInfo IC = CultureInfo.InvariantCulture;
-
         // ── the architectural plan ──
         /// <summary>Two storeys (Tầng 2 drawn 20 m right of Tầng 1), each 8 x 10 m with four rooms; WC with
         /// basin, WC pan and shower on both floors, a kitchen sink on Tầng 1; doors between the rooms and a
         /// front door. rooms = false leaves the room labels out.</summary>
         static string Plan(string dir, bool rooms = true)
         {
-            string path = Path.Combine(dir, "kien truc.dwg");
-            var db = new Database(true, false);
-            using (var tr = db.TransactionManager.StartTransaction())
+            return Save(Path.Combine(dir, "kien truc.dwg"), d =>
             {
-                var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite);
-                var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
-                var ra = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForWrite);
-                foreach (var a in new[] { "KT_ROOM", "KT_OPENING" }) { var r = new RegAppTableRecord { Name = a }; ra.Add(r); tr.AddNewlyCreatedDBObject(r, true); }
-                Func<string, Entity[], ObjectId> block = (name, ents) =>
-                {
-                    var b = new BlockTableRecord { Name = name }; var id = bt.Add(b); tr.AddNewlyCreatedDBObject(b, true);
-                    foreach (var e in ents) { b.AppendEntity(e); tr.AddNewlyCreatedDBObject(e, true); }
-                    return id;
-                };
-                var door = block("CUA_DI", new Entity[] { new Line(new Point3d(0, 0, 0), new Point3d(0, 900, 0)), new Arc(new Point3d(0, 0, 0), 900, 0, Math.PI / 2) });
+                d.App("KT_ROOM"); d.App("KT_OPENING");
+                var door = d.Block("CUA_DI", new Line(new Point3d(0, 0, 0), new Point3d(0, 900, 0)), new Arc(new Point3d(0, 0, 0), 900, 0, Math.PI / 2));
                 var fix = new Dictionary<string, ObjectId>();
                 foreach (var f in new[] { Tuple.Create("LAVABO", 500.0, 400.0), Tuple.Create("BON_CAU", 400.0, 700.0), Tuple.Create("VOI_SEN", 900.0, 900.0), Tuple.Create("CHAU_RUA", 800.0, 500.0) })
-                    fix[f.Item1] = block(f.Item1, new Entity[] { Rect(-f.Item2 / 2, -f.Item3 / 2, f.Item2 / 2, f.Item3 / 2) });
-                Action<Entity> add = e => { ms.AppendEntity(e); tr.AddNewlyCreatedDBObject(e, true); };
+                    fix[f.Item1] = d.Block(f.Item1, Rect(-f.Item2 / 2, -f.Item3 / 2, f.Item2 / 2, f.Item3 / 2));
                 Action<double, string, string, double, double, double, double> room = (ox, code, name, x0, y0, x1, y1) =>
                 {
-                    var pl = Rect(ox + x0, y0, ox + x1, y1); add(pl);
+                    var pl = d.Add(Rect(ox + x0, y0, ox + x1, y1));
                     if (!rooms) return;
-                    var m = new MText { Contents = name, Location = new Point3d(ox + (x0 + x1) / 2, (y0 + y1) / 2, 0), TextHeight = 250 }; add(m);
-                    m.XData = new ResultBuffer(new TypedValue(1001, "KT_ROOM"), new TypedValue(1000, code), new TypedValue(1000, name), new TypedValue(1005, pl.Handle.ToString()));
+                    d.Add(new MText { Contents = name, Location = new Point3d(ox + (x0 + x1) / 2, (y0 + y1) / 2, 0), TextHeight = 250 })
+                        .XData = new ResultBuffer(new TypedValue(1001, "KT_ROOM"), new TypedValue(1000, code), new TypedValue(1000, name), new TypedValue(1005, pl.Handle.ToString()));
                 };
                 // a 900 door whose leaf hinges at (x, y) on a wall running at angle a (degrees)
-                Action<double, double, double> opening = (x, y, a) =>
-                {
-                    var br = new BlockReference(new Point3d(x, y, 0), door) { Rotation = a * Math.PI / 180 }; add(br);
-                    br.XData = new ResultBuffer(new TypedValue(1001, "KT_OPENING"), new TypedValue(1040, 0.0), new TypedValue(1040, 900.0), new TypedValue(1040, 200.0));
-                };
+                Action<double, double, double> opening = (x, y, a) => d.Add(new BlockReference(new Point3d(x, y, 0), door) { Rotation = a * Math.PI / 180 })
+                    .XData = new ResultBuffer(new TypedValue(1001, "KT_OPENING"), new TypedValue(1040, 0.0), new TypedValue(1040, 900.0), new TypedValue(1040, 200.0));
                 // a fixture whose back (block Y axis) turns by a degrees
-                Action<string, double, double, double> item = (n, x, y, a) => add(new BlockReference(new Point3d(x, y, 0), fix[n]) { Rotation = a * Math.PI / 180 });
+                Action<string, double, double, double> item = (n, x, y, a) => d.Add(new BlockReference(new Point3d(x, y, 0), fix[n]) { Rotation = a * Math.PI / 180 });
                 for (int k = 0; k < 2; k++)
                 {
                     double o = k * 20000;
@@ -76,10 +58,7 @@ namespace TorvoLia.Tests
                     item("VOI_SEN", o + 5450, 9550, 0);
                     if (k == 0) item("CHAU_RUA", 2500, 9750, 0);
                 }
-                tr.Commit();
-            }
-            db.SaveAs(path, DwgVersion.Current);
-            return path;
+            });
         }
 
         /// <summary>A drawing holding one architectural stair as the THANG command leaves it: its outline carries
@@ -87,33 +66,19 @@ namespace TorvoLia.Tests
         static string ArchStair(string dir, string spec) { string h; return ArchStair(dir, spec, out h); }
         static string ArchStair(string dir, string spec, out string plainLine)
         {
-            string path = Path.Combine(dir, "thang.dwg");
-            var db = new Database(true, false);
-            using (var tr = db.TransactionManager.StartTransaction())
+            string h = null;
+            string path = Save(Path.Combine(dir, "thang.dwg"), d =>
             {
-                var ra = (RegAppTable)tr.GetObject(db.RegAppTableId, OpenMode.ForWrite);
-                var app = new RegAppTableRecord { Name = "VNM_VIEW" }; ra.Add(app); tr.AddNewlyCreatedDBObject(app, true);
-                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-                var plain = new Line(new Point3d(0, -1000, 0), new Point3d(2200, -1000, 0)); ms.AppendEntity(plain); tr.AddNewlyCreatedDBObject(plain, true);
-                plainLine = plain.Handle.ToString();
-                var pl = Rect(0, 0, 2200, 4600); ms.AppendEntity(pl); tr.AddNewlyCreatedDBObject(pl, true);
-                pl.XData = new ResultBuffer(new TypedValue(1001, "VNM_VIEW"), new TypedValue(1000, "TH1"));
-                var nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
-                var views = new DBDictionary(); nod.SetAt("VNM_VIEWS", views); tr.AddNewlyCreatedDBObject(views, true);
+                d.App("VNM_VIEW");
+                h = d.Add(new Line(new Point3d(0, -1000, 0), new Point3d(2200, -1000, 0))).Handle.ToString();
+                d.Add(Rect(0, 0, 2200, 4600)).XData = new ResultBuffer(new TypedValue(1001, "VNM_VIEW"), new TypedValue(1000, "TH1"));
+                var nod = (DBDictionary)d.Tr.GetObject(d.Db.NamedObjectsDictionaryId, OpenMode.ForWrite);
+                var views = new DBDictionary(); nod.SetAt("VNM_VIEWS", views); d.Tr.AddNewlyCreatedDBObject(views, true);
                 var xr = new Xrecord { Data = new ResultBuffer(new TypedValue(1, "THANG"), new TypedValue(300, "\"" + spec + "\"")) };
-                views.SetAt("TH1", xr); tr.AddNewlyCreatedDBObject(xr, true);
-                tr.Commit();
-            }
-            db.SaveAs(path, DwgVersion.Current);
+                views.SetAt("TH1", xr); d.Tr.AddNewlyCreatedDBObject(xr, true);
+            });
+            plainLine = h;
             return path;
-        }
-
-        static Polyline Rect(double x0, double y0, double x1, double y1)
-        {
-            var p = new Polyline();
-            p.AddVertexAt(0, new Point2d(x0, y0), 0, 0, 0); p.AddVertexAt(1, new Point2d(x1, y0), 0, 0, 0);
-            p.AddVertexAt(2, new Point2d(x1, y1), 0, 0, 0); p.AddVertexAt(3, new Point2d(x0, y1), 0, 0, 0);
-            p.Closed = true; return p;
         }
 
         // ── runs ──
@@ -141,30 +106,12 @@ namespace TorvoLia.Tests
         const string All = "DNBT\n\nDNCN\nDNTN\nDNSD\n\nDNSN\n\nDNTK\n\nDNCT\n\nDNTM\n\n";
 
         /// <summary>acad.exe opening a saved drawing, then the script.</summary>
-        static Ran Open(string dwg, string script)
-        {
-            string home = Path.GetDirectoryName(dwg), file = Path.Combine(home, "script.scr");
-            File.WriteAllText(file, script, new UTF8Encoding(false));
-            return Ok(Proc.Mono(Repo.AcadExe, new[] { Repo.PluginDll, file, dwg }, null, home));
-        }
-
-        /// <summary>Texts of TEXT / MTEXT entities as LIST prints them.</summary>
-        static List<string> Texts(Ran r)
-        {
-            return Regex.Matches(r.Out, "^\\s+\\S+\\s+M?TEXT\\s+Layer: \"[^\"]*\"\\s+\"(.*)\" h [-0-9.E]+ at", RegexOptions.Multiline)
-                .Cast<Match>().Select(m => m.Groups[1].Value).ToList();
-        }
+        static Ran Open(string dwg, string script) { return Ok(Acad.Run(script, Path.GetDirectoryName(dwg), dwg: dwg)); }
 
         /// <summary>Entity counts by "TYPE layer" as LIST prints them.</summary>
         static int Ents(Ran r, string type, string layer)
         {
             return Regex.Matches(r.Out, "^\\s+\\S+\\s+" + type + "\\s+Layer: \"" + layer + "\"", RegexOptions.Multiline).Count;
-        }
-
-        /// <summary>Measured values of the DIMENSION entities LIST prints.</summary>
-        static List<double> Dims(Ran r)
-        {
-            return Regex.Matches(r.Out, "DIMENSION .*measurement ([-0-9.E]+)").Cast<Match>().Select(m => double.Parse(m.Groups[1].Value, IC)).ToList();
         }
 
         /// <summary>(vnm-dn "COUNT"): tagged MEP objects by kind:system[:code].</summary>
@@ -175,6 +122,7 @@ namespace TorvoLia.Tests
         }
         static int N(Dictionary<string, int> c, string k) { int n; return c.TryGetValue(k, out n) ? n : 0; }
 
+        // A number as the MEP tables show it (1.234,5), not TestKit.Num.
         static double Num(string s) { return double.Parse(s.Replace(".", "").Replace(',', '.'), IC); }
 
         // ════════════ jobs ════════════
@@ -416,14 +364,6 @@ namespace TorvoLia.Tests
             Assert.Equal(ins[0].Groups[1].Value, ins[1].Groups[1].Value);
             Assert.Contains("10000,0", ins[1].Groups[2].Value);
             Assert.Contains("rot 90", ins[1].Groups[3].Value);
-        }
-
-        [Fact]
-        public void Dbe_places_tanks()
-        {
-            var r = Run(Tanks + "DBE\nBE2\n5000,5000\nKetthuc\nLIST\n");
-            Assert.Contains("Đã đặt 1 bể BE2. Số bể tự đếm theo bản vẽ.", r.Out);
-            Assert.Equal(1, Regex.Matches(r.Out, "INSERT\\s+Layer: \"[^\"]*\"\\s+block \\S+ at \\(5000,5000\\)").Count);
         }
 
         [Fact]

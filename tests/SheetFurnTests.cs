@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -9,6 +7,7 @@ using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Xunit;
+using static TorvoLia.Tests.TestKit;
 
 namespace TorvoLia.Tests
 {
@@ -19,57 +18,7 @@ namespace TorvoLia.Tests
     /// library folder is saved the same way into the run's HOME.</summary>
     public class SheetFurnTests
     {
-        static readonly CultureInfo IC = CultureInfo.InvariantCulture;
-
         // ── drawings the user brings ──
-        sealed class Dw
-        {
-            public Database Db; public Transaction Tr; public BlockTableRecord Ms;
-            public T Add<T>(T e, string layer = "0", BlockTableRecord into = null) where T : Entity
-            {
-                var lt = (LayerTable)Tr.GetObject(Db.LayerTableId, OpenMode.ForWrite);
-                if (!lt.Has(layer)) { var l = new LayerTableRecord { Name = layer }; lt.Add(l); Tr.AddNewlyCreatedDBObject(l, true); }
-                (into ?? Ms).AppendEntity(e); Tr.AddNewlyCreatedDBObject(e, true); e.Layer = layer; return e;
-            }
-            public void App(string n)
-            {
-                var t = (RegAppTable)Tr.GetObject(Db.RegAppTableId, OpenMode.ForWrite);
-                if (!t.Has(n)) { var r = new RegAppTableRecord { Name = n }; t.Add(r); Tr.AddNewlyCreatedDBObject(r, true); }
-            }
-            public ObjectId Block(string name, params Entity[] ents)
-            {
-                var bt = (BlockTable)Tr.GetObject(Db.BlockTableId, OpenMode.ForWrite);
-                var b = new BlockTableRecord { Name = name }; var id = bt.Add(b); Tr.AddNewlyCreatedDBObject(b, true);
-                foreach (var e in ents) Add(e, "0", b);
-                return id;
-            }
-            public DBText Text(double x, double y, string s, double h, string layer) { return Add(new DBText { Position = new Point3d(x, y, 0), TextString = s, Height = h }, layer); }
-        }
-
-        static string Save(string path, Action<Dw> draw)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using (var db = new Database(true, true))
-            {
-                using (var tr = db.TransactionManager.StartTransaction())
-                {
-                    var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-                    draw(new Dw { Db = db, Tr = tr, Ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite) });
-                    tr.Commit();
-                }
-                db.SaveAs(path, DwgVersion.Current);
-            }
-            return path;
-        }
-
-        static Polyline Rect(double x0, double y0, double x1, double y1)
-        {
-            var p = new Polyline();
-            p.AddVertexAt(0, new Point2d(x0, y0), 0, 0, 0); p.AddVertexAt(1, new Point2d(x1, y0), 0, 0, 0);
-            p.AddVertexAt(2, new Point2d(x1, y1), 0, 0, 0); p.AddVertexAt(3, new Point2d(x0, y1), 0, 0, 0);
-            p.Closed = true; return p;
-        }
-
         /// <summary>Library blocks: name, file, width along the wall, depth; the back (wall) face is y = 0, as the catalogue's TREN.</summary>
         static readonly string[][] LibBlocks =
         {
@@ -196,19 +145,6 @@ namespace TorvoLia.Tests
         {
             return Regex.Matches(r.Out, "^\\s+\\S+\\s+INSERT\\s+Layer: \"([^\"]*)\"\\s+block (.+?) at \\(([-0-9.E]+),([-0-9.E]+)\\) rot ([-0-9.E]+) scale ([-0-9.E]+),", RegexOptions.Multiline)
                 .Cast<Match>().Select(m => new Ins { Layer = m.Groups[1].Value, Name = m.Groups[2].Value, X = double.Parse(m.Groups[3].Value, IC), Y = double.Parse(m.Groups[4].Value, IC), Rot = double.Parse(m.Groups[5].Value, IC), Scale = double.Parse(m.Groups[6].Value, IC) }).ToList();
-        }
-        static List<string> Texts(Ran r)
-        {
-            return Regex.Matches(r.Out, "^\\s+\\S+\\s+M?TEXT\\s+Layer: \"[^\"]*\"\\s+\"(.*)\" h ", RegexOptions.Multiline).Cast<Match>().Select(m => m.Groups[1].Value).ToList();
-        }
-        /// <summary>The value a LISP call returned: the last line it printed (calls are found by their start).</summary>
-        static string Lisp(Ran r, string call, int nth = 0)
-        {
-            var runs = r.Out.Split(new[] { "Command: " + call }, StringSplitOptions.None);
-            Assert.True(runs.Length > nth + 1, call + " not run\n" + r);
-            string after = runs[nth + 1];
-            int end = after.IndexOf("\nCommand: ", StringComparison.Ordinal);
-            return (end < 0 ? after : after.Substring(0, end)).Split('\n').Last(l => l.Trim() != "").Trim();
         }
 
         /// <summary>Sheet blocks (VNM_TO_&lt;number&gt;_…) in LIST order, each with the figure blocks LIST prints after it.</summary>
@@ -473,19 +409,13 @@ namespace TorvoLia.Tests
         {
             string home = Repo.NewDir("home"), png = Path.Combine(home, "ui.png");
             Library(home);
-            string call = Furnish(Rooms[4], "").Trim().Replace("\"", "\\\"");
-            var psi = new ProcessStartInfo("mono", "\"" + Repo.AcadExe + "\" \"" + Repo.PluginDll + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = home };
-            psi.EnvironmentVariables["HOME"] = home; psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all"; psi.EnvironmentVariables["TMPDIR"] = home;
             string outp;
-            using (var p = Process.Start(psi))
+            using (var a = new AcadLive(home, new Dictionary<string, string> { { "TMPDIR", home } }))
             {
-                var o = p.StandardOutput.ReadToEndAsync(); p.StandardError.ReadToEndAsync();
                 // typed at the command line; the input stays open, as at a keyboard: the test ends AutoCAD itself
-                p.StandardInput.Write("(vnm-furn-uitest \"" + call + "\" \"" + png + "\")\n"); p.StandardInput.Flush();
-                bool ended = p.WaitForExit(90000);
-                if (!ended) p.Kill();
-                outp = o.Result;
+                a.Send("(vnm-furn-uitest " + Q(Furnish(Rooms[4], "").Trim()) + " " + Q(png) + ")");
+                bool ended = a.Exited(90000);
+                outp = a.Out;
                 Assert.True(ended, "AutoCAD was not closed by the test\n" + outp);
             }
             Assert.Contains("(giữ món đã khóa trên bảng)", outp);                 // the bed's position was locked on the panel

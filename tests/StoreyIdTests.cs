@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
+using static TorvoLia.Tests.Acad;
+using static TorvoLia.Tests.TestKit;
 
 namespace TorvoLia.Tests
 {
@@ -15,17 +15,13 @@ namespace TorvoLia.Tests
     /// and the start-up hooks, each run through acad.exe as a new user; then the rules they rest on.</summary>
     public class StoreyIdTests
     {
-        static readonly CultureInfo IC = CultureInfo.InvariantCulture;
-
         // Three two-storey columns C1 and a beam D1 between the first two.
         const string Members = "-QLTH\nCot\nC1\nnt=2\n\nDCOT\nC1\n0,0\n6000,0\n0,4000\nKetthuc\n-QLD\nD1\n\nDD\nD1\n0,0\n6000,0\n\n\n";
         // Storey 1 framing the members, storey 2 at +3.6 m without a region yet.
         const string Storeys = "-TANG\nThem\nTầng 1\n0\nVung\nTầng 1\n-1000,-1000\n7000,5000\n\nThem\nTầng 2\n3.6\n\n";
         const string Plan = Members + Storeys;
 
-        static Ran Run(string script, string home = null) { return Acad.Run(script, home); }
         static string Dir() { return Repo.NewDir("kc"); }
-        static int Count(string s, string part) { return Regex.Matches(s, Regex.Escape(part)).Count; }
 
         // ── J6 storeys ──
         [Fact]
@@ -75,14 +71,6 @@ namespace TorvoLia.Tests
             var runs = new[] { "TANG", "DNTANG" }.Select(c => Task.Run(() => WaitsInDialog(Storeys + c + "\n"))).ToArray();
             Assert.EndsWith("Command: TANG", runs[0].Result.TrimEnd());
             Assert.EndsWith("Command: DNTANG", runs[1].Result.TrimEnd());
-        }
-
-        /// <summary>Runs a script whose last command opens a modal dialog; returns what was printed before it.</summary>
-        internal static string WaitsInDialog(string script)
-        {
-            var e = Assert.Throws<TimeoutException>(() => Acad.Run(script, null, null, 10000));
-            Assert.DoesNotContain("Unhandled exception", e.Message);
-            return e.Message.Substring(e.Message.IndexOf('\n') + 1);
         }
 
         // ── J8 checking ──
@@ -384,8 +372,7 @@ namespace TorvoLia.Tests
         public void Dimension_standard_builds_the_style_and_stamps_dimensions()
         {
             const string grid = "-MBD\n3600\n4200\n.\n.\nCo\n0,0\n";
-            string dim = Regex.Match(Run(grid + "LIST\n").Out, @"  ([0-9A-F]+)  DIMENSION ").Groups[1].Value;
-            Assert.NotEqual("", dim);
+            string dim = Handle(Run(grid + "LIST\n"), "DIMENSION ");
             var r = Run(grid + "(vnm-dim-std)\n(vnm-dim-std 50 T)\n(vnm-dim-apply (handent \"" + dim + "\"))\n(vnm-dim-apply (entlast))\n(vnm-dim-apply)\n");
             Assert.Contains("Command: (vnm-dim-std)\n(\"DALMERIX_1-100\" 0)", r.Out);
             Assert.Contains("Command: (vnm-dim-std 50 T)\n(\"DALMERIX_1-50\" 4)", r.Out);
@@ -426,7 +413,7 @@ namespace TorvoLia.Tests
             File.WriteAllText(Path.Combine(old, "a.dwg"), "x"); File.WriteAllText(Path.Combine(fresh, "b.dwg"), "x");
             Directory.SetLastWriteTime(old, DateTime.Now.AddHours(-13));
             File.SetLastWriteTime(Path.Combine(old, "a.dwg"), DateTime.Now.AddHours(-13));
-            var r = Acad.Run("TUONG\n(vnm-kt-log \"locked\" \"\")\nTUONG\n-QLTH\nCot\nC1\n\nDCOT\nC1\n0,0\nKetthuc\n(vnm-kc-pending)\n", home,
+            var r = Run("TUONG\n(vnm-kt-log \"locked\" \"\")\nTUONG\n-QLTH\nCot\nC1\n\nDCOT\nC1\n0,0\nKetthuc\n(vnm-kc-pending)\n", home,
                 new Dictionary<string, string> { { "TMPDIR", tmp } });
             Assert.Contains("Dalmerix: lệnh TUONG thuộc phần Kiến trúc, nhưng phần này chưa nạp được vào bản vẽ: bộ nạp VNM_KT.lsp chưa chạy", r.Out);
             Assert.Contains("chưa nạp được vào bản vẽ: chưa có bản quyền — Dùng thử", r.Out);
@@ -439,54 +426,10 @@ namespace TorvoLia.Tests
                 Assert.DoesNotContain(hook, log);
         }
 
-        // ── reading .xlsx (zip + XML) ──
-        /// <summary>Sheet name → cell reference → text or number, as stored.</summary>
-        internal static Dictionary<string, Dictionary<string, string>> Book(string path)
-        {
-            var r = new Dictionary<string, Dictionary<string, string>>();
-            using (var z = ZipFile.OpenRead(path))
-            {
-                Func<string, string> text = n => { var e = z.GetEntry(n); if (e == null) return null; using (var s = new StreamReader(e.Open())) return s.ReadToEnd(); };
-                var sst = new List<string>();
-                string ss = text("xl/sharedStrings.xml");
-                if (ss != null) foreach (Match si in Regex.Matches(ss, "<si>([\\s\\S]*?)</si>"))
-                        sst.Add(string.Concat(Regex.Matches(si.Groups[1].Value, "<t[^>]*>([^<]*)</t>").Cast<Match>().Select(t => t.Groups[1].Value)));
-                var rels = Regex.Matches(text("xl/_rels/workbook.xml.rels"), "<Relationship [^>]*>").Cast<Match>()
-                    .ToDictionary(m => Regex.Match(m.Value, "Id=\"([^\"]+)\"").Groups[1].Value, m => Regex.Match(m.Value, "Target=\"([^\"]+)\"").Groups[1].Value);
-                foreach (Match sh in Regex.Matches(text("xl/workbook.xml"), "<sheet [^>]*>"))
-                {
-                    string name = Un(Regex.Match(sh.Value, "name=\"([^\"]*)\"").Groups[1].Value), tg = rels[Regex.Match(sh.Value, "r:id=\"([^\"]+)\"").Groups[1].Value];
-                    var cells = new Dictionary<string, string>();
-                    foreach (Match c in Regex.Matches(text(tg.StartsWith("/") ? tg.Substring(1) : "xl/" + tg), "<c r=\"([A-Z]+\\d+)\"([^>]*?)(?:/>|>([\\s\\S]*?)</c>)"))
-                    {
-                        string body = c.Groups[3].Value, v = Regex.Match(body, "<v>([^<]*)</v>").Groups[1].Value;
-                        var t = Regex.Matches(body, "<t[^>]*>([^<]*)</t>").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
-                        string val = c.Groups[2].Value.Contains("t=\"s\"") ? sst[int.Parse(v, IC)] : t.Count > 0 ? string.Concat(t) : v;
-                        if (val != "") cells[c.Groups[1].Value] = Un(val);
-                    }
-                    r[name] = cells;
-                }
-            }
-            return r;
-        }
-
-        static string Un(string s) { return s.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&apos;", "'").Replace("&amp;", "&"); }
-
-        /// <summary>The first row whose cell in column col (any column when null) starts with (after trimming) text: column letter → value.</summary>
-        internal static Dictionary<string, string> Row(Dictionary<string, string> sheet, string text, string col = null)
-        {
-            var hit = sheet.FirstOrDefault(kv => (col == null || Regex.Match(kv.Key, "^[A-Z]+").Value == col) && kv.Value.Trim().StartsWith(text, StringComparison.Ordinal));
-            Assert.True(hit.Key != null, "no row starting with " + text);
-            string n = Regex.Match(hit.Key, "\\d+$").Value;
-            return sheet.Where(kv => Regex.Match(kv.Key, "\\d+$").Value == n).ToDictionary(kv => Regex.Match(kv.Key, "^[A-Z]+").Value, kv => kv.Value);
-        }
-
         static int RowNo(Dictionary<string, string> sheet, string text)
         {
             var hit = sheet.First(kv => kv.Value == text);
             return int.Parse(Regex.Match(hit.Key, "\\d+$").Value, IC);
         }
-
-        static double Num(string s) { return double.Parse(s, IC); }
     }
 }

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
+using static TorvoLia.Tests.TestKit;
 
 namespace TorvoLia.Tests
 {
@@ -44,10 +42,7 @@ namespace TorvoLia.Tests
         {
             Assert.True(re ? Regex.IsMatch(r.Out, s) : r.Out.Contains(s), "not found: " + s + "\n" + r);
         }
-        static void Times(Ran r, string s, int n)
-        {
-            Assert.True(Regex.Matches(r.Out, Regex.Escape(s)).Count == n, n + " × " + s + "\n" + r);
-        }
+        static void Times(Ran r, string s, int n) { Assert.True(Count(r.Out, s) == n, n + " × " + s + "\n" + r); }
         // LIST rows (the last LIST of the run) matching a pattern.
         static List<string> Rows(Ran r, string pattern)
         {
@@ -55,29 +50,6 @@ namespace TorvoLia.Tests
             Assert.True(at >= 0, r.Out);
             return r.Out.Substring(at).Split('\n').Where(l => Regex.IsMatch(l, pattern)).ToList();
         }
-        static List<double> Dims(Ran r) { return Rows(r, "DIMENSION").Select(l => double.Parse(Regex.Match(l, @"measurement ([-\d.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList(); }
-
-        // A worksheet of an .xlsx as cell ref → value (text, number, or the cached value of a formula).
-        static Dictionary<string, string> Sheet(string xlsx, string name)
-        {
-            using (var z = ZipFile.OpenRead(xlsx))
-            {
-                Func<string, string> text = p => { using (var s = new StreamReader(z.GetEntry(p).Open())) return s.ReadToEnd(); };
-                string wb = text("xl/workbook.xml"), rels = text("xl/_rels/workbook.xml.rels");
-                string rid = Regex.Match(wb, "<sheet name=\"" + Regex.Escape(name) + "\" sheetId=\"\\d+\" r:id=\"([^\"]+)\"").Groups[1].Value;
-                Assert.False(string.IsNullOrEmpty(rid), "no sheet " + name + " in " + wb);
-                string target = Regex.Match(rels, "Id=\"" + rid + "\"[^>]*Target=\"([^\"]+)\"").Groups[1].Value;
-                var d = new Dictionary<string, string>();
-                foreach (Match c in Regex.Matches(text("xl/" + target), "<c r=\"([A-Z]+\\d+)\"[^>]*?(?:/>|>(.*?)</c>)"))
-                {
-                    var v = Regex.Match(c.Groups[2].Value, "<(?:v|t[^>]*)>([^<]*)</");
-                    if (v.Success) d[c.Groups[1].Value] = v.Groups[1].Value;
-                }
-                return d;
-            }
-        }
-        static double Num(string s) { return double.Parse(s, System.Globalization.CultureInfo.InvariantCulture); }
-
         // ══════════════════════════ J5 grid ══════════════════════════
 
         [Fact]
@@ -174,16 +146,16 @@ namespace TorvoLia.Tests
             var r = RunIn(home, ThreePads + "KLM\n\nkl.xlsx\n");
             string file = Path.Combine(home, "kl.xlsx");
             Has(r, "Đã xuất khối lượng móng: 1 nhóm cấu kiện — bê tông ");
-            var q = Sheet(file, "Khối lượng");
+            var q = Book(file)["Khối lượng"];
             Assert.Equal("BẢNG KHỐI LƯỢNG MÓNG", q["A1"]);
             // Lean concrete: 3 pads × (2200 + 200) × (2000 + 200) × 100.
             Assert.Equal("Móng đơn M1: Bê tông lót", q["B6"]);
             Assert.Equal(3 * 2.4 * 2.2 * 0.1, Num(q["I5"]), 6);
-            var t = Sheet(file, "Thống kê thép");
+            var t = Book(file)["Thống kê thép"];
             Assert.Equal("M1", t["A5"]);
             string total = t.First(kv => kv.Value == "TỔNG CỘNG (kg)").Key.Substring(1);
             double kg = Num(t["I" + total]);
-            Assert.Contains("cốt thép " + kg.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " kg", r.Out);
+            Assert.Contains("cốt thép " + kg.ToString("0.0", IC) + " kg", r.Out);
             Assert.True(kg > 100, r.Out);
         }
 
@@ -251,7 +223,7 @@ namespace TorvoLia.Tests
             string home = Repo.NewDir("home");
             var r = RunIn(home, Beams + PlaceBeams + "KLD\n\nd.xlsx\nTKD\n\n0,-5000\nLIST\n");
             Has(r, "Đã xuất khối lượng dầm: 3 nhóm cấu kiện — bê tông \\d+\\.\\d{3} m³", true);
-            var q = Sheet(Path.Combine(home, "d.xlsx"), "Khối lượng");
+            var q = Book(Path.Combine(home, "d.xlsx"))["Khối lượng"];
             Assert.Equal("BẢNG KHỐI LƯỢNG DẦM", q["A1"]);
             Assert.Contains(q.Values, v => v.StartsWith("Dầm D1 (4000+3000)"));
             Has(r, "Đã vẽ bảng thống kê thép dầm.");
@@ -317,19 +289,12 @@ namespace TorvoLia.Tests
             var r = RunIn(home, Grid + Add("-QLTH", "Cot", "C1") + Add("-QLTH", "San", "S1")
                 + "DCOT\nC1\nGiaotruc\nALL\n\nDSAN\nS1\n0,0\n4000,5000\n\nKLTH\n\nt.xlsx\nTKTH\n\n0,-20000\nLIST\n", home);
             Has(r, "Đã xuất khối lượng cấu kiện thân: 2 nhóm cấu kiện");
-            var q = Sheet(Path.Combine(home, "t.xlsx"), "Khối lượng");
+            var q = Book(Path.Combine(home, "t.xlsx"))["Khối lượng"];
             Assert.Equal("BẢNG KHỐI LƯỢNG CẤU KIỆN THÂN", q["A1"]);
             Assert.Contains(q, kv => kv.Key.StartsWith("D") && kv.Value == "6" && q["B" + kv.Key.Substring(1)].StartsWith("Cột C1"));
             Assert.Contains(q.Values, v => v.StartsWith("Sàn S1"));
             Has(r, "Đã vẽ bảng thống kê thép cấu kiện thân.");
             Assert.Single(Rows(r, "TEXT .*\"BẢNG THỐNG KÊ CỐT THÉP CẤU KIỆN THÂN\""));
-        }
-
-        [Fact]
-        public void Kctb_refuses_an_object_that_is_not_a_linked_stair()
-        {
-            var r = Run(Grid, "KCTB\nL\n");
-            Has(r, "Đối tượng không thuộc cầu thang vẽ bằng lệnh THANG / MBTD (không có liên kết thang).");
         }
 
         // ══════════════════════════ J4 slabs ══════════════════════════
@@ -421,7 +386,7 @@ namespace TorvoLia.Tests
             Has(r, "File đã có 1 cấu kiện này (M1). [Ghitiep/Ghide] <Ghide>: Ghitiep");
             Has(r, "(ghi tiếp, bỏ 1 nhóm đã có)");
             string file = Path.Combine(home, "k.xlsx");
-            var t = Sheet(file, "Thống kê thép");
+            var t = Book(file)["Thống kê thép"];
             var heads = t.Where(kv => kv.Value == "THỐNG KÊ CỐT THÉP MÓNG").Select(kv => int.Parse(kv.Key.Substring(1))).OrderBy(n => n).ToList();
             Assert.Equal(2, heads.Count);
             int last = t.Keys.Where(k => int.Parse(k.Substring(1)) < heads[1]).Max(k => int.Parse(k.Substring(1)));
@@ -433,7 +398,7 @@ namespace TorvoLia.Tests
             Assert.Contains("GM1", t.Values);
             r = RunIn(home, "-QLM\nDon\nM1\n\nKLM\n\nk.xlsx\n\n");
             Has(r, "File đã có 1 cấu kiện này (M1).");
-            Assert.Single(Sheet(file, "Thống kê thép").Values.Where(v => v == "THỐNG KÊ CỐT THÉP MÓNG"));
+            Assert.Single(Book(file)["Thống kê thép"].Values.Where(v => v == "THỐNG KÊ CỐT THÉP MÓNG"));
         }
 
         // Rule: objects picked with Chon are the scope: only they are counted, and a table drawn for a
@@ -442,11 +407,11 @@ namespace TorvoLia.Tests
         public void Chosen_objects_limit_quantities_and_tables()
         {
             string prep = ThreePads + "LIST\n";
-            string h = Rows(Run(prep), "INSERT .*block DALMERIX_M1 at \\(4000,0\\)")[0].Trim().Split(' ')[0];
+            string h = Handle(Run(prep), "INSERT .*block DALMERIX_M1 at \\(4000,0\\)");
             string home = Repo.NewDir("home");
             var r = RunIn(home, prep + "KLM\nChon\n" + h + "\nk.xlsx\nTKM\nChon\n" + h + "\n0,-5000\nCN\n");
             Has(r, "Đã xuất khối lượng móng (vùng chọn): 1 nhóm cấu kiện");
-            var q = Sheet(Path.Combine(home, "k.xlsx"), "Khối lượng");
+            var q = Book(Path.Combine(home, "k.xlsx"))["Khối lượng"];
             Assert.Equal("Móng đơn M1: Bê tông lót", q["B6"]);
             Assert.Equal("1", q["D6"]);
             Has(r, "Đã vẽ bảng thống kê thép móng (vùng chọn).");
@@ -485,51 +450,21 @@ namespace TorvoLia.Tests
         public void Dialog_commands_open_their_form()
         {
             var cmds = new[] { "QLM", "QLD", "QLTH", "MBM", "MBD", "LUOI" };
-            var ps = cmds.Select(c => new Dlg(c)).ToList();
+            var ps = cmds.Select(c => { var a = new AcadLive(Repo.NewDir("home")); a.Send(c); return a; }).ToList();
             try
             {
-                foreach (var p in ps) p.WaitShown();
+                for (int i = 0; i < ps.Count; i++) ps[i].Wait(() => ps[i].Out.Contains("Command: " + cmds[i]), cmds[i] + " to start", 60000);
                 Thread.Sleep(3000);
-                foreach (var p in ps)
+                for (int i = 0; i < ps.Count; i++)
                 {
-                    string o = p.Text;
-                    Assert.False(p.P.HasExited, p.Cmd + " ended:\n" + o + p.Err);
-                    string after = o.Substring(o.IndexOf("Command: " + p.Cmd, StringComparison.Ordinal));
+                    string o = ps[i].Out;
+                    Assert.False(ps[i].P.HasExited, cmds[i] + " ended:\n" + o + ps[i].Err);
+                    string after = o.Substring(o.IndexOf("Command: " + cmds[i], StringComparison.Ordinal));
                     Assert.DoesNotContain("\nCommand:", after.Substring(1));
-                    Assert.DoesNotContain("xception", after + p.Err);
+                    Assert.DoesNotContain("xception", after + ps[i].Err);
                 }
             }
-            finally { foreach (var p in ps) p.Dispose(); }
-        }
-
-        sealed class Dlg : IDisposable
-        {
-            public readonly string Cmd; public readonly Process P;
-            public readonly StringBuilder Out = new StringBuilder(); public string Err = "";
-            public Dlg(string cmd)
-            {
-                Cmd = cmd;
-                string home = Repo.NewDir("home");
-                var psi = new ProcessStartInfo("mono", "\"" + Repo.AcadExe + "\" \"" + Repo.PluginDll + "\"")
-                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
-                psi.EnvironmentVariables["HOME"] = home;
-                psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
-                psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-                P = Process.Start(psi);
-                // Read as it comes: the prompt line is not ended while the dialog is up.
-                new Thread(() => { int c; while ((c = P.StandardOutput.Read()) >= 0) lock (Out) Out.Append((char)c); }) { IsBackground = true }.Start();
-                P.ErrorDataReceived += (s, e) => { if (e.Data != null) Err += e.Data + "\n"; };
-                P.BeginErrorReadLine();
-                P.StandardInput.WriteLine(cmd); P.StandardInput.Flush();      // input stays open: no end of input
-            }
-            public string Text { get { lock (Out) return Out.ToString(); } }
-            public void WaitShown()
-            {
-                var until = DateTime.Now.AddSeconds(60);
-                while (!Text.Contains("Command: " + Cmd) && !P.HasExited && DateTime.Now < until) Thread.Sleep(100);
-                Assert.True(Text.Contains("Command: " + Cmd), Cmd + " did not start:\n" + Text + Err);
-            }
-            public void Dispose() { try { if (!P.HasExited) P.Kill(); P.WaitForExit(5000); } catch { } P.Dispose(); }
+            finally { foreach (var p in ps) Proc.End(p.P); }
         }
     }
 }

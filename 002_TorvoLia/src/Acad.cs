@@ -304,29 +304,20 @@ namespace TorvoLia
         }
 
         // ---------- block ↔ cấu kiện ----------
-        // Cấu kiện của block DALMERIX_…: kind "" (đặt đơn lẻ), "S" dầm theo nhịp, "P" ô sàn, "L" cấu kiện thẳng.
-        // Tên khớp chính xác trước; tiền tố thử tên dài trước (giống KcIfcCmds.Scan).
+        // Cấu kiện của block DALMERIX_… (Cmds.ItemOfBlock) theo hậu tố: kind "" (đặt đơn lẻ), "S" dầm theo nhịp,
+        // "P" ô sàn, "L" cấu kiện thẳng; hậu tố không hợp loại cấu kiện thì null.
         static Mong ItemOf(Project prj, string block, out string kind, out double[] spans, out double a, out double b)
         {
             kind = ""; spans = null; a = b = 0;
-            string bn = (block ?? "").ToUpperInvariant();
-            if (!bn.StartsWith(Pre)) return null;
-            foreach (var names in new Func<Mong, string>[] { i => i.Name, i => i.OrigName })
-            {
-                var its = prj.Items.Where(i => !string.IsNullOrEmpty(names(i))).OrderByDescending(i => names(i).Length).ToList();
-                foreach (var i in its)
-                    if (!Defs.IsLinear(i.Type) && !Defs.IsBeam(i.Type) && !Defs.IsPanel(i.Type) && i.Type != "cocbt" && bn == (Pre + SafeName(names(i))).ToUpperInvariant()) return i;
-                foreach (var i in its)
-                {
-                    string pre = (Pre + SafeName(names(i))).ToUpperInvariant();
-                    if (!bn.StartsWith(pre + "_")) continue;
-                    string rest = bn.Substring(pre.Length + 2);
-                    char k = bn[pre.Length + 1];
-                    if (k == 'S' && Defs.IsBeam(i.Type)) { spans = ParseBeamSpans(rest); if (spans.Length > 0) { kind = "S"; return i; } }
-                    if (k == 'P' && Defs.IsPanel(i.Type) && ParsePanel(rest, out a, out b)) { kind = "P"; return i; }
-                    if (k == 'L' && Defs.IsLinear(i.Type) && double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out a)) { kind = "L"; return i; }
-                }
-            }
+            string suf;
+            Mong i = Cmds.ItemOfBlock(prj, block ?? "", out suf);
+            if (i == null) return null;
+            if (suf == "") return Defs.IsLinear(i.Type) || Defs.IsBeam(i.Type) || Defs.IsPanel(i.Type) || i.Type == "cocbt" ? null : i;
+            char k = char.ToUpperInvariant(suf[0]);
+            string rest = suf.Substring(1);
+            if (k == 'S' && Defs.IsBeam(i.Type)) { spans = ParseBeamSpans(rest); if (spans.Length > 0) { kind = "S"; return i; } }
+            if (k == 'P' && Defs.IsPanel(i.Type) && ParsePanel(rest, out a, out b)) { kind = "P"; return i; }
+            if (k == 'L' && Defs.IsLinear(i.Type) && double.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out a)) { kind = "L"; return i; }
             return null;
         }
 

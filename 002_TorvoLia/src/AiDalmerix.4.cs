@@ -61,7 +61,7 @@ namespace TorvoLia
         }
 
         // ---------------- liệt kê XDATA -------------------------------
-        private static List<TypedValue> X(Entity e, string app)
+        internal static List<TypedValue> X(Entity e, string app)
         {
             using (var rb = e.GetXDataForApplication(app))
             {
@@ -72,7 +72,7 @@ namespace TorvoLia
             }
         }
 
-        private static List<string> XS(List<TypedValue> x)
+        internal static List<string> XS(List<TypedValue> x)
         {
             return x == null ? new List<string>() : x
                 .Where(t => t.TypeCode == 1000)

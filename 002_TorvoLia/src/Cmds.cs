@@ -281,14 +281,13 @@ namespace TorvoLia
             int t2 = q.Add(Xlsx.V(sub, 13)); q.Merges.Add("A" + t2 + ":I" + t2);
             q.Add();
             q.Add(new[] { "STT", "Nội dung công việc / diễn giải", "Đơn vị", "Số CK", "Dài (m)", "Rộng (m)", "Cao (m)", "KL 1 CK", "Tổng KL" }.Select(v => Xlsx.V(v, 2)).ToArray());
-            string[] roman = { "I", "II", "III", "IV", "V", "VI", "VII", "VIII", "IX", "X", "XI", "XII", "XIII", "XIV", "XV", "XVI", "XVII", "XVIII", "XIX", "XX" };
             int ns = 0;
             foreach (var s in m.Secs)
             {
                 var lines = s.Lines.Where(l => !skip.Contains(l.Gr.Label)).ToList();
                 if (lines.Count == 0) continue;
                 int head = q.Next, a = head + 1, b = head + lines.Count;
-                q.Add(Xlsx.V(ns < roman.Length ? roman[ns] : (ns + 1).ToString(), 14), Xlsx.V(s.Title, 7), Xlsx.V(s.Unit, 14), Xlsx.V(null, 7), Xlsx.V(null, 7),
+                q.Add(Xlsx.V(KtXlsx.Roman(ns), 14), Xlsx.V(s.Title, 7), Xlsx.V(s.Unit, 14), Xlsx.V(null, 7), Xlsx.V(null, 7),
                     Xlsx.V(null, 7), Xlsx.V(null, 7), Xlsx.V(null, 7), Xlsx.Fm("SUM(I" + a + ":I" + b + ")", lines.Sum(l => l.T), 8));
                 ns++;
                 int k = 0;

@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using AcAp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace TorvoLia
 {
@@ -208,14 +207,7 @@ namespace TorvoLia
         {
             var lv = new ListView { Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details, FullRowSelect = true, GridLines = true,
                 BackColor = DtPalette.InBg, ForeColor = DtPalette.Fg };
-            string f = null;
-            try
-            {
-                var doc = AcAp.DocumentManager.MdiActiveDocument;
-                var prj = doc == null ? null : Storage.Load(doc.Database, false);
-                if (prj != null) prj.S.TryGetValue("xlFileKienTruc", out f);
-            }
-            catch (Exception e) { RibbonUi.Log("FurnView kl: " + e.Message); }
+            string f = KlPane.Exported();
             var rows = f != null && File.Exists(f) ? FirstSheet(f) : new List<List<string>>();
             if (rows.Count == 0) { lv.Columns.Add("Khối lượng", 480); lv.Items.Add(f == null ? "Bản vẽ chưa xuất Excel khối lượng kiến trúc (KLKT)." : "Không đọc được " + f); return lv; }
             int nc = rows.Max(r => r.Count);

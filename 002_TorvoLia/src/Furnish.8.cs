@@ -463,10 +463,7 @@ namespace TorvoLia
             {
                 var bt = (BlockTable)t.GetObject(db.BlockTableId, OpenMode.ForRead);
                 var ms = (BlockTableRecord)t.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-                var lt = (LayerTable)t.GetObject(db.LayerTableId, OpenMode.ForRead);
-                if (!lt.Has(Layer)) { lt.UpgradeOpen(); var L = new LayerTableRecord { Name = Layer, Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 41) }; lt.Add(L); t.AddNewlyCreatedDBObject(L, true); }
-                var ra = (RegAppTable)t.GetObject(db.RegAppTableId, OpenMode.ForRead);
-                if (!ra.Has(App)) { ra.UpgradeOpen(); var a = new RegAppTableRecord { Name = App }; ra.Add(a); t.AddNewlyCreatedDBObject(a, true); }
+                Prepare(t, db);
                 // đồ cùng loại phòng đã đặt trước trong phòng này: thay bằng phương án mới
                 foreach (ObjectId id in ms)
                 {
@@ -487,7 +484,7 @@ namespace TorvoLia
                     {
                         var br = new BlockReference(rf.Position, bid) { Rotation = rf.Rotation, Layer = Layer };
                         ms.AppendEntity(br); t.AddNewlyCreatedDBObject(br, true);
-                        Dyn(br, p.S);
+                        Dyn(br, p.S.State, p.S.Props);
                         br.XData = new ResultBuffer(new TypedValue(1001, App), new TypedValue(1000, p.S.Key),
                             new TypedValue(1000, kind ?? ""), new TypedValue(1000, (p.Off > 1e5 ? -1 : p.Side).ToString(CultureInfo.InvariantCulture)));
                         n++;
@@ -532,12 +529,20 @@ namespace TorvoLia
             return id;
         }
 
-        // thông số block động: "Tên=giá trị; ..." + trạng thái hiển thị
-        static void Dyn(BlockReference br, Spec s)
+        /// <summary>Lớp nội thất KT-NOITHAT và ứng dụng XData VNM_NT (tạo khi chưa có).</summary>
+        internal static void Prepare(Transaction t, Database db)
+        {
+            var lt = (LayerTable)t.GetObject(db.LayerTableId, OpenMode.ForRead);
+            if (!lt.Has(Layer)) { lt.UpgradeOpen(); var L = new LayerTableRecord { Name = Layer, Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 41) }; lt.Add(L); t.AddNewlyCreatedDBObject(L, true); }
+            Acad.RegApp(t, db, App);
+        }
+
+        /// <summary>Block động: trạng thái hiển thị state + thông số props "Tên=giá trị; ...".</summary>
+        internal static void Dyn(BlockReference br, string state, string props)
         {
             if (!br.IsDynamicBlock) return;
             var ps = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-            foreach (string part in (s.Props ?? "").Split(';'))
+            foreach (string part in (props ?? "").Split(';'))
             {
                 int q = part.IndexOf('='); double v;
                 if (q > 0 && double.TryParse(part.Substring(q + 1).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) ps[part.Substring(0, q).Trim()] = v;
@@ -550,13 +555,13 @@ namespace TorvoLia
                     double v;
                     try
                     {
-                        if (p.Value is string) { if (!string.IsNullOrEmpty(s.State)) p.Value = s.State; }
+                        if (p.Value is string) { if (!string.IsNullOrEmpty(state)) p.Value = state; }
                         else if (ps.TryGetValue(p.PropertyName, out v)) p.Value = v;
                     }
                     catch { }
                 }
             }
-            catch (Exception ex) { RibbonUi.Log("Furnish dyn " + s.Block + ": " + ex.Message); }
+            catch (Exception ex) { RibbonUi.Log("Furnish dyn " + br.Name + ": " + ex.Message); }
         }
 
         // ─── Nét vẽ khung món (vitri1) ───

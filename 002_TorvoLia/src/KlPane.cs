@@ -38,8 +38,8 @@ namespace TorvoLia
         protected override IEnumerable<Control> Extra() { return top; }
         protected override bool Placed(string cmd) { return Mine.Contains(cmd); }
 
-        // File Excel KLKT đã ghi cho bản vẽ đang mở (Project "xlFileKienTruc", KtXlsx).
-        private void ShowFile()
+        /// <summary>File Excel KLKT đã ghi cho bản vẽ đang mở (Project "xlFileKienTruc", KtXlsx); null khi chưa xuất.</summary>
+        internal static string Exported()
         {
             string f = null;
             try
@@ -49,6 +49,12 @@ namespace TorvoLia
                 if (prj != null) prj.S.TryGetValue("xlFileKienTruc", out f);
             }
             catch (Exception e) { RibbonUi.Log("BLV KL: " + e.Message); }
+            return f;
+        }
+
+        private void ShowFile()
+        {
+            string f = Exported();
             file.Text = string.IsNullOrWhiteSpace(f) ? "Bản vẽ chưa xuất Excel khối lượng kiến trúc."
                 : "File đã xuất: " + f + (File.Exists(f) ? "" : " (không còn tệp — KLKTCN sẽ hỏi chỗ lưu)");
         }

@@ -186,7 +186,7 @@ namespace TorvoLia
             catch (Exception ex) { RibbonUi.Log("ktui-browse: " + ex); return "ktui-browse: " + ex.Message; }
         }
 
-        static System.Windows.Forms.IWin32Window OwnerWin()
+        internal static System.Windows.Forms.IWin32Window OwnerWin()
         {
             try
             {

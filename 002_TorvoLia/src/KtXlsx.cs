@@ -274,6 +274,6 @@ namespace TorvoLia
 
         static readonly string[] RM = { "I", "II", "III", "IV", "V", "VI", "VII", "VIII", "IX", "X",
                                         "XI", "XII", "XIII", "XIV", "XV", "XVI", "XVII", "XVIII", "XIX", "XX" };
-        static string Roman(int i) { return i < RM.Length ? RM[i] : (i + 1).ToString(); }
+        internal static string Roman(int i) { return i < RM.Length ? RM[i] : (i + 1).ToString(); }
     }
 }

@@ -135,10 +135,7 @@ namespace TorvoLia
         // Tên trục: trục dọc (X) đánh số 1, 2, …; trục ngang (Y) đánh chữ A, B, … Z, AA, AB…
         public static string AxName(bool alongX, int i)
         {
-            if (alongX) return (i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            string s = "";
-            for (int n = i; n >= 0; n = n / 26 - 1) s = (char)('A' + n % 26) + s;
-            return s;
+            return alongX ? (i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture) : Views.ColName(i);
         }
     }
 

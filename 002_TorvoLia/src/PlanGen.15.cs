@@ -141,7 +141,7 @@ namespace TorvoLia
                 }
             }
             foreach(var op in f.Opens.Where(x=>x.CA?.Kind=="WC")){
-                string k3=op.CA.Kind; if(k3=="ANBEP"||k3=="AN"||k3=="BEP"){ miss+=10; f.Notes.Add("Cửa WC mở vào bếp"); }
+                string k3=op.CB?.Kind; if(k3=="ANBEP"||k3=="AN"||k3=="BEP"){ miss+=10; f.Notes.Add("Cửa WC mở vào bếp"); }
                 else if(k3=="KHACH"){ miss+=6; f.Notes.Add("Cửa WC mở ra phòng khách"); }
                 else if(k3=="THO") {miss+=MissSep; f.Notes.Add ("Cửa WC mở vào phòng thờ");}
             }

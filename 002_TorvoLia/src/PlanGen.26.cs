@@ -126,27 +126,27 @@ namespace TorvoLia
         public static readonly IEnumerable<PgOpenModel> OpenModels = new[]
         {
             OM("GO", "Cửa gỗ", false, "Cửa đi gỗ {n} cánh", new[] { 1, 2 }, new[] { "Mặt bằng", "Mặt bằng" },
-                new double[] { 900, 1400 }, new double[] { 700, 1200 }, new double[] { 1200, VWcrD }, 2200, 0, "swing"),
+                new double[] { 900, 1400 }, new double[] { 700, 1200 }, new double[] { 1200, 2000 }, 2200, 0, "swing"),
             OM("GO2L", "Cửa gỗ 2 cánh lệch", false, "Cửa đi gỗ 2 cánh", new[] { 2 }, new[] { "Mặt bằng 2 cánh lệch" },
                 new double[] { 1200 }, new double[] { 1000 }, new double[] { 1600 }, 2200, 0, "swing2l"),
             OM("NK", "Cửa nhôm kính", false, "Cửa đi nhôm kính {n} cánh", new[] { 1, 2, 3, 4 }, new[] { "Mặt bằng", "Mặt bằng", "Mặt bằng", "Mặt bằng" },
-                new double[] { 900, 1400, 2100, 2800 }, new double[] { 600, 1000, LiftShaft, VWcrD }, new double[] { 3000, 3600, 4500, 5400 }, 2400, 0, "glass"),
+                new double[] { 900, 1400, 2100, 2800 }, new double[] { 600, 1000, 1500, 2000 }, new double[] { 3000, 3600, 4500, 5400 }, 2400, 0, "glass"),
             OM("NKL", "Cửa lùa nhôm kính", false, "Cửa lùa nhôm kính", new[] { 2, 4 }, new[] { "Mặt bằng 2 cánh", "Mặt bằng 4 cánh" },
                 new double[] { 1600, 3200 }, new double[] { 1200, 2400 }, new double[] { 2400, 4800 }, 2400, 0, "slide"),
             OM("XEP", "Cửa xếp nhôm kính", false, "Cửa xếp nhôm kính {n} cánh", new[] { 3, 4, 6 }, new[] { "Mặt bằng", "Mặt bằng", "Mặt bằng" },
                 new double[] { 2100, 2800, 4200 }, new double[] { 1800, 2400, 3600 }, new double[] { 2700, 3600, 5400 }, 2400, 0, "fold"),
             OM("TCDD", "Cửa đi tân cổ điển", false, "Cửa đi tân cổ điển {n} cánh", new[] { 2, 4 }, new[] { "Mặt bằng", "Mặt bằng" },
-                new double[] { 1400, 2400 }, new double[] { 1200, 1800 }, new double[] { VWcrD, 2400 }, 2700, 0, "swing"),
+                new double[] { 1400, 2400 }, new double[] { 1200, 1800 }, new double[] { 2000, 2400 }, 2700, 0, "swing"),
             OM("CC", "Cửa cuốn", false, "Cửa cuốn", new int[0], new[] { "Mặt bằng" },
                 new double[] { 3000 }, new double[] { 1200 }, new double[] { 6000 }, 2700, 0, "roll"),
             OM("SK", "Cửa sắt kéo", false, "Cửa sắt kéo", new int[0], new[] { "Mặt bằng" },
                 new double[] { 2400 }, new double[] { 1200 }, new double[] { 4800 }, 2700, 0, "grille"),
             OM("SNK", "Cửa sổ nhôm kính", true, "Cửa sổ nhôm kính {n} cánh", new[] { 1, 2, 3, 4 }, new[] { "Mặt bằng", "Mặt bằng", "Mặt bằng", "Mặt bằng" },
-                new double[] { 700, 1200, 1800, 2400 }, new double[] { 400, 800, 1200, 1600 }, new double[] { 1200, VWcrD, 3000, 4000 }, 1400, 900, "swing"),
+                new double[] { 700, 1200, 1800, 2400 }, new double[] { 400, 800, 1200, 1600 }, new double[] { 1200, 2000, 3000, 4000 }, 1400, 900, "swing"),
             OM("SL", "Cửa sổ lùa", true, "Cửa sổ lùa nhôm kính", new[] { 2, 4 }, new[] { "Mặt bằng 2 cánh", "Mặt bằng 4 cánh" },
                 new double[] { 1400, 2800 }, new double[] { 1000, 2000 }, new double[] { 2400, 4000 }, 1400, 900, "slide"),
             OM("TCD", "Cửa sổ tân cổ điển", true, "Cửa sổ tân cổ điển {n} cánh", new[] { 1, 2 }, new[] { "Mặt bằng", "Mặt bằng" },
-                new double[] { 700, 1200 }, new double[] { 600, 1000 }, new double[] { 1000, VWcrD }, 1800, 700, "swing"),
+                new double[] { 700, 1200 }, new double[] { 600, 1000 }, new double[] { 1000, 2000 }, 1800, 700, "swing"),
         };
         // Ký hiệu lên / xuống của thang tự do (SView): 0 theo tầng, 1..3 hình vẽ, 4 chỉ tay vịn.
         public static readonly string[] FreeStairViews =

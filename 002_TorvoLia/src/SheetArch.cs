@@ -28,7 +28,11 @@ namespace TorvoLia
         static readonly string[] DnHeads = { "MAT BANG", "SO DO", "BANG ", "THONG KE", "THUYET MINH", "CHU THICH", "KY HIEU", "CHI TIET" };
         static readonly Regex TlRx = new Regex(@"(?:^|\s)(?:TL|TỈ LỆ|TI LE)\s*:?\s*1\s*[:/]\s*(\d+(?:\.\d+)?)", RegexOptions.IgnoreCase);
 
-        static string Plain(string s) { return DnText.Plain(Regex.Replace(s ?? "", "%%[UuOo]", "")).Trim(); }
+        // chữ bỏ mã gạch chân / gạch trên %%U, %%O
+        static string Bare(string s) { return Regex.Replace(s ?? "", "%%[UuOo]", "").Trim(); }
+        static string Plain(string s) { return DnText.Plain(Bare(s)).Trim(); }
+        // tên hình bỏ phần "(đoạn i/n)", "(phần i/n)", "(ghi chú)" mà SheetPacker thêm khi tách
+        static string Whole(string title) { return Regex.Replace(title ?? "", @" \((đoạn|phần) \d+/\d+\)$| \(ghi chú\)$", ""); }
         static bool Table(string plainTitle) { return plainTitle.StartsWith("BANG ") || plainTitle.StartsWith("THONG KE"); }
 
         public static List<SheetBox> Collect(Database db, Project prj, SheetCmds.Opt o, List<string> problems)
@@ -104,7 +108,7 @@ namespace TorvoLia
             if (tl != null && double.TryParse(tl.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out v) && v > 0) { sc = v; lab = "1:" + tl.Groups[1].Value; }
             var cand = txt.Where(q => heads.Any(hd => Plain(q.Txt).StartsWith(hd))).OrderByDescending(q => q.H).FirstOrDefault();
             if (cand == null) return;
-            title = Regex.Replace(cand.Txt, "%%[UuOo]", "").Trim();
+            title = Bare(cand.Txt);
             if (sc <= 0) { double raw = cand.H / 5; sc = Std.OrderBy(s => Math.Abs(Math.Log(s / Math.Max(raw, 1e-6)))).First(); }
         }
 
@@ -163,7 +167,7 @@ namespace TorvoLia
                 {
                     string title; double sc; string lab;
                     Name(kv.Value, heads, out title, out sc, out lab);
-                    if (title == null) { title = Regex.Replace(kv.Key.Txt, "%%[UuOo]", "").Trim(); sc = 1; }
+                    if (title == null) { title = Bare(kv.Key.Txt); sc = 1; }
                     figs.Add(Tuple.Create(kv.Value, title, sc, lab));
                 }
             }
@@ -203,7 +207,7 @@ namespace TorvoLia
         /// <summary>Tên tờ: các tên hình trên tờ (bỏ phần đoạn / phần), phần chữ đầu chung chỉ ghi một lần; tối đa 90 ký tự.</summary>
         public static string TitleOf(Sheet s)
         {
-            var ts = s.Boxes.Select(b => Regex.Replace(b.Title ?? "", @" \((đoạn|phần) \d+/\d+\)$| \(ghi chú\)$", "")).Where(t => t != "").Distinct().ToList();
+            var ts = s.Boxes.Select(b => Whole(b.Title)).Where(t => t != "").Distinct().ToList();
             if (ts.Count == 0) return "";
             var w0 = ts[0].Split(' ');
             int n = 0;
@@ -225,7 +229,7 @@ namespace TorvoLia
                 {
                     var f = b.Tag as Fig;
                     if (f != null && f.Key != "") where.Add(Tuple.Create(Plain(f.Key), s.No));
-                    where.Add(Tuple.Create(Plain(Regex.Replace(b.Title ?? "", @" \((đoạn|phần) \d+/\d+\)$| \(ghi chú\)$", "")), s.No));
+                    where.Add(Tuple.Create(Plain(Whole(b.Title)), s.No));
                 }
             var see = new Regex(@"XEM\s+(BẢN VẼ|BAN VE)\s*\S*", RegexOptions.IgnoreCase);
             int n = 0;

@@ -24,11 +24,9 @@ namespace TorvoLia
         /// </summary>
         public static DialogResult ShowDlg(CommonDialog dlg)
         {
-            IWin32Window owner = null;
-            try { IntPtr h = Application.MainWindow.Handle; if (h != IntPtr.Zero) owner = new Owner(h); } catch { }
+            IWin32Window owner = KtUiBridge.OwnerWin();
             return owner != null ? dlg.ShowDialog(owner) : dlg.ShowDialog();
         }
-        sealed class Owner : IWin32Window { public IntPtr Handle { get; private set; } public Owner(IntPtr h) { Handle = h; } }
 
         /// <summary>QLM — hộp thoại QUẢN LÝ MÓNG: loại móng, thông số, số lượng; sau đó vẽ / đặt / thống kê.</summary>
         public void Main()

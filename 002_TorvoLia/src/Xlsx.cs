@@ -168,7 +168,7 @@ namespace TorvoLia
                 int r = s.Base + i + 1;
                 double ht;
                 b.Append("<row r=\"" + r + "\"" + (s.RowHt.TryGetValue(r, out ht) ? " ht=\"" + Num(ht) + "\" customHeight=\"1\"" : "") + ">");
-                for (int c = 0; c < s.Rows[i].Count; c++) b.Append(Cell(s.Rows[i][c], Col(c + 1) + r, s.Name));
+                for (int c = 0; c < s.Rows[i].Count; c++) b.Append(Cell(s.Rows[i][c], Views.ColName(c) + r, s.Name));
                 b.Append("</row>");
             }
             b.Append("</sheetData>");
@@ -219,7 +219,6 @@ namespace TorvoLia
         static string Ext(byte[] b) { return b != null && b.Length > 2 && b[0] == 0xFF && b[1] == 0xD8 ? "jpeg" : "png"; }
         static bool IsNum(double d) { return !double.IsNaN(d) && !double.IsInfinity(d); }
         static string Num(double d) { return d.ToString("R", CultureInfo.InvariantCulture); }
-        static string Col(int i) { string s = ""; while (i > 0) { int m = (i - 1) % 26; s = (char)('A' + m) + s; i = (i - 1) / 26; } return s; }
         static string Esc(string s)
         {
             var b = new StringBuilder();

@@ -208,12 +208,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (text == null && (fn == "acadiso.lin" || fn == "acad.lin")) text = LinDefs.Text(fn == "acad.lin" ? 1 / 25.4 : 1);
             if (text == null) throw new FileNotFoundException("eFileNotFound: " + filename);
             var ltt = (LinetypeTable)H.linetypeTable.Obj;
-            var rx = new System.Text.RegularExpressions.Regex("^" + System.Text.RegularExpressions.Regex.Escape(ltName).Replace("\\*", ".*").Replace("\\?", ".") + "$",
-                                                               System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             int n = 0;
             foreach (var d in LinDefs.Parse(text))
             {
-                if (!rx.IsMatch(d.Name)) continue;
+                if (!Autodesk.AutoCAD.EditorInput.WildCard.Match(ltName, d.Name)) continue;
                 n++;
                 if (ltt.Has(d.Name)) continue;
                 ltt.AssertWriteEnabled();
