@@ -528,15 +528,17 @@ namespace TorvoLia.Tests
             }
         }
 
-        // ── hub, menu bar and ribbon (the COM menu bar and the WPF ribbon cannot run here) ──
+        // ── menu bar ──
+        // MENUDT fills the four pop-up menus of the stand-in's menu bar; run again, it refills the same four.
         [Fact]
-        public void Nhom_menudt_and_rib_reach_what_the_stand_in_has()
+        public void Menudt_twice_fills_the_same_four_menus()
         {
-            var r = Acad.Run("NHOM\nXX\n*Cancel*\nMENUDT\nRIB\n");
-            Assert.Contains("Nhóm lệnh [TI/CT/KL/BTK/HS]: XX\nInvalid option keyword.\nNhóm lệnh [TI/CT/KL/BTK/HS]: *Cancel*", r.Out);
-            // MENUDT sets MENUBAR, then the COM menu bar (AcadApplication) is missing: the command's own message.
-            Assert.Contains("Không tạo được menu: ", r.Out);
-            Assert.Contains("Ribbon chưa sẵn sàng (đang ở chế độ menu cổ điển?). Gõ RIBBON để bật Ribbon rồi chạy lại RIB.", r.Out);
+            var r = Acad.Run("MENUDT\nMENUDT\n");
+            // Rows of MenuBarUi.Kc, ArchRibbon.List, DnRibbon.List and HtRibbon.List.
+            string rep = "Đã đặt menu \"Dalmerix Kết cấu\" (65 lệnh), \"Dalmerix Kiến trúc\" (96 lệnh), \"Dalmerix Điện nước\" (13 lệnh) và \"Dalmerix Hạ tầng\" (7 lệnh) lên thanh menu.";
+            Assert.Contains("Command: MENUDT\n" + rep + "\nCommand: MENUDT\n" + rep + "\n", r.Out);
+            Assert.Equal(2, Count(r.Out, "Đã đặt menu"));
+            Assert.DoesNotContain("Không tạo được menu", r.Out);
         }
 
         // ── rules the jobs rest on ──

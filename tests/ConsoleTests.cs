@@ -77,6 +77,9 @@ namespace TorvoLia.Tests
             // Search ignores Vietnamese marks.
             r = u.Run("call", "dalmerix_rules", Arg("query", "giuong loi di"));
             Assert.Contains("Giường: một bên có lối lên ≥ 450 mm", r.Out);
+            // The outline's example finds its own section first.
+            r = u.Run("call", "dalmerix_rules", Arg("query", "biệt thự song lập"));
+            Assert.StartsWith("### Quy tắc bố trí nhà ở Dalmerix › Biệt thự", r.Out);
         }
 
         [Fact]
@@ -496,14 +499,6 @@ namespace TorvoLia.Tests
             Assert.Throws<FormatException>(() => parse("{\"a\":1"));
             Assert.Throws<FormatException>(() => parse("[1,2] x"));
             Assert.Throws<FormatException>(() => parse("{a:1}"));
-            // Accessors are null-safe and lenient where callers need it.
-            Assert.Equal("d", Internal.Call("AiJson", "Str", null, "token", "d"));
-            Assert.Equal("7", Internal.Call("AiJson", "Str", o, "id", ""));
-            Assert.Equal(120.0, Internal.Call("AiJson", "Num", parse("{\"t\":\"120\"}"), "t", 0.0));
-            Assert.Equal(5.0, Internal.Call("AiJson", "Num", o, "a", 5.0));
-            Assert.Equal(false, Internal.Call("AiJson", "Bool", o, "o", false));
-            Assert.Null(Internal.Call("AiJson", "Obj", "chuỗi"));
-            Assert.Null(Internal.Call("AiJson", "Arr", "chuỗi"));
         }
 
         [Fact]

@@ -92,7 +92,7 @@ namespace TorvoLia.Tests
     }
 
     /// <summary>Runs the plug-in in acad.exe (the AutoCAD stand-in) on a script: command names, LISP calls
-    /// and prompt answers, one a line, as DESIGN.md describes; with dwg, acad.exe opens that drawing first.</summary>
+    /// and prompt answers, one a line, as the README describes; with dwg, acad.exe opens that drawing first.</summary>
     public static class Acad
     {
         public static Ran Run(string script, string home = null, IDictionary<string, string> env = null, int timeoutMs = 180000, string dwg = null)
@@ -103,12 +103,20 @@ namespace TorvoLia.Tests
             return Proc.Mono(Repo.AcadExe, dwg == null ? new[] { Repo.PluginDll, file } : new[] { Repo.PluginDll, file, dwg }, null, home, env, timeoutMs);
         }
 
-        /// <summary>Runs a script whose last command opens a modal dialog; returns what was printed before it.</summary>
-        public static string WaitsInDialog(string script)
+        /// <summary>Runs a script whose last command opens a modal dialog and waits in it, until the display shows windows
+        /// whose names begin with each of names (`xwininfo -root -tree`: the dialog's title, its controls' texts).</summary>
+        public static void DialogShows(string script, params string[] names)
         {
-            var e = Assert.Throws<TimeoutException>(() => Run(script, null, null, 10000));
-            Assert.DoesNotContain("Unhandled exception", e.Message);
-            return e.Message.Substring(e.Message.IndexOf('\n') + 1);
+            var run = System.Threading.Tasks.Task.Run(() => Assert.Throws<TimeoutException>(() => Run(script, null, null, 12000)));
+            string seen = "";
+            while (!run.IsCompleted && !names.All(n => seen.Contains("\"" + n)))
+            {
+                Thread.Sleep(300);
+                using (var x = Process.Start(new ProcessStartInfo("xwininfo", "-root -tree") { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 }))
+                { seen = x.StandardOutput.ReadToEnd(); x.WaitForExit(); }
+            }
+            Assert.DoesNotContain("Unhandled exception", run.Result.Message);
+            Assert.True(names.All(n => seen.Contains("\"" + n)), "not shown: " + string.Join(", ", names) + "\n" + seen + run.Result.Message);
         }
     }
 

@@ -62,7 +62,7 @@ namespace TorvoLia.Tests
         [Fact]
         public void Bq_dialog_opens()
         {
-            Assert.EndsWith("Command: BQ", Acad.WaitsInDialog("BQ\n").TrimEnd());
+            Acad.DialogShows("BQ\n", "Dalmerix - Bản quyền", "Dùng thử — còn ");
         }
 
         // Rule (Lic.Trial): the record is kept in four places; one damaged copy is rewritten from the others and the

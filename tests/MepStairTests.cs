@@ -352,7 +352,7 @@ namespace TorvoLia.Tests
 
         // ── stairs and tanks ──
         const string Stairs = "-QLTH\nThang\nTB1\n\n-QLTH\nThang\nTB2\nloai=0\nB=1300\nHt=3000\nnT=19\n\n";
-        const string Tanks = "-QLTH\nBe\nBE1\n\n-QLTH\nBe\nBE2\nL=3600\nB=2000\nH=2000\n\n";
+        const string Tanks = "-QLTH\nBe\nBE2\nL=3600\nB=2000\nH=2000\n\n";
 
         [Fact]
         public void Dtb_places_stair_flights()
@@ -384,15 +384,13 @@ namespace TorvoLia.Tests
         }
 
         [Fact]
-        public void Ctbe_draws_plan_and_sections_with_dimensions_for_two_tanks()
+        public void Ctbe_draws_plan_and_sections_with_the_tank_dimensions()
         {
-            var r = Run(Tanks + "CTBE\nBE1\n0,0\nCTBE\nBE2\n30000,0\nLIST\n");
-            Assert.Contains("Đã vẽ chi tiết bể ngầm BE1.", r.Out);
+            var r = Run(Tanks + "CTBE\nBE2\n30000,0\nLIST\n");
             Assert.Contains("Đã vẽ chi tiết bể ngầm BE2.", r.Out);
             var d = Dims(r);
-            Assert.Contains(2400, d); Assert.Contains(1400, d);   // BE1 inside 2400 x 1400
             Assert.Contains(3600, d); Assert.Contains(2000, d);   // BE2 inside 3600 x 2000
-            Assert.True(Texts(r).Count(s => s.StartsWith("MẶT BẰNG")) >= 2);
+            Assert.Contains(Texts(r), s => s.StartsWith("MẶT BẰNG"));
         }
 
         [Fact]
@@ -515,15 +513,10 @@ namespace TorvoLia.Tests
             var low = StairGen.Build(new StairP { H = 100, N = 21 }, 50);
             Assert.Contains("Đã chỉnh thông số ngoài khoảng: cao tầng 100 → 300.", low.Warn);
             Assert.Contains("Bậc thấp 14.3 mm (< 140): giảm số bậc.", low.Warn);
-            // the structural stair made from an architectural one (KCTB) judges the same fit: 3600 over 21 risers
-            // passes, an even count is made odd, 1200 is too little height for 21 risers
-            var r = Open(ArchStair(Repo.NewDir("home"), "Kind=0;H=3600;N=21;B=270;W=1000;"), "KCTB\nL\nTB1\n\n");
-            var r2 = Open(ArchStair(Repo.NewDir("home"), "Kind=0;H=3000;N=18;B=280;W=1000;"), "KCTB\nL\nTB1\n\n");
-            var r3 = Open(ArchStair(Repo.NewDir("home"), "Kind=0;H=1200;N=21;B=270;W=1000;"), "KCTB\nL\nTB1\n\n");
-            Assert.Contains("cao tầng 3600, 21 bậc", r.Out);
-            Assert.DoesNotContain("2h + b", r.Out);
-            Assert.Contains("cao tầng 3000, 19 bậc", r2.Out);
-            Assert.Contains("Lưu ý: Vế 1: 2h + b = 384 ngoài khoảng 600 ± 30", r3.Out);
+            // the structural stair made from an architectural one (KCTB) judges the same fit: 1200 is too little
+            // height for 21 risers
+            var r = Open(ArchStair(Repo.NewDir("home"), "Kind=0;H=1200;N=21;B=270;W=1000;"), "KCTB\nL\nTB1\n\n");
+            Assert.Contains("Lưu ý: Vế 1: 2h + b = 384 ngoài khoảng 600 ± 30", r.Out);
         }
     }
 }

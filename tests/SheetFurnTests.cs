@@ -510,5 +510,32 @@ namespace TorvoLia.Tests
             Assert.Equal("T", Lisp(r, "(vnm-kt-log"));
             Assert.Empty(Directory.GetFiles(home, "~dtk*.fas"));
         }
+
+        // ════════════ UI under Mono ════════════
+
+        /// <summary>Mono's DrawToBitmap paints a control without its children: the snapshots show them all the same.</summary>
+        [Fact]
+        public void Snapshots_show_the_print_dialog_and_the_pane_with_their_controls()
+        {
+            string home = Repo.NewDir("home"), inbo = Path.Combine(home, "inbo.png"), pane = Path.Combine(home, "noithat.png");
+            var r = Acad.Run("(vnm-inbo-snap " + Q(inbo) + ")\n(vnm-pal-snap \"Nội thất\" " + Q(pane) + ")\n", home);
+            Assert.Equal("T", Lisp(r, "(vnm-pal-snap"));
+            foreach (var png in new[] { inbo, pane })
+                using (var b = new System.Drawing.Bitmap(png))
+                {
+                    var colours = new HashSet<int>();
+                    for (int y = 0; y < b.Height; y += 2) for (int x = 0; x < b.Width; x += 2) colours.Add(b.GetPixel(x, y).ToArgb());
+                    Assert.True(colours.Count > 20, png + ": " + colours.Count + " colours");
+                }
+        }
+
+        /// <summary>TI, CT and KL fill the last row of their two button columns only half: NHOM opens them with the hint below.</summary>
+        [Fact]
+        public void Nhom_opens_groups_with_an_odd_number_of_commands()
+        {
+            var groups = new Dictionary<string, string> { { "TI", "Tiện ích" }, { "CT", "Chi tiết" }, { "KL", "Khối lượng" } };
+            var runs = groups.Select(g => System.Threading.Tasks.Task.Run(() => Acad.DialogShows("NHOM\n" + g.Key + "\n", "Dalmerix - Nhóm lệnh - " + g.Value, "Bấm một lệnh để chạy"))).ToArray();
+            System.Threading.Tasks.Task.WaitAll(runs);
+        }
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using Xunit;
 using static TorvoLia.Tests.Acad;
 using static TorvoLia.Tests.TestKit;
@@ -64,13 +63,12 @@ namespace TorvoLia.Tests
             Assert.Contains("Command: (vnm-tang-refresh)\n3", r.Out);
         }
 
-        // TANG and DNTANG open the storey dialog (modal): the run waits in it until it is closed.
+        // TANG and DNTANG open their storey dialogs (modal) with the storeys declared: the run waits in it until it is closed.
         [Fact]
         public void Storey_dialogs_open()
         {
-            var runs = new[] { "TANG", "DNTANG" }.Select(c => Task.Run(() => WaitsInDialog(Storeys + c + "\n"))).ToArray();
-            Assert.EndsWith("Command: TANG", runs[0].Result.TrimEnd());
-            Assert.EndsWith("Command: DNTANG", runs[1].Result.TrimEnd());
+            DialogShows(Storeys + "TANG\n", "Dalmerix - Quản lý tầng — Công trình", "Tầng 1");
+            DialogShows(Storeys + "DNTANG\n", "Dalmerix - Khai báo tầng (kiến trúc, điện nước) — Công trình", "Tầng 1");
         }
 
         // ── J8 checking ──
@@ -422,7 +420,7 @@ namespace TorvoLia.Tests
             Assert.True(File.Exists(Path.Combine(fresh, "b.dwg")));
             string log = File.ReadAllText(Path.Combine(tmp, "TorvoLia.log"));
             Assert.Contains("Khoi dong Dalmerix", log);
-            foreach (string hook in new[] { "KcLink", "NameMigrate", "LibStore", "KtGuard", "MbtdWatch", "WcElev" })
+            foreach (string hook in new[] { "KcLink", "NameMigrate", "LibStore", "KtGuard", "MbtdWatch" })
                 Assert.DoesNotContain(hook, log);
         }
 

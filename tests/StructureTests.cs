@@ -401,6 +401,20 @@ namespace TorvoLia.Tests
             Assert.Single(Book(file)["Thống kê thép"].Values.Where(v => v == "THỐNG KÊ CỐT THÉP MÓNG"));
         }
 
+        // Rule: groups without steel rows (the crossing deductions) are read back from "Khối lượng", so a workbook
+        // continued with all its groups already in it gets nothing written twice.
+        [Fact]
+        public void Continued_workbook_writes_crossing_deductions_once()
+        {
+            string home = Repo.NewDir("home");
+            var r = RunIn(home, Add("-QLM", "Bang", "MB1"), "MBA\nMB1\n0,0\n4000,0\n\nMBA\nMB1\n2000,-2000\n2000,2000\n\n",
+                "KLM\n\nk.xlsx\nKLM\n\nk.xlsx\nGhitiep\n");
+            Has(r, "File đã có 2 cấu kiện này (MB1 (L=4.00 m; sườn 2.80 m), giao nhau). [Ghitiep/Ghide] <Ghide>: Ghitiep");
+            Has(r, "File đã có đủ các cấu kiện này — không ghi thêm.");
+            // One deduction line each for lean concrete, concrete and formwork.
+            Assert.Equal(3, Book(Path.Combine(home, "k.xlsx"))["Khối lượng"].Values.Count(v => v.StartsWith("Móng băng giao nhau: ")));
+        }
+
         // Rule: objects picked with Chon are the scope: only they are counted, and a table drawn for a
         // selection is not redrawn by CN (it no longer knows the selection).
         [Fact]

@@ -140,7 +140,7 @@ namespace TorvoLia
             {
                 using (Bitmap bmp = new Bitmap(w, h))
                 {
-                    panel.DrawToBitmap(bmp, new Rectangle(0, 0, w, h));
+                    UiCmds.Snap(panel, bmp, new Rectangle(0, 0, w, h));
                     bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
                 }
             }

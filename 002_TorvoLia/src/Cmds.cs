@@ -243,6 +243,10 @@ namespace TorvoLia
                 if (old != null)
                 {
                     var have = old.Names();
+                    // Groups without steel (the crossing deductions) are listed only in "Khối lượng", as lines "<kind> <label>: …".
+                    XOld.Sheet ql;
+                    if (old.Sheets.TryGetValue("Khối lượng", out ql))
+                        have.UnionWith(m.Gs.Where(g => ql.RowsXml.Contains(">" + Xlsx.Esc(Defs.Label[g.It.Type] + " " + g.Label + ": ")) || ql.RowsXml.Contains(">" + Xlsx.Esc(g.Label + ": "))).Select(g => g.Label));
                     var dup = m.Gs.Select(g => g.Label).Where(have.Contains).Distinct().ToList();
                     if (dup.Count > 0)
                     {

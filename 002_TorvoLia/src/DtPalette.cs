@@ -412,7 +412,7 @@ namespace TorvoLia {
                 // Height is capped at 6000 px.
                 using (var bmp = new Bitmap(ctl.Width, Math.Min(ctl.Height, 6000)))
                 {
-                    ctl.DrawToBitmap(bmp, new Rectangle(0, 0, ctl.Width, Math.Min(ctl.Height, 6000)));
+                    UiCmds.Snap(ctl, bmp, new Rectangle(0, 0, ctl.Width, Math.Min(ctl.Height, 6000)));
                     bmp.Save(Convert.ToString(a[1].Value));
                 }
                 // kem anh xem truoc ben canh: <ten>_xem.png

@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Windows.Forms;
-using System.Xml.Linq;
+using System.Text.RegularExpressions;
 
 namespace TorvoLia
 {
@@ -85,7 +84,7 @@ namespace TorvoLia
                 Application.DoEvents();
                 using (var bmp = new Bitmap(Math.Max(1, win.ClientSize.Width), Math.Max(1, win.ClientSize.Height)))
                 {
-                    foreach (Control c in win.Controls) c.DrawToBitmap(bmp, new Rectangle(c.Left, c.Top, c.Width, c.Height));
+                    foreach (Control c in win.Controls) UiCmds.Snap(c, bmp, new Rectangle(c.Left, c.Top, c.Width, c.Height));
                     bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
@@ -216,39 +215,25 @@ namespace TorvoLia
             return lv;
         }
 
-        // đọc ô của sheet đầu trong .xlsx (chuỗi dùng chung + số), theo thứ tự dòng
+        // đọc ô của sheet đầu trong .xlsx (XOld đã đổi chuỗi dùng chung thành chuỗi trong ô), theo thứ tự dòng
         static List<List<string>> FirstSheet(string path)
         {
             var outp = new List<List<string>>();
-            try
+            var x = XOld.Read(path);
+            if (x == null || x.Sheets.Count == 0) return outp;
+            foreach (Match row in Regex.Matches(x.Sheets.Values.First().RowsXml, "<row\\b[^>]*>([\\s\\S]*?)</row>"))
             {
-                using (var z = ZipFile.OpenRead(path))
+                var cells = new List<string>();
+                foreach (Match c in Regex.Matches(row.Groups[1].Value, "<c r=\"([A-Z]+)\\d+\"[^>]*?(?:/>|>([\\s\\S]*?)</c>)"))
                 {
-                    XNamespace ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
-                    var ss = new List<string>();
-                    var se = z.GetEntry("xl/sharedStrings.xml");
-                    if (se != null) using (var s = se.Open()) ss = XDocument.Load(s).Descendants(ns + "si").Select(x => string.Concat(x.Descendants(ns + "t").Select(t => t.Value))).ToList();
-                    var sh = z.GetEntry("xl/worksheets/sheet1.xml");
-                    if (sh == null) return outp;
-                    using (var s = sh.Open())
-                        foreach (var row in XDocument.Load(s).Descendants(ns + "row"))
-                        {
-                            var cells = new List<string>();
-                            foreach (var c in row.Elements(ns + "c"))
-                            {
-                                string r = (string)c.Attribute("r") ?? "";
-                                int col = 0; foreach (char ch in r.TakeWhile(char.IsLetter)) col = col * 26 + (char.ToUpperInvariant(ch) - 'A' + 1);
-                                while (cells.Count < col - 1) cells.Add("");
-                                string v = (string)c.Element(ns + "v") ?? string.Concat(c.Descendants(ns + "t").Select(t => t.Value));
-                                int si;
-                                if ((string)c.Attribute("t") == "s" && int.TryParse(v, out si) && si < ss.Count) v = ss[si];
-                                cells.Add(v ?? "");
-                            }
-                            outp.Add(cells);
-                        }
+                    int col = c.Groups[1].Value.Aggregate(0, (n, ch) => n * 26 + ch - 'A' + 1);
+                    while (cells.Count < col - 1) cells.Add("");
+                    var v = Regex.Match(c.Groups[2].Value, "<v>([^<]*)</v>");
+                    cells.Add(System.Net.WebUtility.HtmlDecode(v.Success ? v.Groups[1].Value
+                        : string.Concat(Regex.Matches(c.Groups[2].Value, "<t[^>]*>([^<]*)</t>").Cast<Match>().Select(t => t.Groups[1].Value))));
                 }
+                outp.Add(cells);
             }
-            catch (Exception ex) { RibbonUi.Log("FurnView kl doc: " + ex.Message); }
             return outp;
         }
     }

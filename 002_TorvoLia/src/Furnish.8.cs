@@ -396,7 +396,7 @@ namespace TorvoLia
                         var p = s == 0 ? new Point2d(r.U0 + aa, r.V0) : s == 1 ? new Point2d(r.U1, r.V0 + aa) : s == 2 ? new Point2d(r.U1 - aa, r.V1) : new Point2d(r.U0, r.V1 - aa);
                         // chỉ tường chạy dọc cạnh này (lệch dưới ~20°) — tường vuông góc ở hai góc không tính
                         bool wall = segs.Any(g => { double du = Math.Abs(g[1].X - g[0].X), dv = Math.Abs(g[1].Y - g[0].Y);
-                            return (s % 2 == 0 ? dv <= .35 * du : du <= .35 * dv) && SegDist(p, g[0], g[1]) < near; });
+                            return (s % 2 == 0 ? dv <= .35 * du : du <= .35 * dv) && ElemGeo.SegDist(new[] { g[0].X, g[0].Y }, new[] { g[1].X, g[1].Y }, p.X, p.Y) < near; });
                         bool last = a + step > sp[1] + 1e-6;
                         if (!wall && double.IsNaN(run0)) run0 = aa;
                         if ((wall || last) && !double.IsNaN(run0))
@@ -425,14 +425,6 @@ namespace TorvoLia
             try { x = e.GeometricExtents; } catch { yield break; }
             Point2d a = new Point2d(x.MinPoint.X, x.MinPoint.Y), b = new Point2d(x.MaxPoint.X, x.MinPoint.Y), c = new Point2d(x.MaxPoint.X, x.MaxPoint.Y), d = new Point2d(x.MinPoint.X, x.MaxPoint.Y);
             yield return new[] { a, b }; yield return new[] { b, c }; yield return new[] { c, d }; yield return new[] { d, a };
-        }
-
-        static double SegDist(Point2d p, Point2d a, Point2d b)
-        {
-            double dx = b.X - a.X, dy = b.Y - a.Y, l2 = dx * dx + dy * dy;
-            double k = l2 < 1e-9 ? 0 : Math.Max(0, Math.Min(1, ((p.X - a.X) * dx + (p.Y - a.Y) * dy) / l2));
-            double qx = a.X + k * dx - p.X, qy = a.Y + k * dy - p.Y;
-            return Math.Sqrt(qx * qx + qy * qy);
         }
 
         // ─── Đặt vào bản vẽ ───

@@ -1071,7 +1071,7 @@ namespace TorvoLia {
             try {
                 Refresh();
                 using (Bitmap b = new Bitmap(Width, Height)) {
-                    DrawToBitmap(b, new Rectangle(0, 0, Width, Height));
+                    UiCmds.Snap(this, b, new Rectangle(0, 0, Width, Height));
                     b.Save(png, System.Drawing.Imaging.ImageFormat.Png);
                 }
             } catch { }

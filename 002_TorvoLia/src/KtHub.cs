@@ -106,8 +106,9 @@ namespace TorvoLia
                 ForeColor = Color.FromArgb(110, 110, 110),
                 Margin = new Padding(Dpi.Px(3), Dpi.Px(8), 0, 0)
             };
-            grid.Controls.Add(hint);
-            // The hint spans every column so its width does not stretch a single button column.
+            // The hint sits on a row of its own below the buttons (Mono cannot place a spanning control in a half
+            // full last row) and spans every column so its width does not stretch a single button column.
+            grid.Controls.Add(hint, 0, (items.Count + cols - 1) / cols);
             grid.SetColumnSpan(hint, cols);
             form.Controls.Add(grid);
             return form;

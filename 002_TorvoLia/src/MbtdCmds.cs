@@ -958,7 +958,7 @@ namespace TorvoLia {
                 // drawn.
                 System.Windows.Forms.Application.DoEvents();
                 var bmp = new System.Drawing.Bitmap(ff.ClientSize.Width, ff.ClientSize.Height);
-                try { ed.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height)); bmp.Save(a[1].Value as string, System.Drawing.Imaging.ImageFormat.Png); }
+                try { UiCmds.Snap(ed, bmp, new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height)); bmp.Save(a[1].Value as string, System.Drawing.Imaging.ImageFormat.Png); }
                 finally { bmp.Dispose(); }
                 ff.Close();
               } finally { ff.Dispose(); }

@@ -1095,7 +1095,7 @@ namespace TorvoLia
                 f.Show(); System.Windows.Forms.Application.DoEvents();
                 if (png != null)
                 {
-                    using (var bmp = new Bitmap(f.Width, f.Height)) { f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height)); bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png); }
+                    using (var bmp = new Bitmap(f.Width, f.Height)) { UiCmds.Snap(f, bmp, new Rectangle(0, 0, f.Width, f.Height)); bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png); }
                 }
             }
             // Gives layout and model sheet counts, then the listed sheets' names, with "-" after

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -26,6 +27,31 @@ namespace TorvoLia
         {
             IWin32Window owner = KtUiBridge.OwnerWin();
             return owner != null ? dlg.ShowDialog(owner) : dlg.ShowDialog();
+        }
+
+        static readonly bool mono = Type.GetType("Mono.Runtime") != null;
+
+        /// <summary>
+        /// Draws c into bmp at r as it shows on screen. .NET's DrawToBitmap draws the children too; Mono's paints
+        /// only c's client area (no frame or border) at r's corner, so there each visible child is drawn on top at
+        /// its offset, bottom of the z-order first, cut to c's client area. Under a hidden c (a dialog run without
+        /// showing it) every child reads hidden, so then all are drawn.
+        /// </summary>
+        public static void Snap(Control c, Bitmap bmp, Rectangle r)
+        {
+            c.DrawToBitmap(bmp, r);
+            if (!mono) return;
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.SetClip(Rectangle.Intersect(r, new Rectangle(r.Location, c.ClientSize)));
+                for (int i = c.Controls.Count - 1; i >= 0; i--)
+                {
+                    var k = c.Controls[i];
+                    if ((!k.Visible && c.Visible) || k.Width <= 0 || k.Height <= 0) continue;
+                    using (var kb = new Bitmap(k.Width, k.Height))
+                    { Snap(k, kb, new Rectangle(Point.Empty, k.Size)); g.DrawImageUnscaled(kb, r.X + k.Left, r.Y + k.Top); }
+                }
+            }
         }
 
         /// <summary>QLM — hộp thoại QUẢN LÝ MÓNG: loại móng, thông số, số lượng; sau đó vẽ / đặt / thống kê.</summary>

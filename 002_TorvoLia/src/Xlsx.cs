@@ -219,7 +219,7 @@ namespace TorvoLia
         static string Ext(byte[] b) { return b != null && b.Length > 2 && b[0] == 0xFF && b[1] == 0xD8 ? "jpeg" : "png"; }
         static bool IsNum(double d) { return !double.IsNaN(d) && !double.IsInfinity(d); }
         static string Num(double d) { return d.ToString("R", CultureInfo.InvariantCulture); }
-        static string Esc(string s)
+        internal static string Esc(string s)
         {
             var b = new StringBuilder();
             foreach (char ch in s ?? "")

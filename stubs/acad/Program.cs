@@ -1,4 +1,4 @@
-// Part of the plain stand-in for AutoCAD: acad.exe, which loads a plug-in and runs its commands (DESIGN.md).
+// Part of the plain stand-in for AutoCAD: acad.exe, which loads a plug-in and runs its commands (README.md, "Stand-ins").
 using System;
 using System.IO;
 

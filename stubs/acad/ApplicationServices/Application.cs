@@ -13,8 +13,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static Window MainWindow { get { return Host.Main; } }
         public static Autodesk.AutoCAD.Windows.StatusBar StatusBar { get { return Host.Status; } }
         public static Version Version { get { return new Version(24, 3); } }
-        // The stand-in has no COM automation object.
-        public static object AcadApplication { get { return null; } }
+        // One in-memory automation object for the session (menus only).
+        public static object AcadApplication { get { return AcadAutomation.App; } }
 
         public static event EventHandler Idle { add { Host.Idle += value; } remove { Host.Idle -= value; } }
         public static event EventHandler QuitWillStart { add { Host.QuitWillStart += value; } remove { Host.QuitWillStart -= value; } }

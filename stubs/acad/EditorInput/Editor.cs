@@ -1,5 +1,5 @@
 // Part of the plain stand-in for AutoCAD: the Editor. Prompts print their message and take the next input line
-// (see DESIGN.md "The command line"); messages go to standard output.
+// (see README.md "Stand-ins"); messages go to standard output.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
