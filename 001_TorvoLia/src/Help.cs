@@ -37,7 +37,7 @@ namespace TorvoLia
             // Smoothed idf ln((N+1)/(1+df)), where df counts substring hits in folded text. With
             // 99 paragraphs, a word found in 9 gives ln(100/10) ≈ 2.30. A word found in every
             // paragraph gives ln(1) = 0 and adds nothing.
-            var idf = words.ToDictionary(w => w, w => Math.Log((doc.Count + 1.0) /
+            var idf = words.Distinct().ToDictionary(w => w, w => Math.Log((doc.Count + 1.0) /
                 (1 + doc.Count(p => p[2].Contains(w)))));
             foreach (var p in doc)
             {
