@@ -13,6 +13,7 @@ namespace TorvoLia
     {
         private const int Max = 40;
         private static readonly object lk = new object();
+        private static bool readFailed;
 
         private static string PathOf { get { return Path.Combine(Bridges.Dir, "macros.json"); } }
 
@@ -26,6 +27,7 @@ namespace TorvoLia
             lock (lk)
             {
                 var l = new List<Dictionary<string, object>>();
+                readFailed = false;
                 try
                 {
                     if (!File.Exists(PathOf)) return l;
@@ -35,7 +37,7 @@ namespace TorvoLia
                         if (m != null && AiJson.Str(m, "name", "") != "" && AiJson.Str(m, "code", "") != "") l.Add(m);
                     }
                 }
-                catch (Exception e) { Program.Log("macros: đọc lỗi " + e.Message); }
+                catch (Exception e) { readFailed = true; Program.Log("macros: đọc lỗi " + e.Message); }
                 return l;
             }
         }
@@ -81,6 +83,7 @@ namespace TorvoLia
             lock (lk)
             {
                 var l = All();
+                if (readFailed) throw new InvalidOperationException("Không đọc được macros.json — chưa ghi gì, thử lại sau.");
                 // Identity is the name, ignoring case, plus the app, so one name can exist once
                 // per app. A match is replaced and moved to the end; the 40-button limit applies
                 // only to new buttons.
@@ -101,6 +104,7 @@ namespace TorvoLia
             lock (lk)
             {
                 var l = All();
+                if (readFailed) throw new InvalidOperationException("Không đọc được macros.json — chưa ghi gì, thử lại sau.");
                 // With no app given, the first button with that name in either app is removed.
                 var m = l.FirstOrDefault(x => string.Equals(AiJson.Str(x, "name", ""), (name ?? "").Trim(), StringComparison.OrdinalIgnoreCase)
                                               && (string.IsNullOrEmpty(app) || App(AiJson.Str(x, "app", "")) == App(app)));
