@@ -29,6 +29,8 @@ namespace TorvoLia
         /// and lose one entry.
         /// </summary>
         static readonly object lk = new object();
+        // Set by Read when the file exists but could not be read; checked under lk before rewriting.
+        static bool readFailed;
 
         static string Dir { get { return Path.Combine(Bridges.Dir, "quyuoc"); } }
         static string GlobalFile { get { return Path.Combine(Dir, "chung.json"); } }
@@ -56,6 +58,7 @@ namespace TorvoLia
         static List<Dictionary<string, object>> Read(string file)
         {
             var list = new List<Dictionary<string, object>>();
+            readFailed = false;
             try
             {
                 if (!File.Exists(file)) return list;
@@ -69,7 +72,7 @@ namespace TorvoLia
                     if (d != null && AiJson.Str(d, "text", "") != "") list.Add(d);
                 }
             }
-            catch (Exception e) { Program.Log("quyuoc: đọc lỗi " + e.Message); }
+            catch (Exception e) { readFailed = true; Program.Log("quyuoc: đọc lỗi " + e.Message); }
             return list;
         }
 
@@ -136,6 +139,7 @@ namespace TorvoLia
             {
                 string folder; var file = FileFor(scope, doc, out folder);
                 var items = Read(file);
+                if (readFailed) throw new InvalidOperationException("Không đọc được tệp quy ước — chưa thay đổi gì, thử lại sau.");
                 // A repeat, compared ordinally and ignoring case, returns a message instead of
                 // throwing. Because this check runs before the cap, re-adding an existing rule to
                 // a full list still answers "already have".
@@ -155,6 +159,7 @@ namespace TorvoLia
             {
                 string folder; var file = FileFor(scope, doc, out folder);
                 var items = Read(file);
+                if (readFailed) throw new InvalidOperationException("Không đọc được tệp quy ước — chưa thay đổi gì, thử lại sau.");
                 if (index < 1 || index > items.Count) throw new ArgumentException(
                     "không có quy ước số " + index + " (" + scope + " có " + items.Count + " mục — xem memory_list)");
                 var was = AiJson.Str(items[index - 1], "text", "");
