@@ -907,12 +907,16 @@ namespace TorvoLia {
             // chuỗi gửi đi chỉ lấy mã bọc theo id, mã thật được đọc qua vnm-ai-code
             string send = "(eval (read (cond ((vnm-ai-wrap " + tokStr + ")) (\"(princ)\"))))";
             bool sent = false;
+            bool abandoned = false, didSend = false; object gate = new object();
             DateTime t0 = DateTime.Now;
             // UiCall returns false while CMDACTIVE is non-zero, and Active() returns -1 on
             // failure, which also counts as busy. The send is retried every 300 ms. After 20 s the
             // run is dropped from pend so it no longer counts as pending.
             while (!sent) {
+                try {
                 sent = (bool)UiCall(() => {
+                    lock (gate) {
+                    if (abandoned) return false;
                     if (Active() != 0) return false;       // đang có lệnh chạy → vòng ngoài thử lại
                     Document D = Doc;
                     // Watching starts in the same UI call that sends the string, so no change made
@@ -920,8 +924,14 @@ namespace TorvoLia {
                     if (group) p.Watch(D.Database);        // nghe thay đổi ngay lúc phát lệnh
                     D.Editor.WriteMessage("\n" + marker + " " + (agent != null ? "[" + agent + "] " : "") + label + "\n");
                     D.SendStringToExecute(send + "\n", true, false, false);
+                    didSend = true;
                     return true;
+                    }
                 }, 15000);
+                } catch (TimeoutException) {
+                    lock (gate) { abandoned = true; sent = didSend; }
+                    if (!sent) { lock (pend) { pend.Remove(id); } throw; }
+                }
                 if (!sent) {
                     if ((DateTime.Now - t0).TotalSeconds > 20) {
                         lock (pend) { pend.Remove(id); }
@@ -1114,15 +1124,25 @@ namespace TorvoLia {
             lock (pend) { id = (++seq).ToString(CI); }
             string marker = "[Trợ lý AI] #" + id + ":";
             bool sent = false;
+            bool abandoned = false, didSend = false; object gate = new object();
             DateTime t0 = DateTime.Now;
             while (!sent) {
+                try {
                 sent = (bool)UiCall(() => {
+                    lock (gate) {
+                    if (abandoned) return false;
                     if (Active() != 0) return false;
                     Document dd = Doc;
                     dd.Editor.WriteMessage("\n" + marker + " UNDO " + n + "\n");
                     dd.SendStringToExecute("_.UNDO " + n + " ", true, false, false);   // dấu cách cuối = Enter kết UNDO
+                    didSend = true;
                     return true;
+                    }
                 }, 15000);
+                } catch (TimeoutException) {
+                    lock (gate) { abandoned = true; sent = didSend; }
+                    if (!sent) throw;
+                }
                 if (!sent) {
                     if ((DateTime.Now - t0).TotalSeconds > 20) throw new InvalidOperationException("AutoCAD đang chạy một lệnh khác — thử lại sau");
                     Thread.Sleep(300);
