@@ -346,10 +346,10 @@ namespace TorvoLia
                 catch (Exception ex) { err = ex.Message; }
                 Ui(() =>
                 {
-                    // busy is cleared before the epoch check, so a drawing switch during the audit
-                    // cannot leave the panel stuck busy.
-                    SetBusy(false);
+                    // After Reset the epoch has changed and busy belongs to the new conversation,
+                    // so it is left alone.
                     if (ep != epoch) return;
+                    SetBusy(false);
                     if (err != null) { AddNote("Soát lỗi: " + err, true); return; }
                     var groups = AiDalmerix.LastAudit ?? new List<AuditGroup>();
                     string sum = "Soát bản vẽ (" + AiJson.Num(r, "model_entities", 0) + " đối tượng, "
@@ -397,7 +397,7 @@ namespace TorvoLia
             // Fixing shares the busy flag with chat turns, so only one drawing-writing job runs at
             // a time.
             if (busy) { AddNote("Claude đang trả lời — chờ xong rồi sửa.", false); return; }
-            SetBusy(true); card.SetFixing(g);
+            SetBusy(true); card.SetFixing(g); int ep = epoch;
             new Thread(() =>
             {
                 string msg; bool ok = false;
@@ -413,7 +413,7 @@ namespace TorvoLia
                 catch (Exception ex) { msg = ex.Message; }
                 Ui(() =>
                 {
-                    SetBusy(false);
+                    if (ep == epoch) SetBusy(false);
                     card.MarkFixed(g, ok ? msg + " — gõ U để lùi" : "lỗi: " + msg, ok);
                     if (ok)
                     {
@@ -438,8 +438,8 @@ namespace TorvoLia
                 catch (Exception ex) { err = ex.Message; }
                 Ui(() =>
                 {
-                    SetBusy(false);
                     if (ep != epoch) return;
+                    SetBusy(false);
                     if (err == null && !AiJson.Bool(r, "ok", false)) err = AiJson.Str(r, "error", "lỗi không rõ").Replace("LỖI: ", "");
                     if (err != null) { AddNote("Chưa dựng được 3D: " + err, true); SendNote("Sang SketchUp 3D: " + err, true); CheckSwitch(); return; }
                     string stext = Sketch3dText(AiJson.Str(r, "text", ""));
@@ -477,8 +477,8 @@ namespace TorvoLia
                 catch (Exception ex) { err = ex.Message; }
                 Ui(() =>
                 {
-                    SetBusy(false);
                     if (ep != epoch) return;
+                    SetBusy(false);
                     if (err != null) { AddNote("Nút ▶ " + name + ": " + err, true); CheckSwitch(); return; }
                     string st = AiJson.Str(res, "status", "");
                     // The server refuses flagged macros until confirm=true is sent. A Yes answer
@@ -891,7 +891,7 @@ namespace TorvoLia
                 }
             }
             catch (Exception ex) { Ui(() => { if (ep == epoch) AddNote("Lỗi kết nối bộ chat: " + ex.Message, true); }); }
-            finally { Ui(() => { SetBusy(false); curText = null; CheckSwitch(); }); }
+            finally { Ui(() => { if (ep != epoch) return; SetBusy(false); curText = null; CheckSwitch(); }); }
         }
         void OnEvent(Dictionary<string, object> d)
         {
@@ -952,10 +952,12 @@ namespace TorvoLia
                        + (turnErase > 0 ? ((turnAdd + turnMod > 0 ? " · " : "") + "xóa " + turnErase) : "") + " (" + steps + " bước Undo)."
                        + (hs.Count > 0 ? " Phần mới đang tô sáng." : "");
             turnSteps = turnAdd = turnMod = turnErase = 0; turnHandles.Clear();
+            KeepDraft(true);
             draft = new AiDraftBar(sum, hs.Count > 0);
             int n = steps;
-            draft.Keep += () => KeepDraft(false);
-            draft.Discard += () => DiscardDraft(n);
+            var bar0 = draft;
+            draft.Keep += () => { if (draft == bar0) KeepDraft(false); };
+            draft.Discard += () => { if (draft == bar0) DiscardDraft(n); };
             draft.View += () => AiBridge.ShowHandles(hs);
             Add(draft); curText = null;
             try { if (hs.Count > 0) AiBridge.Highlight(hs); AiBridge.ArmGuard(); } catch { }
