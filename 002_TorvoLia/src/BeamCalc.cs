@@ -96,7 +96,8 @@ namespace TorvoLia {
         }
         // chồng thép sàn = lớp bảo vệ sàn + các lớp thép hai phương; cDs tường minh thì dùng luôn
         public static double SlabStack(double hs) {
-            var prj = Ctx.Prj; var N = prj.N;
+            var prj = Ctx.Prj; if (prj == null) return 0;
+            var N = prj.N;
             double explicitCDS;
             if (N.TryGetValue("cDs", out explicitCDS) && explicitCDS > 0) return explicitCDS;
             // chữ ký rẻ → khi không đổi, bỏ qua SlabShop.Load
