@@ -37,7 +37,7 @@ namespace TorvoLia {
             // CTop is shared static state read by Leg, Compute, Panel and Notes. Setup must run at
             // the start of every entry point so the previous column's top cover does not carry
             // over. A cTop that is not positive falls back to CBot.
-            CTop = V(p, "cTop", CBot) > 0 ? p["cTop"] : CBot;
+            CTop = V(p, "cTop", CBot) > 0 ? V(p, "cTop", CBot) : CBot;
         }
 
         // ================= Dữ liệu tầng =================
@@ -979,7 +979,7 @@ namespace TorvoLia {
             d.Tick(xc - b / 2 + a1, yc + yt);
             d.L(xc - b / 2 + a1, yc + yt, tx, yc + yt, "KT");
             d.Shelf(tx, yc + yt, bA.Mk, ghT, false);
-            if (bB != null && gi.Count > 0)
+            if (bB != null && gi.Count > 0 && layout.Any(q => q.Face == -1 && gi.Contains(q.Row)))
             {
                 double yB = layout.Where(q => q.Face == -1 && gi.Contains(q.Row)).Max(q => q.Y);
                 double xB = xc + b / 4, ytb = yc + h / 2 + xL + 2 * a;
