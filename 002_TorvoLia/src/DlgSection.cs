@@ -22,6 +22,7 @@ namespace TorvoLia
         private readonly Dictionary<string, ScaledImage> images = new Dictionary<string, ScaledImage>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, Label> texts = new Dictionary<string, Label>(StringComparer.OrdinalIgnoreCase);
         private string shape = "";
+        private readonly string source;   // tep DCL | hop thoai
         private readonly Timer debounce = new Timer { Interval = 400 };
         private bool loading;
         private FormPreview fpv;  // xem truoc dong
@@ -49,6 +50,7 @@ namespace TorvoLia
             KtDclModel dcl = null;
             // Without slot 6, the dialog name is used as the info key.
             string infoKey = cfg.Count > 6 && cfg[6] != null ? LispReader.S(cfg[6]) : dialog;
+            source = dclFile + "|" + infoKey;
             // If the DCL is missing or fails to load, the section still shows a header and any
             // FormPreview and command buttons.
             try { if (dclFile != "" && File.Exists(dclFile)) dcl = KtDclModel.Load(dclFile, infoKey); }
@@ -85,7 +87,13 @@ namespace TorvoLia
             Update(data);
         }
 
-        public bool SameShape(object data) => shape != "" && (images.Count + inputs.Count) > 0;
+        // The controls come from the DCL file [0] and the dialog named in it [6], so data naming
+        // another file or dialog needs a new section. The pairs [1] may leave keys out.
+        public bool SameShape(object data)
+        {
+            var cfg = LispReader.L(data);
+            return shape != "" && source == LispReader.S(cfg.Count > 0 ? cfg[0] : null) + "|" + (cfg.Count > 6 && cfg[6] != null ? LispReader.S(cfg[6]) : dialog);
+        }
 
         // ---------- DCL ----------
         internal string Val(string key)
