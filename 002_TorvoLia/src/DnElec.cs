@@ -527,8 +527,10 @@ namespace TorvoLia
                         return null;
                     if (DnGeo.DistB(r.Poly, near) > 450)
                         return null;
-                    // Avoids a second socket of the same code within 300.
-                    if (devs.Any(x => x.Room == ri && x.Grp == 'S' && x.P.Dist(at) < 300 && x.Code == code))
+                    // Avoids a second socket of the same code within 300. OC_R sockets must also
+                    // share the note, so hob and hood sockets can sit at the same spot.
+                    if (devs.Any(x => x.Room == ri && x.Grp == 'S' && x.P.Dist(at) < 300 && x.Code == code
+                        && (code != "OC_R" || x.Note == note)))
                         return null;
                     DnDev d = Dev(code, at, rot, ri, f, "", note);
                     return add(d);
