@@ -1096,7 +1096,7 @@ namespace TorvoLia
             {   // mẫu block: lấy mẫu cùng loại gần kích thước cần nhất
                 // Fixed-size block models swap to the same-type model whose width and depth are
                 // closest by summed difference.
-                List<PgFurnItem> its = FurnItems(b.Kind) ?? new List<PgFurnItem>();
+                List<PgFurnItem> its = (FurnItems != null ? FurnItems(b.Kind) : PlanFurn.Items(b.Kind, null)) ?? new List<PgFurnItem>();
                 PgFurnItem near = its.Where(i => i.Type == g.Type)
                                      .OrderBy(i => Math.Abs(i.W - tw) + Math.Abs(i.D - td)).FirstOrDefault();
                 if (near != null) { g.Name = near.Name; g.Label = near.Label; g.File = near.File; g.Block = near.Block;
