@@ -505,7 +505,7 @@ namespace TorvoLia
                 if (s1.H > 0) s1.H *= sz;
                 else if (s0.Kind != "COMP" && s0.Kind != "SLAB" && s0.Kind != "BEAM" && !s0.IsOpen)
                     s1.H = HOf(e, s0, fh) * sz;
-                if (s0.Kind == "COMP") { s1.SX = s0.SX * sx; s1.SY = s0.SY * sy; s1.SZ = s0.SZ * sz; }
+                if (s0.Kind == "COMP") { s1.SX = (s0.SX <= 0 ? 1 : s0.SX) * sx; s1.SY = (s0.SY <= 0 ? 1 : s0.SY) * sy; s1.SZ = (s0.SZ <= 0 ? 1 : s0.SZ) * sz; }
                 // An opening's Off along its host is scaled by SX only.
                 if (s0.IsOpen) s1.Off = s0.Off * sx;
                 // Children get ids -1, -2, … by index. The loop below remaps each opening's Host
