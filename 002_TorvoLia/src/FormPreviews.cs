@@ -181,7 +181,8 @@ namespace TorvoLia
                     {   // cân: xếp ô vuông, mép xuất phát theo hộp thoại
                         // Starting from the room centre moves the grid by half a tile compared
                         // with starting from the corner.
-                        float sx = -span - (fromCenter ? ww / 2 : 0), sy = -span - (fromCenter ? hh / 2 : 0);
+                        float sx = -(float)Math.Ceiling(span / ww) * ww - (fromCenter ? ww / 2 : 0),
+                              sy = -(float)Math.Ceiling(span / hh) * hh - (fromCenter ? hh / 2 : 0);
                         for (float xx = sx; xx < span; xx += ww) g.DrawLine(p, xx, -span, xx, span);
                         for (float yy = sy; yy < span; yy += hh) g.DrawLine(p, -span, yy, span, yy);
                     }
