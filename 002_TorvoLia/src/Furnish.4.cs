@@ -83,7 +83,7 @@ namespace TorvoLia {
                         cs.Add(w);
                     }
                 };
-                if (mode == 2) {                                              // cabin: kich thuoc theo dien tich
+                if (mode == 2 || (mode == 3 && area >= 6.5)) {                // cabin: kich thuoc theo dien tich
                     double[][] cabs = area >= 5 ? new[]{ new[]{1200.0, 900}, new[]{1000.0, 1000}, new[]{900.0, 900} }
                                     : area >= 3.5 ? new[]{ new[]{1000.0, 900}, new[]{900.0, 900} }
                                     : new[]{ new[]{900.0, 900}, new[]{800.0, 800} };
@@ -128,6 +128,7 @@ namespace TorvoLia {
                 }
                 // Pairs are ranked by preference plus the tub's distance from the door in metres,
                 // and only the best 12 are kept.
+                shower.RemoveAll(x => x.Kind == "CABIN");
                 shower.AddRange(babCs.OrderByDescending(w => w.Pref + (dz != null ? Dist(w.Items[0].Box, dz) / 1000 : 0)).Take(12));
             }
             RibbonUi.Log("   WC " + area.ToString("0.0", CultureInfo.InvariantCulture) + " m2, khu tam thu: " + string.Join(", ", shower.GroupBy(w => w.Kind).Select(g => g.Key + " " + g.Count())));
