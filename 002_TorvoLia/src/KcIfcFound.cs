@@ -102,7 +102,7 @@ namespace TorvoLia
                 if (t1 != null) add(t1, "MAIN", "lưới trên phương X",
                         Lane(t1.N, p["s3"]).Select(q => KcIfc.Straight(t1, ox - t1.Dims[1] / 2.0, oy + q, zt - t1.D / 2.0, -1)));
                 if (t2 != null) add(t2, "MAIN", "lưới trên phương Y",
-                        Lane(t2.N, p["s3"]).Select(q => Swap(KcIfc.Straight(t2, oy - t2.Dims[1] / 2.0, ox + q, zt - t1.D - t2.D / 2.0, -1))));
+                        Lane(t2.N, p["s3"]).Select(q => Swap(KcIfc.Straight(t2, oy - t2.Dims[1] / 2.0, ox + q, zt - (t1 != null ? t1.D : 0) - t2.D / 2.0, -1))));
             }
             else
             {
