@@ -93,9 +93,13 @@ namespace TorvoLia {
                 int idx;
                 // The dep row's first key names a radio group, and its value is parsed as an
                 // index. The Label lists space-separated keys, and only the key at that index is
-                // enabled. With Label "a b c" and value "1", only b is enabled. An empty or
-                // non-numeric value gives -1 and disables all of them.
-                if (!int.TryParse(ValueOf(r.Keys[0]), out idx)) idx = -1;
+                // enabled. With Label "a b c" and value "1", only b is enabled. A button key as
+                // value gives that button's position in the group; an empty or unknown value
+                // gives -1 and disables all of them.
+                string dv = ValueOf(r.Keys[0]);
+                List<Control> rg;
+                if (!int.TryParse(dv, out idx))
+                    idx = dv != "" && radios.TryGetValue(r.Keys[0], out rg) ? rg.FindIndex(x => (string)x.Tag == dv) : -1;
                 string[] names = r.Label.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < names.Length; i++) Enable(names[i], i == idx);
             }
@@ -403,7 +407,11 @@ namespace TorvoLia {
             foreach (KtTile t in model.Tiles) {
                 if (placed.Contains(t.Key) || Fixed.Contains(t.Key)) continue;
                 if (t.Kind == "button" || KtDclModel.IsRadioHost(t.Kind) || t.Kind == "text" || t.Kind == "image") continue;
-                if (t.Kind == "radio_button") misc.Rows.Add(new KtLayouts.Row { Kind = "r", Keys = new[] { t.Key } });
+                if (t.Kind == "radio_button") {
+                    KtLayouts.Row same = misc.Rows.FirstOrDefault(x => x.Kind == "r" && tiles[x.Keys[0]].Group == t.Group);
+                    if (same != null) same.Keys = same.Keys.Concat(new[] { t.Key }).ToArray();
+                    else misc.Rows.Add(new KtLayouts.Row { Kind = "r", Keys = new[] { t.Key } });
+                }
                 else misc.Rows.Add(new KtLayouts.Row { Kind = "f", Keys = new[] { t.Key } });
             }
             KtLayouts.Section hubs = new KtLayouts.Section { Title = "Lệnh cùng nhóm" };
