@@ -205,6 +205,7 @@ namespace TorvoLia
                     r.Kids.Add(Btn("accept", "OK", true, false));
                     r.Kids.Add(Btn("cancel", "Cancel", false, true));
                     r.Kids.Add(Btn("help", "Help...", false, false));
+                    if (t == "ok_cancel_help_info") r.Kids.Add(Btn("info", "Info...", false, false));
                     break;
                 case "errtile": r = new KtDclNode { Type = "text" }; r.Attr["key"] = "error"; break;
                 case "ok_cancel_help_errtile":
