@@ -13,6 +13,7 @@ namespace TorvoLia
     public static class Library
     {
         static readonly CultureInfo IC = CultureInfo.InvariantCulture;
+        static bool loadFailed;
         public class Preset
         {
             public string Type;    // don/bang/coc/giang/cocbt/dam/thang
@@ -37,6 +38,7 @@ namespace TorvoLia
         public static List<Preset> Load()
         {
             var list = new List<Preset>();
+            loadFailed = false;
             try
             {
                 if (!File.Exists(FilePath)) return list;
@@ -64,7 +66,7 @@ namespace TorvoLia
                     list.Add(p);
                 }
             }
-            catch { }
+            catch { loadFailed = true; }
             return list;
         }
         static void SaveAll(List<Preset> list)
@@ -81,6 +83,7 @@ namespace TorvoLia
         public static void Put(Mong it, string name)
         {
             var list = Load();
+            if (loadFailed) throw new IOException("Không đọc được thư viện mẫu " + FilePath + " — chưa ghi gì, thử lại sau.");
             // The name match ignores case, so "M1" replaces "m1" of the same type. The new entry
             // is added last.
             list.RemoveAll(x => x.Type == it.Type && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -94,6 +97,7 @@ namespace TorvoLia
         public static void Delete(string type, string name)
         {
             var list = Load();
+            if (loadFailed) throw new IOException("Không đọc được thư viện mẫu " + FilePath + " — chưa ghi gì, thử lại sau.");
             list.RemoveAll(x => x.Type == type && x.Name == name);
             SaveAll(list);
         }
