@@ -60,6 +60,7 @@ namespace TorvoLia
         private bool building;
         private Dictionary<string, Action<string>> propSet = new Dictionary<string, Action<string>>();
         private readonly List<KeyValuePair<CheckBox, string>> flagBoxes = new List<KeyValuePair<CheckBox, string>>();
+        private readonly ToolTip propTip = new ToolTip();   // chú thích của hàng thuộc tính
 
         // ---------------------------------------------------------------------------------
         public MbEditor()
@@ -398,7 +399,10 @@ namespace TorvoLia
             // callback has finished.
             if (building) return;
             prop.SuspendLayout();
+            propTip.RemoveAll();
+            var oldProps = prop.Controls.Cast<Control>().ToArray();
             prop.Controls.Clear();
+            DisposeLater(oldProps);
             propSet.Clear();
             var b = Picked();
             var o = Edit != null ? Edit.O : null;
@@ -425,7 +429,7 @@ namespace TorvoLia
                     var lk = new CheckBox { Text = "Cố định", Checked = b.Lock, AutoSize = true,
                         ForeColor = b.Lock ? EdTheme.Accent : EdTheme.Fg, Font = EdTheme.FB,
                         Margin = new Padding(10, 4, 6, 0) };
-                    new ToolTip().SetToolTip(lk,
+                    propTip.SetToolTip(lk,
                         "Chốt kích thước + vị trí: không kéo / co giãn / xoay / xóa;" +
                         " khối khác không chen vào. Bỏ tích để sửa.");
                     // BeginInvoke: SetLock dựng lại cả hàng control — chạy sau khi xử lý xong click
@@ -446,7 +450,7 @@ namespace TorvoLia
                         FlatStyle = FlatStyle.Flat, BackColor = EdTheme.Btn, ForeColor = EdTheme.Fg,
                         Font = EdTheme.F, Margin = new Padding(6, 1, 4, 1) };
                     rv.FlatAppearance.BorderColor = Color.FromArgb(90, 100, 115);
-                    new ToolTip().SetToolTip(rv, "Đảo hướng đi lên: bậc đầu sang đầu kia của thang (giữ chỗ thang chiếm)");
+                    propTip.SetToolTip(rv, "Đảo hướng đi lên: bậc đầu sang đầu kia của thang (giữ chỗ thang chiếm)");
                     // BeginInvoke: thao tác dựng lại cả hàng control của nút — chạy sau khi xử lý xong click.
                     rv.Click += (s, e) => { if (IsHandleCreated) BeginInvoke(new Action(() => Canvas.StairReverse(b)));
                         else Canvas.StairReverse(b); };
@@ -528,7 +532,7 @@ namespace TorvoLia
                     var cf = new CheckBox { Text = "cả nội thất", Checked = copyFurn, AutoSize = true,
                         ForeColor = copyFurn ? EdTheme.Accent : EdTheme.Fg,
                         Font = EdTheme.F, Margin = new Padding(0, 5, 8, 0) };
-                    new ToolTip().SetToolTip(cf, "Chép cả đồ nội thất đã đặt trong phòng (bỏ tích: chỉ phòng + cửa, phòng tầng đích để trống)");
+                    propTip.SetToolTip(cf, "Chép cả đồ nội thất đã đặt trong phòng (bỏ tích: chỉ phòng + cửa, phòng tầng đích để trống)");
                     cf.CheckedChanged += (s2, e2) => { copyFurn = cf.Checked;
                         cf.ForeColor = copyFurn ? EdTheme.Accent : EdTheme.Fg; };
                     propSet["cả nội thất"] = txt => { copyFurn = txt == "1" || txt.ToLowerInvariant() == "true"; };
@@ -561,7 +565,7 @@ namespace TorvoLia
                         FlatStyle = FlatStyle.Flat, BackColor = EdTheme.Btn, ForeColor = EdTheme.Fg,
                         Font = EdTheme.F, Margin = new Padding(4, 1, 4, 1) };
                     ga.FlatAppearance.BorderColor = Color.FromArgb(90, 100, 115);
-                    new ToolTip().SetToolTip(ga, "Trục tự động theo bố trí: mép lô + cạnh khối dài nhất, nhịp ≤ 6 m");
+                    propTip.SetToolTip(ga, "Trục tự động theo bố trí: mép lô + cạnh khối dài nhất, nhịp ≤ 6 m");
                     ga.Click += (s, e) => { if (IsHandleCreated) BeginInvoke(new Action(() => SetGrid(true, null, null, null, true)));
                         else SetGrid(true, null, null, null, true); };
                     propSet["Lưới tự động"] = txt => SetGrid(true, null, null, null, true);
@@ -738,6 +742,14 @@ namespace TorvoLia
                     bar.Controls.Add(cb);
                 }
             }
+        }
+
+        // Giải phóng control cũ của hàng thuộc tính sau khi sự kiện đang chạy kết thúc.
+        private void DisposeLater(Control[] old)
+        {
+            if (old.Length == 0) return;
+            if (IsHandleCreated) BeginInvoke(new Action(() => { foreach (var c in old) c.Dispose(); }));
+            else foreach (var c in old) c.Dispose();
         }
 
         // Đồng bộ các tích với cờ hiện tại
@@ -1036,7 +1048,7 @@ namespace TorvoLia
                 BackColor = EdTheme.Btn, ForeColor = EdTheme.Fg, Font = EdTheme.F,
                 Margin = new Padding(6, 1, 4, 1) };
             b.FlatAppearance.BorderColor = Color.FromArgb(90, 100, 115);
-            new ToolTip().SetToolTip(b, tip);
+            propTip.SetToolTip(b, tip);
             // BeginInvoke: thao tác dựng lại cả hàng — chạy sau khi xử lý xong click.
             b.Click += (s, e) => { if (IsHandleCreated) BeginInvoke(act); else act(); };
             propSet[key] = txt => act();
