@@ -122,7 +122,8 @@ namespace TorvoLia {
           PgCell adj = Across(f, c, edge, (a0 + a1) / 2);
           if (adj != null && !adj.Air) continue;   // liền kề ô khác: không mở cửa sổ
           if (adj != null && adj.Kind == "BAL" && c.Kind == "PN") {
-            PgOpen hd = f.Opens.FirstOrDefault(x => x.Kind == "CUABC" || x.Kind == "CUAHIEN");
+            PgOpen hd = f.Opens.FirstOrDefault(x => (x.Kind == "CUABC" || x.Kind == "CUAHIEN")
+              && ReferenceEquals(x.CB, c) && ReferenceEquals(x.CA, adj));
             if (hd != null) { double hx = hd.AlongX ? hd.X : hd.Y;
               double h0 = hx - hd.Width / 2 - 200, h1 = hx + hd.Width / 2 + 200;
               // The window is trimmed only when the balcony door lies on the same wall line within
