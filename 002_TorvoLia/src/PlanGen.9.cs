@@ -124,7 +124,7 @@ namespace TorvoLia
                             }
                             else floor.Core.Add(hang);
                             if (back) floor.Core.Add(new Band("tm", dp, dp, dp)
-                                .C("TM", sw, dp).C("COR", -1, 900));
+                                .C("TM", dp, dp).C("COR", -1, 900));
                             if (v.Well)
                             {
                                 var gb = new Band("gieng", wellH, wellH, wellH).C("GT", sw, sw);
