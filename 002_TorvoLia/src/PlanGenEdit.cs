@@ -304,7 +304,7 @@ namespace TorvoLia
                         List<int> fOwn2, rOwn2;
                         var spec2 = new FloorSpec
                         {
-                            Level = spec.Level, Bottom = spec.Bottom, Top = spec.Top, Tpl = spec.Tpl,
+                            Level = spec.Level, Bottom = spec.Bottom, Top = spec.Top, Tpl = spec.Tpl, Prog = spec.Prog,
                             Title = spec.Title, Height = spec.Height
                         };
                         spec2.Core.AddRange(spec.Core);
