@@ -639,7 +639,7 @@ namespace TorvoLia {
      // Ends created by clipping to 0..len are not real slab ends, so they are skipped.
      if(u==cl&&s[0]<0)continue;if(u==cm&&s[2]>len)continue;
      // The 100 wide block is placed on the outer side of the lower end.
-     bool back=(u==cl&&s[1]<=s[3])||(u==cm&&s[3]<s[1]);
+     bool back=(u==cl&&s[1]<=s[3])||(u==cm&&s[3]>s[1]);
      double x0=back?u-100:u; var pgE=Rect(P,x0,zd-thk,x0+100,zd);
      HatchSolid(add,pgE,"KT-HATCH");var ep=new Polyline();ep.Layer="KT-TUONG";ep.Closed=true;
      for(int i=0;i<4;i++)ep.AddVertexAt(i,pgE[i],0,0,0);add(ep);
