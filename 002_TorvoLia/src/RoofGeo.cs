@@ -389,7 +389,7 @@ namespace TorvoLia {
             // Orthogonality is tested first, so even a rectangular plan goes through MaxRects,
             // which returns it as one rectangle.
             if (Orthogonal(e)) blocks = MaxRects(e);
-            else if (Convex(e)) blocks = new List<List<RP>> { e };
+            else if (Convex(e)) blocks = new List<List<RP>> { new List<RP>(e) };
             else {
                 blocks = new List<List<RP>> { Hull(e) };
                 r.Note = "Đường bao lõm, có cạnh xiên: mái tạm phủ theo bao lồi — chia nhà thành các khối (chữ nhật / lồi) rồi vẽ mái từng khối.";
