@@ -291,7 +291,12 @@ namespace TorvoLia
             // axis-aligned bounding box of the clip boundary is kept.
             var m = f.OriginalInverseBlockTransform * f.ClipSpaceToWorldCoordinateSystemTransform;
             var ext = new Extents3d();
-            foreach (Point2d p in pts) ext.AddPoint(new Point3d(p.X, p.Y, 0).TransformBy(m));
+            bool any = false;
+            foreach (Point2d p in pts)
+            {
+                var q = new Point3d(p.X, p.Y, 0).TransformBy(m);
+                if (any) ext.AddPoint(q); else { ext = new Extents3d(q, q); any = true; }
+            }
             return ext;
         }
 
@@ -347,7 +352,7 @@ namespace TorvoLia
             var nid = bt.Add(nb);
             tr.AddNewlyCreatedDBObject(nb, true);
             if (ids.Count > 0) db.DeepCloneObjects(ids, nid, new IdMapping(), false);
-            br.UpgradeOpen();
+            if (!br.IsWriteEnabled) br.UpgradeOpen();
             br.BlockTableRecord = nid;
         }
 
@@ -467,7 +472,8 @@ namespace TorvoLia
                             {
                                 var f2 = new Dwg();
                                 f2.T(0, 0, "TỈ LỆ 1:" + box.Scale, 2.5, 'r', 't', 0, "TEXT");
-                                string nm2 = "VNM_TL_" + (++seq).ToString("0000");
+                                string nm2;
+                                do { nm2 = "VNM_TL_" + (++seq).ToString("0000"); } while (bt.Has(nm2));
                                 var nb2 = new BlockTableRecord { Name = nm2 };
                                 var nid2 = bt.Add(nb2);
                                 tr.AddNewlyCreatedDBObject(nb2, true);
