@@ -136,8 +136,8 @@ namespace TorvoLia
                         PromptKeywordOptions ko = new PromptKeywordOptions(
                             "\nChép cả cấu kiện (dầm, sàn, cột…) [Co/Khong] <Co>: ", "Co Khong") { AllowNone = true };
                         PromptResult kr = ed.GetKeywords(ko);
-                        // Enter, and any other non-OK result including cancel, means copy
-                        // everything.
+                        if (kr.Status != PromptStatus.OK && kr.Status != PromptStatus.None) break;
+                        // Enter means copy everything, while cancel stops the step at the check above.
                         int n = CopyStorey(db, list, src, dst, kr.Status != PromptStatus.OK || kr.StringResult == "Co");
                         if (n > 0) reg = true;
                         ed.WriteMessage("\nĐã chép {0} đối tượng từ {1} sang {2}.", n, src.Name, dst.Name);
