@@ -558,7 +558,7 @@ namespace TorvoLia
             else
             {
                 d.P(new List<double[]> { pt(ci + y.chan, y.Zfoot), pt(ci, y.Zfoot), pt(ci, y.Vtop), pt(ci + y.moc, y.Vtop) }, false, "THEP");
-                d.P(new List<double[]> { pt(xo - y.chan, y.Zfoot + 30), pt(xo, y.Zfoot + 30), pt(xo, y.Vtop - 30), pt(xo - y.moc, y.Vtop - 30) }, false, "THEP");
+                d.P(new List<double[]> { pt(co - y.chan, y.Zfoot + 30), pt(co, y.Zfoot + 30), pt(co, y.Vtop - 30), pt(co - y.moc, y.Vtop - 30) }, false, "THEP");
             }
             if (y.dt > 0) d.P(new List<double[]> { pt(xx - y.chan, y.Zfoot + 60), pt(xx, y.Zfoot + 60), pt(xx, y.Z2a) }, false, "THEP");
             double hi = a + y.dv + y.dn / 2, ho = t - a - y.dv2 - y.dn / 2;
