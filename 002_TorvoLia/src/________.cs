@@ -184,7 +184,7 @@ namespace TorvoLia
                 }
             };
             SpanBars(ftop,offT,inTop);
-            if(V(p,"d3",0)>0||ndO<=0)SpanBars(fbot,-offB,inBot);
+            if(V(p,"d3",0)>0)SpanBars(fbot,-offB,inBot);
             // rebar dots at all points
             foreach(var pr in inTop.Concat(inBot))s.Bar(pr[0],pr[1],p["d2"]);
             Bar B1=r.BarOf("1"),B3=r.BarOf("3"),B2=r.BarOf("2");
