@@ -466,6 +466,17 @@ namespace TorvoLia.Tests
             Assert.Matches(@"kich ban thu: shot [^\n]*hop\.png \n[^\n]* tra ve \(an\) thu status=1\n[^\n]* LISP xong", trace.Replace("\r", ""));
         }
 
+        // AutoCAD's ok_cancel_help_info cluster ends in an Info button keyed "info".
+        [Fact]
+        public void Ktui_dcl_ok_cancel_help_info_has_the_info_button()
+        {
+            string home = Repo.NewDir("ktui");
+            string dcl = Path.Combine(home, "hoi.dcl");
+            File.WriteAllText(dcl, "hoi : dialog {\n  label = \"Hỏi\";\n  ok_cancel_help_info;\n}\n");
+            var r = Acad.Run("(ktui-dcl-open " + Q(dcl) + " \"hoi\")\n", home);
+            Assert.Contains("\n((\"accept\" \"button\" \"\" \"\" 1 0 0) (\"cancel\" \"button\" \"\" \"\" 1 0 0) (\"help\" \"button\" \"\" \"\" 1 0 0) (\"info\" \"button\" \"\" \"\" 1 0 0))\n", r.Out);
+        }
+
         [Fact]
         public void Kt_xlsx_exports_the_quantities_and_updates_the_file()
         {

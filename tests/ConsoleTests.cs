@@ -80,6 +80,10 @@ namespace TorvoLia.Tests
             // The outline's example finds its own section first.
             r = u.Run("call", "dalmerix_rules", Arg("query", "biệt thự song lập"));
             Assert.StartsWith("### Quy tắc bố trí nhà ở Dalmerix › Biệt thự", r.Out);
+            // A word given twice, once with marks and once without, is one search word.
+            r = u.Run("call", "dalmerix_help", Arg("query", "vẽ tường tuong"));
+            Assert.Equal(0, r.Code);
+            Assert.Contains("TUONG", r.Out);
         }
 
         [Fact]
@@ -156,6 +160,13 @@ namespace TorvoLia.Tests
             r = u.Run("call", "memory_remove", Arg("index", 1, "scope", "chung"));
             Assert.Equal(1, r.Code);
             Assert.Contains("LỖI: không có quy ước số 1", r.Out);
+            // A rule file cut off mid-write is left as it is: the add is refused, not written over it.
+            string chung = Path.Combine(u.Dir, "quyuoc", "chung.json"), half = "{\"folder\":\"\",\"items\":[{\"text\":\"Tường bao dày 200\"},{\"te";
+            File.WriteAllText(chung, half, new UTF8Encoding(false));
+            r = u.Run("call", "memory_add", Arg("text", "Cửa WC 700"));
+            Assert.Equal(1, r.Code);
+            Assert.Contains("LỖI: Không đọc được tệp quy ước", r.Out);
+            Assert.Equal(half, File.ReadAllText(chung));
         }
 
         [Fact]

@@ -20,8 +20,8 @@ namespace TorvoLia.Tests
         // ── the architectural plan ──
         /// <summary>Two storeys (Tầng 2 drawn 20 m right of Tầng 1), each 8 x 10 m with four rooms; WC with
         /// basin, WC pan and shower on both floors, a kitchen sink on Tầng 1; doors between the rooms and a
-        /// front door. rooms = false leaves the room labels out.</summary>
-        static string Plan(string dir, bool rooms = true)
+        /// front door. rooms = false leaves the room labels out; hob = true puts a hob on the kitchen's back wall.</summary>
+        static string Plan(string dir, bool rooms = true, bool hob = false)
         {
             return Save(Path.Combine(dir, "kien truc.dwg"), d =>
             {
@@ -57,6 +57,7 @@ namespace TorvoLia.Tests
                     item("BON_CAU", o + 7650, 7600, -90);
                     item("VOI_SEN", o + 5450, 9550, 0);
                     if (k == 0) item("CHAU_RUA", 2500, 9750, 0);
+                    if (k == 0 && hob) d.Add(new BlockReference(new Point3d(1000, 9775, 0), d.Block("BEP_TU", Rect(-350, -225, 350, 225))));
                 }
             });
         }
@@ -92,10 +93,10 @@ namespace TorvoLia.Tests
         }
 
         /// <summary>The plan with its storeys, then script.</summary>
-        static Ran Mep(string script, bool rooms = true, string home = null)
+        static Ran Mep(string script, bool rooms = true, string home = null, bool hob = false)
         {
             home = home ?? Repo.NewDir("home");
-            return Ok(Acad.Run(Storeys(Plan(home, rooms)) + script, home));
+            return Ok(Acad.Run(Storeys(Plan(home, rooms, hob)) + script, home));
         }
 
         /// <summary>The run ended normally (what it printed otherwise shows in the failure).</summary>
@@ -164,6 +165,14 @@ namespace TorvoLia.Tests
             Assert.True(Ents(r, "INSERT", "DN-D-THIETBI") >= N(c, "DEV:L:DEN_AM") && Ents(r, "LWPOLYLINE", "DN-D-DAY") > 0);
             Assert.Contains("MẶT BẰNG CHIẾU SÁNG TẦNG 1", Texts(r));
             Assert.Contains("MẶT BẰNG Ổ CẮM VÀ THIẾT BỊ ĐIỆN TẦNG 2", Texts(r));
+        }
+
+        [Fact]
+        public void Dnbt_gives_a_hob_on_the_wall_and_its_hood_a_socket_each()
+        {
+            var r = Mep("DNBT\n\n(vnm-dn \"DEVS\" \"Tầng 1\")\n", hob: true);
+            // no hood is drawn, so the hood socket goes above the hob socket, at the same spot on the wall
+            Assert.Equal(2, Regex.Matches(r.Out, "OC_R@1000,10000:").Count);
         }
 
         [Fact]

@@ -394,6 +394,21 @@ namespace TorvoLia.Tests
             Assert.Contains("from (4000,-10690.5989) to (6000,-10690.5989) len 2000", r.Out);
         }
 
+        [Fact]
+        public void Roof_on_a_slanted_outline_keeps_its_eave_around_the_walls_and_cut_ends_outside()
+        {
+            // A drawing with its walls on KT-TUONG, the layer the cut draws its slab and end blocks on.
+            string home = Repo.NewDir("mai"), dwg = Save(Path.Combine(home, "nha.dwg"), d => d.Add(Rect(0, 0, 10000, 8000), "KT-TUONG"));
+            var r = Run("(vnm-roof \"MAKE\" \"20000,0 26000,0 27000,18000 20000,18000\" \"k=2\")\n" + Roof +
+                "(vnm-roof-sec \"CUT\" 0 -20000 1 0 0 1 20000 30000 \"Mai\\t-1000\\t3000\\t7000\\t7000\")\nLIST\n", home, dwg: dwg);
+            // A slanted outline away from the origin: the eave runs 600 outside its walls.
+            Assert.Contains(": (19400,-600) (26567.5919,-600) (27634.2585,18600) (19400,18600)", r.Out);
+            // Cut across the hip roof: the slab ends at both eaves (u = 400 and 11600) get their end block outside the slab.
+            Assert.Equal("1", Lisp(r, "(vnm-roof-sec \"CUT\" 0 -20000 1 0 0 1 20000 30000 \"Mai\\t-1000\\t3000\\t7000\\t7000\")"));
+            Assert.Matches(@"KT-TUONG""  4 vertices, closed, len 600, area 20000: [^\n]*\(300,", r.Out);
+            Assert.Matches(@"KT-TUONG""  4 vertices, closed, len 600, area 20000: [^\n]*\(11700,", r.Out);
+        }
+
         // ── the generator's rules, read back from vnm-mbtd-data ──
 
         // Town-house lots of several sizes (3 storeys + tum, the palette's default programme); generated once.

@@ -248,6 +248,17 @@ namespace TorvoLia.Tests
         }
 
         [Fact]
+        public void Dtrkm_run_again_in_the_same_drawing_names_the_new_scale_notes_apart()
+        {
+            string home = Repo.NewDir("home");
+            string again = "-CHENMODEL\n" + ShopFrames(home) + "\n0\nDTRKM\nA2\nSD-\n2\nBỘ SHOP\n";
+            var r = Acad.Run(again + again + "LIST\n", home);
+            // SD-04 holds 1:50 and 1:75 figures: the second run's scale notes skip the first run's block names
+            Assert.Equal(2, Count(r.Out, "Đã ghép trong Model 4 tờ khổ A2 (kèm danh mục SD-01)."));
+            Assert.Equal(new[] { "VNM_TL_0003", "VNM_TL_0004" }, Inserts(r).Where(i => i.Name.StartsWith("VNM_TL_")).Select(i => i.Name));
+        }
+
+        [Fact]
         public void Chenmodel_inserts_another_drawings_model_shifted_in_y()
         {
             string home = Repo.NewDir("home");

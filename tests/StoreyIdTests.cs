@@ -42,6 +42,15 @@ namespace TorvoLia.Tests
             Assert.Equal(2, Count(r.Out, "LWPOLYLINE  Layer: \"KC-VUNG\""));
         }
 
+        // Cancel at the copy-members prompt of Chep copies nothing; the command goes on.
+        [Fact]
+        public void Tang_copy_cancelled_at_the_members_prompt_copies_nothing()
+        {
+            var r = Run(Plan + "-TANG\nChep\nTầng 1\nTầng 2\n*Cancel*\nDanhsach\n\n");
+            Assert.DoesNotContain("Đã chép", r.Out);
+            Assert.Contains("Tầng 2         +3.600  (chưa có vùng mặt bằng)", r.Out);
+        }
+
         [Fact]
         public void Cntang_redraws_frames_and_through_columns_without_stacking()
         {

@@ -445,6 +445,18 @@ namespace TorvoLia.Tests
             Assert.Equal(2, Rows(r, "block DALMERIX_V1_L5300 ").Count);
         }
 
+        // Rule: a sloped canopy with one layer (no d3) draws one row of distribution bars, as many as its
+        // schedule counts.
+        [Fact]
+        public void Sloped_canopy_draws_the_distribution_bars_it_schedules()
+        {
+            var r = Run(Add("-QLTH", "Ovang", "OV1", "goc=30"), "CTOV\n\n0,0\n", "LIST\n");
+            Has(r, "Đã vẽ chi tiết ô văng OV1.");
+            // Schedule row 2 counts 4 distribution bars a member; the section shows 4 dots.
+            Assert.Equal(4, Rows(r, "LWPOLYLINE  Layer: \"KC-THEP\"  2 vertices, closed").Count);
+            Assert.Single(Rows(r, "TEXT .*\"4\" h 62.5 at \\([\\d.]+,-1162.5\\)"));
+        }
+
         // Rule: Enter at the item prompt takes the current item, which the last command stored in the drawing.
         [Fact]
         public void Enter_takes_the_item_used_last()
