@@ -41,7 +41,7 @@ namespace TorvoLia
             // Rows with fewer than six columns give "" rather than null.
             return (q != null && q.Length > 5) ? q[5] : "";
         }
-        // ----- CỬA MODULE (data-model: xem PgOpenModel.cs) -----
+        // ----- CỬA MODULE (data-model: xem PgFree.cs) -----
         static double OmPick(double[] a, int i)
         { return (a != null && a.Length > 0) ? a[Math.Max(0, Math.Min(i, a.Length - 1))] : 0; }
         /// <summary>

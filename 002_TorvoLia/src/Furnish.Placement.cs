@@ -556,7 +556,7 @@ namespace TorvoLia
             catch (Exception ex) { RibbonUi.Log("Furnish dyn " + br.Name + ": " + ex.Message); }
         }
 
-        // ─── Nét vẽ khung món (vitri1) ───
+        // ─── Nét vẽ khung món (Furnish.ItemShapes.cs) ───
         static Entity Ln(double x1, double y1, double x2, double y2) { return new Line(new Point3d(x1, y1, 0), new Point3d(x2, y2, 0)); }
 
         static Entity Rect(double x0, double y0, double x1, double y1)
