@@ -34,7 +34,7 @@ namespace TorvoLia
             // Both snapshots must be taken before the dialog edits prj, because Cmds.Changed
             // compares against them after the save.
             var snap = Cmds.Snapshot(prj);                       // so sánh để tự cập nhật chi tiết đã vẽ
-            var snapSprings = Cmds.SnapSettings(prj);
+            var snapSet = Cmds.SnapSettings(prj);
 
             var dlg = new MainForm(prj, counts, beams, true);
             Application.ShowModalDialog(dlg);
@@ -54,7 +54,7 @@ namespace TorvoLia
             // action chosen in the dialog.
             try
             {
-                var changed = Cmds.Changed(prj, snap, snapSprings);
+                var changed = Cmds.Changed(prj, snap, snapSet);
                 if (changed.Count > 0)
                 {
                     int n = Cmds.RefreshDrawn(db, prj, changed, true, false);

@@ -667,12 +667,12 @@ namespace TorvoLia
             foreach (var g in cells.GroupBy(c2 => Math.Round(Math.Min(c2[2], c2[3]) / 10) * 10 + "x" + Math.Round(Math.Max(c2[2], c2[3]) / 10) * 10)
                                   .OrderByDescending(g2 => g2.Count()))
             {
-                double ragn = Math.Round(Math.Min(g.First()[2], g.First()[3]) / 10) * 10;
-                double lomn = Math.Round(Math.Max(g.First()[2], g.First()[3]) / 10) * 10;
+                double shortSide = Math.Round(Math.Min(g.First()[2], g.First()[3]) / 10) * 10;
+                double longSide = Math.Round(Math.Max(g.First()[2], g.First()[3]) / 10) * 10;
                 // Reuses an existing non-kieu-2 slab type when thickness is within 1 and each side
                 // is within 11, just over one 10 mm rounding step.
                 var sl = prj.Items.FirstOrDefault(i => i.Type == "san" && i.P["kieu"] < 2 && Math.Abs(i.P["t"] - th) < 1
-                    && Math.Abs(Math.Min(i.P["Lx"], i.P["Ly"]) - ragn) < 11 && Math.Abs(Math.Max(i.P["Lx"], i.P["Ly"]) - lomn) < 11);
+                    && Math.Abs(Math.Min(i.P["Lx"], i.P["Ly"]) - shortSide) < 11 && Math.Abs(Math.Max(i.P["Lx"], i.P["Ly"]) - longSide) < 11);
                 if (sl == null)
                 {
                     sl = Project.NewItem("san", prj.NextName("san"));
@@ -680,8 +680,8 @@ namespace TorvoLia
                     // four. Lx is always the short side. kieu is 1 when long/short ≥ 2, so 3000 ×
                     // 6000 gives 1 and 4000 × 6000 gives 0.
                     if (it != null) foreach (var kv in it.P) sl.P[kv.Key] = kv.Value;
-                    sl.P["t"] = th; sl.P["Lx"] = ragn; sl.P["Ly"] = lomn;
-                    sl.P["kieu"] = lomn / ragn >= 2 ? 1 : 0;
+                    sl.P["t"] = th; sl.P["Lx"] = shortSide; sl.P["Ly"] = longSide;
+                    sl.P["kieu"] = longSide / shortSide >= 2 ? 1 : 0;
                     sl.QtyAuto = true; sl.Qty = 0; // số lượng = số ô vẽ trong bản vẽ
                     prj.Items.Add(sl); made.Add(sl.Name);
                 }
@@ -690,7 +690,7 @@ namespace TorvoLia
                 var gCells = g.Select(c => c[2] <= c[3] != xShortItem ? new[] { c[0], c[1], c[3], c[2], c[4] + Math.PI / 2 } : c).ToList();
                 int nGrp = PlacePanels(db, sl, gCells);
                 added += nGrp;
-                madeQty.Add(sl.Name + " (" + Calc.I(ragn) + "x" + Calc.I(lomn) + ") × " + nGrp);
+                madeQty.Add(sl.Name + " (" + Calc.I(shortSide) + "x" + Calc.I(longSide) + ") × " + nGrp);
             }
             Storage.Save(db, prj);
             ed.WriteMessage("\nĐã vẽ {0} ô sàn dày {1}: {2}.{3}{4}", added, Calc.I(th), string.Join(", ", madeQty),
@@ -802,11 +802,11 @@ namespace TorvoLia
                     // cell within 1 unit of an existing block of this type, or of one placed
                     // earlier in this call, is also skipped. All inserts commit in one
                     // transaction.
-                    double ragn = Math.Round(c[2]), lomn = Math.Round(c[3]);
-                    if (ragn < 300 || lomn < 300) continue;
+                    double lx = Math.Round(c[2]), ly = Math.Round(c[3]);
+                    if (lx < 300 || ly < 300) continue;
                     var at = new Autodesk.AutoCAD.Geometry.Point3d(c[0], c[1], 0);
                     if (existing.Any(q => q.DistanceTo(at) < 1)) continue;
-                    var blk = Acad.DefineBlock(tx, db, Acad.PanelBlockName(it, ragn, lomn), Views.Footprint(Acad.WithPanel(it, ragn, lomn), 0));
+                    var blk = Acad.DefineBlock(tx, db, Acad.PanelBlockName(it, lx, ly), Views.Footprint(Acad.WithPanel(it, lx, ly), 0));
                     Acad.Insert(tx, db, blk, at, c[4]);
                     added++; existing.Add(at);
                 }

@@ -155,17 +155,17 @@ namespace TorvoLia
             foreach (var r in R.Where(x => !double.IsNaN(x.Along)))                   // dim da co cho de: neu xung dot, thu cac vi tri khac
             {
                 if (!R.Any(o => o != r && o.Key != r.Key && hitB(curBox(r), curBox(o))) && !hitAnyObst(curBox(r))) continue;   // khong dung trung dim/obstacle
-                double amsR = (r.Sa + r.Sb) / 2;
+                double mid = (r.Sa + r.Sb) / 2;
                 double emLR = r.Sa - marg - wallClear - r.W / 2, emHR = r.Sb + marg + wallClear + r.W / 2;
                 var cands = new List<double[]>();
-                for (int k = 0; k < 4; k++) cands.Add(V(amsR, r.Far * (step + marg + gap / 2 + k * (gap + marg))));  // cum far: slot cum
+                for (int k = 0; k < 4; k++) cands.Add(V(mid, r.Far * (step + marg + gap / 2 + k * (gap + marg))));  // cum far: slot cum
                 cands.Add(V(emLR, r.AboveSign * (marg + gap / 2)));           // ben trai / ben phai, phia gan
                 cands.Add(V(emHR, r.AboveSign * (marg + gap / 2)));
                 cands.Add(V(emLR, r.Far * (step + marg + gap / 2)));          // ben trai / ben phai, phia xa
                 cands.Add(V(emHR, r.Far * (step + marg + gap / 2)));
                 for (int k = 0; k < 3; k++)                                    // lech doc theo dim tren cac lop xa
                     foreach (double off in new double[] { r.W / 2 + marg, -(r.W / 2 + marg), r.W + 2 * marg, -(r.W + 2 * marg) })
-                        cands.Add(V(amsR + off, r.Far * (step + marg + gap / 2 + k * (gap + marg))));
+                        cands.Add(V(mid + off, r.Far * (step + marg + gap / 2 + k * (gap + marg))));
                 // The first free candidate wins. If none is free, the label stays where it was.
                 foreach (var cd in cands)
                 {

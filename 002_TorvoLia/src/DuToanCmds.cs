@@ -490,21 +490,21 @@ namespace TorvoLia
                     Xlsx.V(string.Join("; ", m.Select(l => l.Part).Distinct())));
             }
             // Tổng hợp theo phần (tầng)
-            var anal = new XSheet { Name = "Tổng hợp theo phần", Cols = new[] { 6.0, 13, 64, 9, 13 }, Freeze = 4 };
-            int ac = anal.Add(Xlsx.V("", 6)); anal.Merges.Add("A" + ac + ":E" + ac);
-            int ar = anal.Add(Xlsx.V("Công trình: " + prjName, 13));
-            anal.Merges.Add("A" + ar + ":E" + ar);
-            anal.Add();
-            anal.Add(new[] { "STT", "Mã hiệu", "Nội dung công việc", "Đơn vị", "Khối lượng" }.Select(v => Xlsx.V(v, 2)).ToArray());
+            var byPart = new XSheet { Name = "Tổng hợp theo phần", Cols = new[] { 6.0, 13, 64, 9, 13 }, Freeze = 4 };
+            int ac = byPart.Add(Xlsx.V("", 6)); byPart.Merges.Add("A" + ac + ":E" + ac);
+            int ar = byPart.Add(Xlsx.V("Công trình: " + prjName, 13));
+            byPart.Merges.Add("A" + ar + ":E" + ar);
+            byPart.Add();
+            byPart.Add(new[] { "STT", "Mã hiệu", "Nội dung công việc", "Đơn vị", "Khối lượng" }.Select(v => Xlsx.V(v, 2)).ToArray());
             foreach (var g in lines.GroupBy(l => l.Part))
             {
-                int pr = anal.Add(Xlsx.Row(Xlsx.V("", 7), Xlsx.V(g.Key, 7), Xlsx.Fill(3, 7)));
-                anal.Merges.Add("B" + pr + ":E" + pr);
+                int pr = byPart.Add(Xlsx.Row(Xlsx.V("", 7), Xlsx.V(g.Key, 7), Xlsx.Fill(3, 7)));
+                byPart.Merges.Add("B" + pr + ":E" + pr);
                 int s = 0;
                 foreach (var L in g)
-                    anal.Add(Xlsx.V(++s, 5), Xlsx.V(L.Code, 10), Xlsx.V(L.Name), Xlsx.V(L.Unit, 10), Xlsx.V(Math.Round(L.Q, 4), 3));
+                    byPart.Add(Xlsx.V(++s, 5), Xlsx.V(L.Code, 10), Xlsx.V(L.Name), Xlsx.V(L.Unit, 10), Xlsx.V(Math.Round(L.Q, 4), 3));
             }
-            Xlsx.Save(file, null, q, sum, anal);
+            Xlsx.Save(file, null, q, sum, byPart);
         }
 
         static double Prod(DtDet d)

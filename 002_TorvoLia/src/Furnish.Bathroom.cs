@@ -106,7 +106,7 @@ namespace TorvoLia {
             // WC rong: ghep bon tam + cabin
             if (mode == 3 && area >= 6.5) {
                 var dz = DoorOnly(r).FirstOrDefault();
-                var babCs = new List<Wet>();
+                var tubCabins = new List<Wet>();
                 foreach (var tub in shower.Where(x => x.Kind == "TUB").ToList()) foreach (var cab in shower.Where(x => x.Kind == "CABIN").ToList()) {
                     var tubPl = tub.Items[0];
                     var cabPl = cab.Items[0];
@@ -123,13 +123,13 @@ namespace TorvoLia {
                         bc.Keep.AddRange(cab.Keep);
                         bc.Access.AddRange(tub.Access);
                         bc.Access.AddRange(cab.Access);
-                        babCs.Add(bc);
+                        tubCabins.Add(bc);
                     }
                 }
                 // Pairs are ranked by preference plus the tub's distance from the door in metres,
                 // and only the best 12 are kept.
                 shower.RemoveAll(x => x.Kind == "CABIN");
-                shower.AddRange(babCs.OrderByDescending(w => w.Pref + (dz != null ? Dist(w.Items[0].Box, dz) / 1000 : 0)).Take(12));
+                shower.AddRange(tubCabins.OrderByDescending(w => w.Pref + (dz != null ? Dist(w.Items[0].Box, dz) / 1000 : 0)).Take(12));
             }
             RibbonUi.Log("   WC " + area.ToString("0.0", CultureInfo.InvariantCulture) + " m2, khu tam thu: " + string.Join(", ", shower.GroupBy(w => w.Kind).Select(g => g.Key + " " + g.Count())));
             if (shower.Count == 0 || (area < 3 && (mode == 0 || mode == 1))) shower.Add(null);
@@ -140,9 +140,9 @@ namespace TorvoLia {
             // so the weights do not depend on room size. For example, 3000×4000 gives 5000.
             double span = Math.Max(1, Math.Sqrt(Math.Pow(r.U1 - r.U0, 2) + Math.Pow(r.V1 - r.V0, 2)));
             for (int k = 0; k < shower.Count; k++) {
-                Wet wetKu = shower[k];
-                var wSol = wetKu != null ? wetKu.Solid : new List<Pl>();
-                var wKeep = wetKu != null ? wetKu.Keep : new List<R2>();
+                Wet wetZone = shower[k];
+                var wSol = wetZone != null ? wetZone.Solid : new List<Pl>();
+                var wKeep = wetZone != null ? wetZone.Keep : new List<R2>();
                 var pStack = new List<int>();
                 // The toilet gets three clearance tiers (side half-width / front). pStack receives
                 // the tier index of each result, where 0 is roomiest and 2 is tight.
@@ -162,7 +162,7 @@ namespace TorvoLia {
                     }
                     for (int j = 0; j < l2.Count; j++) {
                         var l = l2[j];
-                        var worksec = wetKu;
+                        var worksec = wetZone;
                         if (worksec == null && (mode == 0 || mode == 1)) foreach (double sz in new[]{800.0, 700, DoorClear}) {     // WC nho: sen mo chung san khu kho
                             // Take the fitting open shower farthest from the door.
                             var pick = Candidates(r, Param(db, "KHUTAM", sz, sz), new List<Pl>{ ss2, l }, doors, 0, 0, new R2[0]).OrderByDescending(x => dc != null ? Dist(x.Box, dc) : 0).FirstOrDefault();
@@ -200,7 +200,7 @@ namespace TorvoLia {
                     }
                 }
                 // khong xep duoc voi khu tam nao → thu them phuong an khong khu tam
-                if (k == shower.Count - 1 && outp.Count == 0 && wetKu != null) shower.Add(null);
+                if (k == shower.Count - 1 && outp.Count == 0 && wetZone != null) shower.Add(null);
             }
             // loi di tu cua toi cac thiet bi
             if (dc != null) {

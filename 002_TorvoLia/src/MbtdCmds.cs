@@ -378,9 +378,9 @@ namespace TorvoLia {
         if (eb != null) MbtdElems.Opens(sb, eb, P);
         sb.Append(")");
         // Specs saved with "Num=0;" are sent as "Num=1;".
-        Func<PgStair, string> stAlia = s => " (" + Q((s.Spec ?? "").Replace("Num=0;", "Num=1;")) + " (" + P(s.OX, s.OY) + ") "
+        Func<PgStair, string> stairArgs = s => " (" + Q((s.Spec ?? "").Replace("Num=0;", "Num=1;")) + " (" + P(s.OX, s.OY) + ") "
           + N((s.Ang + Math.Atan2(uy, ux)) * 1000) + ")";
-        if (f.Stair != null && f.Stair.Spec != null) sb.Append(stAlia(f.Stair));
+        if (f.Stair != null && f.Stair.Spec != null) sb.Append(stairArgs(f.Stair));
         else if (f.Stair != null) {
           var st = f.Stair;
           double hx = st.FirstSide < 0 ? st.X0 : st.X1, hy = st.Dir > 0 ? st.Y0 + st.Arrive : st.Y1 - st.Arrive;
@@ -442,7 +442,7 @@ namespace TorvoLia {
         }
         sb.Append(")");
         sb.Append(" (");
-        foreach (var st in f.Stairs.Where(x => x.Spec != null)) sb.Append(stAlia(st));
+        foreach (var st in f.Stairs.Where(x => x.Spec != null)) sb.Append(stairArgs(st));
         sb.Append(")");
         // Height falls back to H1 for the ground floor and Hn above.
         double h2 = f.Height > 0 ? f.Height : (idx == 0 ? PlanState.Opt.H1 : PlanState.Opt.Hn);

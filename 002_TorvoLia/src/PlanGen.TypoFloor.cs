@@ -187,8 +187,8 @@ namespace TorvoLia
             {
             var rm = new List<string>(); if (L.Worship) rm.Add("THO"); for (int i = 0; i < L.Beds; i++) rm.Add("PN"); if (L.Family) rm.Add("SHC"); if (rm.Count == 0) rm.Add("SHC");
             // With three rooms including SHC, the shared room moves behind the core and is handled
-            // by shBozo. Without a light well this costs 25.
-            bool shBozo = rm.Count == 3 && rm.Contains("SHC"); if (shBozo) { rm.Remove("SHC"); if (gt <= 0) cost += 25; }
+            // by shcBehind. Without a light well this costs 25.
+            bool shcBehind = rm.Count == 3 && rm.Contains("SHC"); if (shcBehind) { rm.Remove("SHC"); if (gt <= 0) cost += 25; }
             string A = rm[0], Bk = rm.Count > 1 ? rm[1] : null;
             int wc = L.Wcs; bool wcr = false, wcs = false, wch = false;
             // With an ensuite or a single bedroom, a private WC goes to the first room, then the
@@ -218,7 +218,7 @@ namespace TorvoLia
             double curY = yTer, bedY = yTer;
             if (xTer > 0)
             {
-                bool noB = Bk != null && !shBozo && !wcs;
+                bool noB = Bk != null && !shcBehind && !wcs;
                 string so1 = noB ? Bk : (w1k != null ? "KHO" : A);
                 string so1n = noB || w1k == null ? null : "Kho"; bool cb = noB || w1k == null;
                 if (w1k != null) yf(w1k, w1n, false, so1, so1n, cb); else yf(so1, so1n, cb, null, null, false);
@@ -227,7 +227,7 @@ namespace TorvoLia
             // clamped to 2600..4600 plus Ti and rounded to 10. For example, with remT 9000, no
             // nested row and Ti 200, 9000 − 3900 = 5100 is clamped to 4800. The layout is rejected
             // if less than 2800 + Ti is left after it.
-            if (shBozo) { add("HALL", xTer, cs, Cx, yTer, "Sảnh", false); bool w2 = wcs || wch; double remT = Tt - yTer, nestT = w2 ? Bd : 0, shT = Math.Max(2600 + g.Ti, Math.Min(4600 + g.Ti, remT - nestT - (3700 + g.Ti))); shT = Math.Round(shT / 10.0) * 10; if (remT - nestT - shT < 2800 + g.Ti) return null; bedY = yTer + shT; add("SHC", 0, yTer, W, bedY, "Sinh hoạt chung", false); cost += TyRoom("SHC", TyNet(g, yTer, bedY), g.N); curY = bedY; if (wcs) { curY = bedY + Bd; add(Bk, 0, bedY, Wx, curY, null, true); add("WCR", Wx, bedY, W, curY, "WC riêng", false); } else if (wch) { curY = bedY + Bd; add("SHC", 0, bedY, Wx, curY, null, true); add("WC", Wx, bedY, W, curY, "WC", false); } }
+            if (shcBehind) { add("HALL", xTer, cs, Cx, yTer, "Sảnh", false); bool w2 = wcs || wch; double remT = Tt - yTer, nestT = w2 ? Bd : 0, shT = Math.Max(2600 + g.Ti, Math.Min(4600 + g.Ti, remT - nestT - (3700 + g.Ti))); shT = Math.Round(shT / 10.0) * 10; if (remT - nestT - shT < 2800 + g.Ti) return null; bedY = yTer + shT; add("SHC", 0, yTer, W, bedY, "Sinh hoạt chung", false); cost += TyRoom("SHC", TyNet(g, yTer, bedY), g.N); curY = bedY; if (wcs) { curY = bedY + Bd; add(Bk, 0, bedY, Wx, curY, null, true); add("WCR", Wx, bedY, W, curY, "WC riêng", false); } else if (wch) { curY = bedY + Bd; add("SHC", 0, bedY, Wx, curY, null, true); add("WC", Wx, bedY, W, curY, "WC", false); } }
             else if (wcs) { curY = yTer + Bd; add("HALL", xTer, cs, Cx, yTer, "Sảnh", false); add(Bk, 0, yTer, Wx, curY, null, true); add("WCR", Wx, yTer, W, curY, "WC riêng", false); }
             else if (wch && g.Lift) { curY = yTer + Bd; add("HALL", 0, cs, Cx, yTer, "Sảnh", false); add("HALL", 0, yTer, Wx, curY, null, true); add("WC", Wx, yTer, W, curY, "WC", false); }
             else if (wch) { curY = yTer + Bd; add("HALL", 0, cs, Cx, curY, "Sảnh", false); if (W - To - Cx - g.Hw > 3300) { add(L.Laundry ? "GIAT" : "KHO", Cx, yTer, Wx, curY, null, false); add("WC", Wx, yTer, W, curY, "WC", false); } else add("WC", Cx, yTer, W, curY, "WC", false); }
@@ -305,12 +305,12 @@ namespace TorvoLia
                 }
             }
             // tầng 1: WC gầm thang (nếu có)
-            TyU uno = null;
+            TyU underStair = null;
             if (c.Und)
             {
-                uno = TyUnder(opt, s, FreeFloorH(fd, 0));
-                if (uno == null) return null;
-                FreeSetUnder(s, uno.Spec);
+                underStair = TyUnder(opt, s, FreeFloorH(fd, 0));
+                if (underStair == null) return null;
+                FreeSetUnder(s, underStair.Spec);
             }
             // gộp các hộp Link = −1 của mọi tầng về cùng một nhóm
             int hh = 0; foreach (var fl in fd.Floors)
@@ -332,10 +332,10 @@ namespace TorvoLia
                     // Doors narrower than 800 are widened and refitted against the first build.
                     if (q.Kind == "CUA" && q.Width < 800) { q.Width = 800; FreeOpenFit(fp.Floors[li], q); }
                 }
-                if (li == 0 && uno != null)
+                if (li == 0 && underStair != null)
                 {
                     // bỏ cửa trên biên WC/kho gầm thang, thêm cửa WC gầm và cửa kho
-                    foreach (var r in new[] { uno.Wc, uno.Kho }.Where(r => r != null))
+                    foreach (var r in new[] { underStair.Wc, underStair.Kho }.Where(r => r != null))
                         fl.Opens.RemoveAll(q => q.X >= r[0] - 150 && q.X <= r[2] + 150 &&
                             q.Y >= r[1] - 150 && q.Y <= r[3] + 150 &&
                             (q.AlongX ? Math.Min(Math.Abs(q.Y - r[1]), Math.Abs(q.Y - r[3])) < 150
@@ -343,14 +343,14 @@ namespace TorvoLia
                     // The under-stair WC door sits on the WC side given by AtX0, opening inward,
                     // with its hinge set by Front.
                     var dk = new PgFreeOpen { Kind = "CUAWC", AlongX = false,
-                        X = uno.AtX0 ? uno.Wc[0] : uno.Wc[2], Y = (uno.Wc[1] + uno.Wc[3]) / 2,
-                        Width = 700, Into = uno.AtX0 ? 1 : -1, Hinge = uno.Front ? -1 : 1 };
+                        X = underStair.AtX0 ? underStair.Wc[0] : underStair.Wc[2], Y = (underStair.Wc[1] + underStair.Wc[3]) / 2,
+                        Width = 700, Into = underStair.AtX0 ? 1 : -1, Hinge = underStair.Front ? -1 : 1 };
                     FreeOpenFit(fp.Floors[0], dk); fl.Opens.Add(dk);
-                    if (uno.Kho != null)
+                    if (underStair.Kho != null)
                     {
                         var dc2 = new PgFreeOpen { Kind = "CUA", AlongX = true,
-                            X = (uno.Kho[0] + uno.Kho[2]) / 2, Y = uno.Front ? uno.Kho[1] : uno.Kho[3],
-                            Width = 700, Into = uno.Front ? 1 : -1, Hinge = uno.AtX0 ? 1 : -1 };
+                            X = (underStair.Kho[0] + underStair.Kho[2]) / 2, Y = underStair.Front ? underStair.Kho[1] : underStair.Kho[3],
+                            Width = 700, Into = underStair.Front ? 1 : -1, Hinge = underStair.AtX0 ? 1 : -1 };
                         FreeOpenFit(fp.Floors[0], dc2); fl.Opens.Add(dc2);
                     }
                 }
@@ -362,11 +362,11 @@ namespace TorvoLia
             var r2 = FreeBuild(fd);
             // For example, a mirrored lift core with a light well at cs 6000 gives the key
             // "TYPOLGM6000".
-            r2.Key = "TYPO" + (g.Lift ? "L" : "") + (c.Gt > 0 ? "G" : "") + (mir ? "M" : "") + (uno != null ? "U" : "") + c.Cs;
+            r2.Key = "TYPO" + (g.Lift ? "L" : "") + (c.Gt > 0 ? "G" : "") + (mir ? "M" : "") + (underStair != null ? "U" : "") + c.Cs;
             bool qu = s.STurn == 1;
             r2.Summary = g.Lift
                 ? "Mẫu nhà phố có thang máy: hố thang máy " + (g.LW / 1000.0).ToString("0.0") + " m + thang bộ cuốn quanh" + (qu ? " (bậc quạt)" : "") + ", lõi sát tường " + (mir ? "trái" : "phải") + ", sảnh " + (g.Lw / 1000.0).ToString("0.0") + " m dọc tường " + (mir ? "phải" : "trái") + ", WC sau lõi" + (c.Gt > 0 ? ", giếng trời sau lõi" : "")
-                : "Mẫu nhà phố: thang U quay ngang" + (qu ? " (bậc quạt)" : " (chiếu nghỉ)") + " sát tường " + (mir ? "trái" : "phải") + ", lối đi " + (g.Lw / 1000.0).ToString("0.0") + " m dọc tường " + (mir ? "phải" : "trái") + (uno != null ? ", tầng 1 WC gầm thang (bếp rộng thêm), tầng lầu WC sát tường cạnh thang" : ", WC sát tường cạnh thang") + (c.Gt > 0 ? ", giếng trời sau thang" : "");
+                : "Mẫu nhà phố: thang U quay ngang" + (qu ? " (bậc quạt)" : " (chiếu nghỉ)") + " sát tường " + (mir ? "trái" : "phải") + ", lối đi " + (g.Lw / 1000.0).ToString("0.0") + " m dọc tường " + (mir ? "phải" : "trái") + (underStair != null ? ", tầng 1 WC gầm thang (bếp rộng thêm), tầng lầu WC sát tường cạnh thang" : ", WC sát tường cạnh thang") + (c.Gt > 0 ? ", giếng trời sau thang" : "");
             r2.Src = fd; return r2;
         }
         /// <summary>

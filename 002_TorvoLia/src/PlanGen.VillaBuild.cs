@@ -118,12 +118,12 @@ namespace TorvoLia
         {
             PgFloor f = new PgFloor(); f.Level = fs.Level; f.Title = fs.Title;
             f.Height = fs.Height; f.Spec = fs;
-            bool mintPeer = fs.Bottom;
+            bool bottomFloor = fs.Bottom;
 
             double W = o.W, D = o.D;
             // The bottom floor fills the setbacks with yard. Upper floors leave them as voids.
-            string lei = mintPeer ? "SAN" : "THONG",
-                   sht = mintPeer ? "SANSAU" : "THONG";
+            string frontKind = bottomFloor ? "SAN" : "THONG",
+                   rearKind = bottomFloor ? "SANSAU" : "THONG";
             Action<string, double, double, double, double> cell = (k, x0, y0, x1, y1) =>
             {
                 // Slivers under 1 mm, as from a zero setback, make no cell.
@@ -133,10 +133,10 @@ namespace TorvoLia
                     k == "BAL" || k == "STHUONG") c.Air = true;
                 f.Cells.Add(c);
             };
-            cell(lei, 0, 0, W, g.yF);
-            cell(lei, 0, g.yF, g.xL, g.yR);
-            cell(lei, g.xR, g.yF, W, g.yR);
-            cell(sht, 0, g.yR, W, D);
+            cell(frontKind, 0, 0, W, g.yF);
+            cell(frontKind, 0, g.yF, g.xL, g.yR);
+            cell(frontKind, g.xR, g.yF, W, g.yR);
+            cell(rearKind, 0, g.yR, W, D);
             cell(porch[i], g.xa, g.yF, g.xR, g.yM);
             var mid = VMid(o, g, a.Hall, a.Mid);
             // A null from VMid or VSplit rejects the whole floor, even though yard cells were
@@ -166,7 +166,7 @@ namespace TorvoLia
             Walls(f, o, 2);
             Nets(f, o);
 
-            if (mintPeer)
+            if (bottomFloor)
             {
                 PgCell sA = f.Cells.FirstOrDefault(c => c.Kind == "HIEN");
                 // The entrance leads from the HIEN porch into a HALL on yM, or else a KHACH there.
@@ -221,7 +221,7 @@ namespace TorvoLia
             PgCell hall = f.Cells.FirstOrDefault(c => !c.Air && !c.Ext
                 && Math.Abs(c.Y0 - g.yF) < 1 && c.X0 < g.xa - 1);
             // Upper floors gain 4 when the front-left cell is SHC.
-            if (hall != null && !mintPeer && hall.Kind == "SHC") f.Score += 4;
+            if (hall != null && !bottomFloor && hall.Kind == "SHC") f.Score += 4;
             return f;
         }
 

@@ -86,8 +86,8 @@ namespace TorvoLia
                 // For example, prefix "SD-KC-" and first = 1 give SD-KC-01 for the first sheet.
                 // Sheet 100 and up get three digits.
                 s.No = prefix + (first + i).ToString("00");
-                var tits = s.Boxes.Select(b => b.Title).Distinct().ToList();
-                s.Title = tits.Count == 1 ? tits[0] : Join(s.Boxes.Select(b => b.Group).Distinct().ToList(), tits);
+                var boxTitles = s.Boxes.Select(b => b.Title).Distinct().ToList();
+                s.Title = boxTitles.Count == 1 ? boxTitles[0] : Join(s.Boxes.Select(b => b.Group).Distinct().ToList(), boxTitles);
                 var scs = s.Boxes.Select(b => b.Scale).Distinct().ToList();
                 // The sixth tag field lists the base drawings per box. If no box on the sheet has
                 // one, the project's sdCanCu is used.

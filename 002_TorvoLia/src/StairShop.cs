@@ -802,9 +802,9 @@ namespace TorvoLia
             }
             foreach (FG f in k.F)
             {
-                double holo = 2 * h + f.F.B;
+                double stepRule = 2 * h + f.F.B;
                 // Step proportion 2h + b is accepted from 560 to 670 mm.
-                if (holo < 560 || holo > 670) w.Add("Vế " + f.No + ": 2h + b = " + I(holo) +
+                if (stepRule < 560 || stepRule > 670) w.Add("Vế " + f.No + ": 2h + b = " + I(stepRule) +
                     " ngoài khoảng 600 ± 30");
                 // The 1 mm slack stops rounding from raising this warning when depths are equal.
                 if ((f.HiK == 1 || f.HiK == 0) && k.hd + 1 < h + f.tv) w.Add("Vế " + f.No +

@@ -96,11 +96,11 @@ namespace TorvoLia
             var notes = new List<string>();
             if (cl)
             {
-                var zroLen = GiangRunsOf(p).Count > 0;
+                var hasRuns = GiangRunsOf(p).Count > 0;
                 // A given kd is shown as it is when there are runs, otherwise capped at L/2.
                 // Without kd the label reads L/4, with its value added only when there are no
                 // runs.
-                string zoneT = p["kd"] > 0 ? I(zroLen ? p["kd"] : Math.Min(p["kd"], p["L"] / 2)) : (zroLen ? "L/4" : "L/4 = " + I(p["L"] / 4));
+                string zoneT = p["kd"] > 0 ? I(hasRuns ? p["kd"] : Math.Min(p["kd"], p["L"] / 2)) : (hasRuns ? "L/4" : "L/4 = " + I(p["L"] / 4));
                 notes.Add(same ? "Đai Ø" + I(dd) + " a" + I(p["s1"]) + " suốt chiều dài giằng"
                     : "Đai Ø" + I(dd) + " a" + I(p["s1"]) + " trong vùng " + zoneT + " mỗi đầu, a" + I(p["s2"]) + " đoạn giữa");
             }
