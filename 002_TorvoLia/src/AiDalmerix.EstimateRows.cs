@@ -5,9 +5,9 @@ namespace TorvoLia
 {
     internal static partial class AiDalmerix
     {
-        private sealed partial class fp
+        private sealed partial class EstimateRows
         {
-            public void kbg(string name, double area, double coef, string note)
+            public void AddRow(string name, double area, double coef, string note)
             {
                 // Areas at or below 0.01, including zero and negatives, change neither the total
                 // nor the list.
@@ -16,7 +16,7 @@ namespace TorvoLia
                 double v = area * coef;
                 // The total adds unrounded values, so it can differ from summing the rounded
                 // entries.
-                tot += v;
+                Total += v;
                 var d = new Dictionary<string, object>
                 {
                     ["hang_muc"] = name,
@@ -26,7 +26,7 @@ namespace TorvoLia
                 };
                 if (!string.IsNullOrEmpty(note))
                     d["ghi_chu"] = note;
-                items.Add(d);
+                Items.Add(d);
             }
         }
     }

@@ -80,11 +80,11 @@ namespace TorvoLia
         // Hướng ±1 (0 tính là +1: Into / Hinge của cửa chỉ nhận ±1).
         static int Sign(double v) { return v < 0 ? -1 : 1; }
 
-        // Phần còn lại của fp (AiDalmerix.8): bảng hạng mục + tổng quy đổi mà kbg cộng dồn.
-        private sealed partial class fp
+        // Phần còn lại của EstimateRows (AiDalmerix.EstimateRows.cs): bảng hạng mục + tổng quy đổi mà AddRow cộng dồn.
+        private sealed partial class EstimateRows
         {
-            public double tot;
-            public List<object> items = new List<object>();
+            public double Total;
+            public List<object> Items = new List<object>();
         }
     }
 }

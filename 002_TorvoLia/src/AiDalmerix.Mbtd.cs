@@ -84,10 +84,10 @@ namespace TorvoLia
                 // The first floor keeps the original box. The other floors get clones with fresh
                 // Ids, and Link holds the first Id.
                 b0.Id = fr.Next++;
-                var b = b0; b.Link = b.Id;
+                b0.Link = b0.Id;
                 for (int t = 0; t < fr.Floors.Count; t++)
                 {
-                    var copy = t == 0 ? b : b.Clone();
+                    var copy = t == 0 ? b0 : b0.Clone();
                     if (t > 0) copy.Id = fr.Next++;
                     fr.Floors[t].Boxes.Add(copy);
                 }

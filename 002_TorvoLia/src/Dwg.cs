@@ -18,10 +18,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Windows;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.Windows;
-using AcBitmap = System.Drawing.Bitmap;
-using CivDB = Autodesk.AutoCAD.DatabaseServices;
-using CivEd = Autodesk.AutoCAD.EditorInput;
-using CivRT = Autodesk.AutoCAD.Runtime;
 namespace TorvoLia
 {
     public class Dwg

@@ -8,7 +8,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using ACRX = Autodesk.AutoCAD.Runtime.LispFunctionAttribute;
 
 namespace TorvoLia
 {

@@ -12,11 +12,11 @@ using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Autodesk.AutoCAD.Runtime;
 
 namespace TorvoLia {
-    // GV-?: liên kết file bố trí (MBTD) với bản vẽ, do lisp gọi
+    // liên kết file bố trí (MBTD) với bản vẽ, do lisp gọi
     // (vnm-mbtd-link NEW/ERASE/LIST/CHECK/BACKUP/INFO/PATH...):
     // bản vẽ trữ mã đối tượng + rev của file .mbtd (NOD dictionary),
     // file có HEAD (rev; id) để biết đã sửa.
-    internal class MbtdSnap {  // GV-?: trạng thái MBTD lúc nạp liên kết (để trả lại khi vẽ lỗi/hủy)
+    internal class MbtdSnap {  // trạng thái MBTD lúc nạp liên kết (để trả lại khi vẽ lỗi/hủy)
         /// <summary>
         /// Snapshot of the plan state and UI memory that BEGIN overrides, so END, a failure or an
         /// interrupted command can put them back.
@@ -45,7 +45,7 @@ namespace TorvoLia {
             foreach (var kv in mem) UiMem.Set(kv.Key, kv.Value ?? "");
         }
     }
-    public class MbtdLinkCmds {  // GV-?: LISP-only: vnm-mbtd-link
+    public class MbtdLinkCmds {  // LISP-only: vnm-mbtd-link
         private static readonly CultureInfo CI = CultureInfo.InvariantCulture;
         private static long seed = -1;
         private static Database seedDb;
@@ -137,7 +137,7 @@ namespace TorvoLia {
             return "OK";
         }
 
-        // GV-?: tạo file + liên kết ngay khi vẽ mặt bằng;
+        // tạo file + liên kết ngay khi vẽ mặt bằng;
         // chỉ tạo file khi có đối tượng mới để liên kết.
         // forced: ghi đúng đường dẫn đó
         internal static string NewAt(Document doc, string path) { return New(doc, path); }
@@ -324,7 +324,7 @@ namespace TorvoLia {
             }
         }
     }
-    // GV-?: theo dõi liên kết MBTD.
+    // theo dõi liên kết MBTD.
     // Phát hiện bằng FileSystemWatcher (file đổi là biết) + soát khi kích hoạt
     // bản vẽ, việc soát chạy lúc Idle; cả file đang mở trong khung kéo thả.
     internal static class MbtdWatch {
@@ -381,7 +381,7 @@ namespace TorvoLia {
         // Idle: soát liên kết bản vẽ và file đang mở trong khung kéo thả
         private static void OnIdle(object sender, EventArgs e) {
             MbEditor ed = MbtdEdit.Instance;
-            if (ed != null && !string.IsNullOrEmpty(ed.LastFile)) {   // GV-?: khung kéo thả đang mở file: theo dõi cả thư mục file đó
+            if (ed != null && !string.IsNullOrEmpty(ed.LastFile)) {   // khung kéo thả đang mở file: theo dõi cả thư mục file đó
                 try { string d0 = Path.GetDirectoryName(ed.LastFile);
                     // Watch is called only when the frame's folder changes, not on every idle.
                     if (!string.Equals(d0, frameDir, StringComparison.OrdinalIgnoreCase)) { frameDir = d0; Watch(ed.LastFile); }
@@ -395,7 +395,7 @@ namespace TorvoLia {
             try { Check(d); } catch (System.Exception ex) { RibbonUi.Log("MbtdWatch check: " + ex.Message); }
             try { Frame(); } catch (System.Exception ex) { RibbonUi.Log("MbtdWatch frame: " + ex.Message); }
         }
-        // GV-?: file bố trí vừa đổi mà khung kéo thả đang mở đúng file đó
+        // file bố trí vừa đổi mà khung kéo thả đang mở đúng file đó
         // -> nạp lại bản mới vào khung; khung có thay đổi chưa lưu thì không đụng — chỉ nhắc.
         internal static string Frame() {
             MbEditor ed = MbtdEdit.Instance;

@@ -177,11 +177,4 @@ namespace TorvoLia
     }
 
     public enum OpenType { Door, Window, Union }
-
-    // Bộ ba có tên (q, s0, s1).
-    public class bgr<T1, T2, T3>
-    {
-        public T1 q; public T2 s0; public T3 s1;
-        public bgr(T1 q, T2 s0, T3 s1) { this.q = q; this.s0 = s0; this.s1 = s1; }
-    }
 }

@@ -5,10 +5,6 @@ using Autodesk.AutoCAD.Geometry;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace TorvoLia {
-public static partial class PlanGen
-{
-}
-
 public class PgFurnItem
 {
     public string Type;

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace TorvoLia
 {
-    // ============================ PHẦN 2 — SINH PHƯƠNG ÁN ======================
+    // ============================ SINH PHƯƠNG ÁN ======================
     // PgOpt: bộ tham số của yêu cầu (lô đất, kích thước tầng điển hình, tùy chọn).
     // Tách hoàn toàn khỏi phương án (PgPlan): đổi tùy chọn rồi sinh lại, không sửa tay.
 
@@ -276,7 +276,7 @@ namespace TorvoLia
         }
     }
 
-    // ============================ PHẦN 3 — PHƯƠNG ÁN ===========================
+    // ============================ PHƯƠNG ÁN ===========================
 
     public class PgCell
     {

@@ -1,4 +1,3 @@
-#pragma warning disable CA1806, CA1416, CS8981
 using System;
 using System.Collections.Concurrent;
 using System.Linq;

@@ -299,9 +299,9 @@ namespace TorvoLia
                 foreach (var r in L1)
                 {
                     var b = new PgBox { Kind = r.K, X0 = r.X0, Y0 = r.Y0, X1 = r.X1, Y1 = r.Y1, Ext = r.E };
-                    var bi = b; bi.Id = fd.Next++; var q = b; if (r.N != null) q.Name = r.N;
-                    if (r.K == "GT") q.Link = -1; // giếng trời: liên kết xuyên các tầng
-                    fd.Floors[li].Boxes.Add(q);
+                    b.Id = fd.Next++; if (r.N != null) b.Name = r.N;
+                    if (r.K == "GT") b.Link = -1; // giếng trời: liên kết xuyên các tầng
+                    fd.Floors[li].Boxes.Add(b);
                 }
             }
             // tầng 1: WC gầm thang (nếu có)

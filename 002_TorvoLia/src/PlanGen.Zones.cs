@@ -8,7 +8,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
-using grx = Autodesk.AutoCAD.GraphicsInterface;
 
 namespace TorvoLia
 {

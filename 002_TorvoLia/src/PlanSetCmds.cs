@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using ACRX = Autodesk.AutoCAD.Runtime.LispFunctionAttribute;
 
 namespace TorvoLia
 {
@@ -16,7 +15,7 @@ namespace TorvoLia
         private static readonly CultureInfo IC = CultureInfo.InvariantCulture;
         private static string N(double v) { return v.ToString("0.###", IC); }
 
-        [ACRX("vnm-mbtd-plancopy")]
+        [LispFunction("vnm-mbtd-plancopy")]
         public object PlanCopy(ResultBuffer args)
         {
             // When the licence check fails, the function returns nil without touching the drawing.

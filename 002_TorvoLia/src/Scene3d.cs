@@ -54,9 +54,9 @@ namespace TorvoLia {
                 // lies within half the wall thickness plus 30 of the centreline. For T = 200 that
                 // is 130. Its span is clipped to the wall, and spans of 10 or less after clipping
                 // are dropped. The list is sorted by start.
-                List<bgr<PgOpen, double, double>> bs = fl.Opens.Select(q => q.AlongX == ax && Math.Abs((ax ? q.Y : q.X) - mid) <= w.T / 2 + 30
-                    ? new bgr<PgOpen, double, double>(q, Math.Max(a0, (ax ? q.X : q.Y) - q.Width / 2), Math.Min(a1, (ax ? q.X : q.Y) + q.Width / 2))
-                    : null).Where(t => t != null && t.s1 - t.s0 > 10).OrderBy(t => t.s0).ToList();
+                List<Tuple<PgOpen, double, double>> bs = fl.Opens.Select(q => q.AlongX == ax && Math.Abs((ax ? q.Y : q.X) - mid) <= w.T / 2 + 30
+                    ? new Tuple<PgOpen, double, double>(q, Math.Max(a0, (ax ? q.X : q.Y) - q.Width / 2), Math.Min(a1, (ax ? q.X : q.Y) + q.Width / 2))
+                    : null).Where(t => t != null && t.Item3 - t.Item2 > 10).OrderBy(t => t.Item2).ToList();
                 Action<double, double, double, double> put = (s0, s1, z0, z1) => {
                     // Pieces under 1 unit long or tall are dropped. This also absorbs negative
                     // spans from overlaps, and the above-head piece when the opening reaches the
@@ -84,17 +84,17 @@ namespace TorvoLia {
                     put(rs, s1, z0, z1);
                 };
                 double cur = a0;
-                foreach (bgr<PgOpen, double, double> t in bs) {
-                    PgOpen q = t.q;
-                    seg(cur, t.s0, 0, a);
+                foreach (Tuple<PgOpen, double, double> t in bs) {
+                    PgOpen q = t.Item1;
+                    seg(cur, t.Item2, 0, a);
                     // Overlapping openings: h0 starts the below-sill and above-head pieces after
                     // the end of the previous opening. A negative sill is clamped to 0.
-                    double h0 = Math.Max(cur, t.s0), sill = Math.Max(0, q.Sill), top = sill + q.Height;
-                    seg(h0, t.s1, 0, Math.Min(a, sill));
-                    seg(h0, t.s1, Math.Max(0, top), a);
+                    double h0 = Math.Max(cur, t.Item2), sill = Math.Max(0, q.Sill), top = sill + q.Height;
+                    seg(h0, t.Item3, 0, Math.Min(a, sill));
+                    seg(h0, t.Item3, Math.Max(0, top), a);
                     // cur keeps the furthest end reached, so an opening lying inside an earlier
                     // one builds no extra wall.
-                    cur = Math.Max(cur, t.s1);
+                    cur = Math.Max(cur, t.Item3);
                 }
                 seg(cur, a1, 0, a);
             }
