@@ -255,6 +255,37 @@ namespace TorvoLia {
             if (err != null) throw err;
             return res;
         }
+        /// <summary>
+        /// Runs send on the UI thread once no command is active. UiCall's answer is false while
+        /// CMDACTIVE is non-zero, and Active() returns -1 on failure, which also counts as busy; the
+        /// send is retried every 300 ms for 20 s, then busy is thrown. A UI call that times out is
+        /// abandoned, so its callback, if it runs later, no longer sends. giveUp runs before either throw.
+        /// </summary>
+        static void SendWhenIdle(Action send, string busy, Action giveUp) {
+            bool sent = false, abandoned = false; object gate = new object();
+            DateTime t0 = DateTime.Now;
+            while (!sent) {
+                try {
+                    sent = (bool)UiCall(() => {
+                        lock (gate) {
+                            if (abandoned || Active() != 0) return false;   // đang có lệnh chạy → vòng ngoài thử lại
+                            send();
+                            return sent = true;
+                        }
+                    }, 15000);
+                } catch (TimeoutException) {
+                    lock (gate) abandoned = true;
+                    if (!sent) { if (giveUp != null) giveUp(); throw; }
+                }
+                if (!sent) {
+                    if ((DateTime.Now - t0).TotalSeconds > 20) {
+                        if (giveUp != null) giveUp();
+                        throw new InvalidOperationException(busy);
+                    }
+                    Thread.Sleep(300);
+                }
+            }
+        }
         static Document Doc {
             get { Document d = Application.DocumentManager.MdiActiveDocument;
                   if (d == null) throw new InvalidOperationException("AutoCAD chưa mở bản vẽ nào"); return d; }
@@ -906,40 +937,15 @@ namespace TorvoLia {
             p.Wrap = wrap;
             // chuỗi gửi đi chỉ lấy mã bọc theo id, mã thật được đọc qua vnm-ai-code
             string send = "(eval (read (cond ((vnm-ai-wrap " + tokStr + ")) (\"(princ)\"))))";
-            bool sent = false;
-            bool abandoned = false, didSend = false; object gate = new object();
-            DateTime t0 = DateTime.Now;
-            // UiCall returns false while CMDACTIVE is non-zero, and Active() returns -1 on
-            // failure, which also counts as busy. The send is retried every 300 ms. After 20 s the
-            // run is dropped from pend so it no longer counts as pending.
-            while (!sent) {
-                try {
-                sent = (bool)UiCall(() => {
-                    lock (gate) {
-                    if (abandoned) return false;
-                    if (Active() != 0) return false;       // đang có lệnh chạy → vòng ngoài thử lại
-                    Document D = Doc;
-                    // Watching starts in the same UI call that sends the string, so no change made
-                    // by the run can slip in before the handlers are attached.
-                    if (group) p.Watch(D.Database);        // nghe thay đổi ngay lúc phát lệnh
-                    D.Editor.WriteMessage("\n" + marker + " " + (agent != null ? "[" + agent + "] " : "") + label + "\n");
-                    D.SendStringToExecute(send + "\n", true, false, false);
-                    didSend = true;
-                    return true;
-                    }
-                }, 15000);
-                } catch (TimeoutException) {
-                    lock (gate) { abandoned = true; sent = didSend; }
-                    if (!sent) { lock (pend) { pend.Remove(id); } throw; }
-                }
-                if (!sent) {
-                    if ((DateTime.Now - t0).TotalSeconds > 20) {
-                        lock (pend) { pend.Remove(id); }
-                        throw new InvalidOperationException("AutoCAD đang chạy một lệnh khác (người dùng đang thao tác?) — thử lại sau");
-                    }
-                    Thread.Sleep(300);
-                }
-            }
+            // When the send gives up, the run is dropped from pend so it no longer counts as pending.
+            SendWhenIdle(() => {
+                Document D = Doc;
+                // Watching starts in the same UI call that sends the string, so no change made
+                // by the run can slip in before the handlers are attached.
+                if (group) p.Watch(D.Database);        // nghe thay đổi ngay lúc phát lệnh
+                D.Editor.WriteMessage("\n" + marker + " " + (agent != null ? "[" + agent + "] " : "") + label + "\n");
+                D.SendStringToExecute(send + "\n", true, false, false);
+            }, "AutoCAD đang chạy một lệnh khác (người dùng đang thao tác?) — thử lại sau", () => { lock (pend) { pend.Remove(id); } });
             var res = new Dictionary<string, object>();
             // On timeout the run stays in pend, so a later vnm-ai-ret still completes it and its
             // watcher keeps RunningCode true until then.
@@ -1123,31 +1129,11 @@ namespace TorvoLia {
             string id;
             lock (pend) { id = (++seq).ToString(CI); }
             string marker = "[Trợ lý AI] #" + id + ":";
-            bool sent = false;
-            bool abandoned = false, didSend = false; object gate = new object();
-            DateTime t0 = DateTime.Now;
-            while (!sent) {
-                try {
-                sent = (bool)UiCall(() => {
-                    lock (gate) {
-                    if (abandoned) return false;
-                    if (Active() != 0) return false;
-                    Document dd = Doc;
-                    dd.Editor.WriteMessage("\n" + marker + " UNDO " + n + "\n");
-                    dd.SendStringToExecute("_.UNDO " + n + " ", true, false, false);   // dấu cách cuối = Enter kết UNDO
-                    didSend = true;
-                    return true;
-                    }
-                }, 15000);
-                } catch (TimeoutException) {
-                    lock (gate) { abandoned = true; sent = didSend; }
-                    if (!sent) throw;
-                }
-                if (!sent) {
-                    if ((DateTime.Now - t0).TotalSeconds > 20) throw new InvalidOperationException("AutoCAD đang chạy một lệnh khác — thử lại sau");
-                    Thread.Sleep(300);
-                }
-            }
+            SendWhenIdle(() => {
+                Document dd = Doc;
+                dd.Editor.WriteMessage("\n" + marker + " UNDO " + n + "\n");
+                dd.SendStringToExecute("_.UNDO " + n + " ", true, false, false);   // dấu cách cuối = Enter kết UNDO
+            }, "AutoCAD đang chạy một lệnh khác — thử lại sau", null);
             // After sending UNDO, CMDACTIVE is polled up to 75 times, about 15 s plus call time.
             // The result is "OK" either way.
             Thread.Sleep(300);

@@ -48,8 +48,7 @@ namespace TorvoLia
             var cfg = LispReader.L(data);
             string dclFile = LispReader.S(cfg.Count > 0 ? cfg[0] : null);
             KtDclModel dcl = null;
-            // Without slot 6, the dialog name is used as the info key.
-            string infoKey = cfg.Count > 6 && cfg[6] != null ? LispReader.S(cfg[6]) : dialog;
+            string infoKey = InfoKey(cfg);
             source = dclFile + "|" + infoKey;
             // If the DCL is missing or fails to load, the section still shows a header and any
             // FormPreview and command buttons.
@@ -92,8 +91,11 @@ namespace TorvoLia
         public bool SameShape(object data)
         {
             var cfg = LispReader.L(data);
-            return shape != "" && source == LispReader.S(cfg.Count > 0 ? cfg[0] : null) + "|" + (cfg.Count > 6 && cfg[6] != null ? LispReader.S(cfg[6]) : dialog);
+            return shape != "" && source == LispReader.S(cfg.Count > 0 ? cfg[0] : null) + "|" + InfoKey(cfg);
         }
+
+        // Without slot 6, the dialog name is used as the info key.
+        private string InfoKey(List<object> cfg) { return cfg.Count > 6 && cfg[6] != null ? LispReader.S(cfg[6]) : dialog; }
 
         // ---------- DCL ----------
         internal string Val(string key)

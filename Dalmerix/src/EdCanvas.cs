@@ -1663,7 +1663,7 @@ namespace TorvoLia
             if (nb != null && (Room == null || Room.Box != nb.Id))
             {
                 Room = new Sel { Floor = fk, Box = nb.Id, Cell = nb.Kind };
-                fitems = (ed.FurnItems != null ? ed.FurnItems(nb.Kind) : PlanFurn.Items(nb.Kind, null)) ?? new List<PgFurnItem>();
+                fitems = ed.Ops.FurnItemsOf(nb.Kind);
             }
             ed.UpdateUi();
         }
@@ -1698,7 +1698,7 @@ namespace TorvoLia
             menu.Items.Add("Xoay 90°", null, (s, e) => { ed.Ops.RotateFurn(k, b, f); ed.UpdateUi(); });
             menu.Items.Add("Sao chép  [Ctrl + kéo]", null, (s, e) => CopyFurn(fh));
             menu.Items.Add("Tựa tường gần nhất", null, (s, e) => { ed.Ops.FurnToWall(k, b, f); ed.UpdateUi(); });
-            List<PgFurnItem> alt = ((ed.FurnItems != null ? ed.FurnItems(b.Kind) : PlanFurn.Items(b.Kind, null)) ?? new List<PgFurnItem>()).Where(i => i.Type == f.Type && i.Name != f.Name).ToList();
+            List<PgFurnItem> alt = ed.Ops.FurnItemsOf(b.Kind).Where(i => i.Type == f.Type && i.Name != f.Name).ToList();
             if (alt.Count > 0)
             {
                 ToolStripMenuItem md = new ToolStripMenuItem("Đổi mẫu");

@@ -15,6 +15,8 @@ namespace TorvoLia
         private readonly Stack<PgFree> undo = new Stack<PgFree>();
         private readonly Stack<PgFree> redo = new Stack<PgFree>();
         public Func<string, List<PgFurnItem>> FurnItems = cell => PlanFurn.Items(cell, null);
+        // The furniture of a room kind: FurnItems when set, else the library's; never null.
+        public List<PgFurnItem> FurnItemsOf(string kind) { return (FurnItems != null ? FurnItems(kind) : PlanFurn.Items(kind, null)) ?? new List<PgFurnItem>(); }
         private const string FitNote = " Áp sát phòng bên cạnh (không khoét phòng đang có).";
         private bool noGuard;
 
@@ -1096,7 +1098,7 @@ namespace TorvoLia
             {   // mẫu block: lấy mẫu cùng loại gần kích thước cần nhất
                 // Fixed-size block models swap to the same-type model whose width and depth are
                 // closest by summed difference.
-                List<PgFurnItem> its = (FurnItems != null ? FurnItems(b.Kind) : PlanFurn.Items(b.Kind, null)) ?? new List<PgFurnItem>();
+                List<PgFurnItem> its = FurnItemsOf(b.Kind);
                 PgFurnItem near = its.Where(i => i.Type == g.Type)
                                      .OrderBy(i => Math.Abs(i.W - tw) + Math.Abs(i.D - td)).FirstOrDefault();
                 if (near != null) { g.Name = near.Name; g.Label = near.Label; g.File = near.File; g.Block = near.Block;
