@@ -217,6 +217,21 @@ namespace TorvoLia.Tests
             Assert.Contains(5000.0, Dims(r));
         }
 
+        // Rule: with hooks off, the second bottom layer bends up at both ends with the legs of the first, also where
+        // the top bars run on into the slab (keoL).
+        [Fact]
+        public void Second_bottom_layer_keeps_the_bottom_legs()
+        {
+            var r = Run(Add("-QLD", null, "D1", "b=220", "h=400", "nBot=4", "lBot=2", "keoL=1000"),
+                "DD\nD1\n0,0\n4000,0\n7000,0\n\n\n", "CTD\nD1\n0,-10000\n", "LIST\n");
+            // Bottom bars along the whole 7000 beam: down, along, up again (x, y of four vertices).
+            var legs = Rows(r, "LWPOLYLINE  Layer: \"KC-THEP\"  4 vertices, len").Select(l =>
+                Regex.Matches(l, @"\((-?[\d.]+),(-?[\d.]+)\)").Cast<Match>().SelectMany(m => new[] { Num(m.Groups[1].Value), Num(m.Groups[2].Value) }).ToArray())
+                .Where(v => v[4] - v[2] > 6000 && v[1] > v[3] && v[3] == v[5] && v[7] > v[5]).Select(v => new[] { v[1] - v[3], v[7] - v[5] }).ToList();
+            Assert.Equal(2, legs.Count);
+            Assert.Equal(legs[0], legs[1]);
+        }
+
         [Fact]
         public void Kld_and_Tkd_count_the_drawn_beams()
         {

@@ -46,7 +46,7 @@ namespace TorvoLia
                 double canA=0,minD=0,minA=0;
                 bool liv=f.Cells.Any(x=>x.Kind=="KHACH");
                 switch(c.Kind){
-                    case "KHACH": canA=MissTerr; minA=12; minD=liv?2400:Math.Min(2800,o.W-2*o.To-1); break;
+                    case "KHACH": canA=20; minA=12; minD=liv?2400:Math.Min(2800,o.W-2*o.To-1); break;
                     // Without a living room, the minimum is the clear width times 3 m, capped at 9
                     // m²; a 2800 mm clear width gives 8.4 m².
                     case "ANBEP": canA=liv?10:16; minA=liv?4.5:Math.Min(9,(o.W-2*o.To)*3000/1000000.0);

@@ -159,9 +159,9 @@ namespace TorvoLia
                 {
                     double x2bL = xBL + pB, x2bR = xBR - pB, z2b = zB(0) + pB;
                     var s1b = new List<double[]>();
-                    s1b.Add(pt(x2bL, z2b + (g.CantL ? legL - pB : hook > 0 ? Math.Max(0, legL - pB) : eL)));
+                    s1b.Add(pt(x2bL, z2b + (g.CantL ? legL - pB : hook > 0 ? Math.Max(0, legL - pB) : legL)));
                     s1b.Add(pt(x2bL, z2b)); s1b.Add(pt(x2bR, z2b));
-                    s1b.Add(pt(x2bR, z2b + (g.CantR ? legR - pB : hook > 0 ? Math.Max(0, legR - pB) : eR)));
+                    s1b.Add(pt(x2bR, z2b + (g.CantR ? legR - pB : hook > 0 ? Math.Max(0, legR - pB) : legR)));
                     d.P(s1b, false, "THEP");
                 }
             }
